@@ -1,0 +1,18 @@
+namespace Melletor.Common
+{
+    /// <summary>
+    /// Severity order, Debug lowest.
+    /// </summary>
+    public enum LogLevel
+    {
+        Debug,
+        Warning,
+        Error
+    }
+
+    public enum ApplicationMode
+    {
+        Sweep,
+        Event
+    }
+}
