@@ -6,6 +6,7 @@ namespace Melletor.Common
     public enum LogLevel
     {
         Debug,
+        Info,
         Warning,
         Error
     }

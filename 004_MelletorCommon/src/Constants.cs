@@ -2,14 +2,6 @@ using System.Collections.Generic;
 
 namespace Melletor.Common
 {
-	public enum ApplicationMode
-	{
-		Demo,
-		Production,
-		Debug
-	}
-
-
 	public class Constants
 	{
 		/// <summary>

@@ -6,13 +6,6 @@ using System.IO;
 
 namespace Melletor.Common
 {
-	public enum LogLevel
-	{
-		Debug,
-		Warning,
-		Error
-	}
-
 	public class SignalLogger
 	{
 		protected static readonly ILog XMLLogger;
@@ -43,12 +36,17 @@ namespace Melletor.Common
 		}
 
 		/// <summary>
-		/// Only Error narrows the root level; Debug and Warning both enable Debug.
+		/// Only Error narrows the root level; Debug, Info and Warning all enable Debug.
 		/// </summary>
 		public static void SetLogLevel(LogLevel logLevel)
 		{
 			((Hierarchy)LogManager.GetRepository()).Root.Level = logLevel == LogLevel.Error ? log4net.Core.Level.Error : log4net.Core.Level.Debug;
 			((Hierarchy)LogManager.GetRepository()).RaiseConfigurationChanged(EventArgs.Empty);
+		}
+
+		public static void WriteLog(string message)
+		{
+			WriteLog(message, LogLevel.Info);
 		}
 
 		public static void WriteLog(string message, LogLevel logLevel)
@@ -64,6 +62,9 @@ namespace Melletor.Common
 			{
 				case LogLevel.Debug:
 					XMLLogger.Debug(logMessage);
+					break;
+				case LogLevel.Info:
+					XMLLogger.Info(logMessage);
 					break;
 				case LogLevel.Warning:
 					XMLLogger.Warn(logMessage);
@@ -87,6 +88,9 @@ namespace Melletor.Common
 			{
 				case LogLevel.Debug:
 					XMLLogger.Debug(message, ex);
+					break;
+				case LogLevel.Info:
+					XMLLogger.Info(message, ex);
 					break;
 				case LogLevel.Warning:
 					XMLLogger.Warn(message, ex);

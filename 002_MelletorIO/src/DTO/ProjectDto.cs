@@ -96,6 +96,24 @@ namespace Melletor.IO.DTO
 		[DataMember, ProtoMember(25)]
 		public List<int> CursorSweeps { get; set; }
 
+		[DataMember, ProtoMember(26)]
+		public string ProjectColor { get; set; }
+
+		[DataMember, ProtoMember(27)]
+		public int OverlapOffset { get; set; }
+
+		[DataMember, ProtoMember(28)]
+		public double? ScalingFactor { get; set; }
+
+		[DataMember, ProtoMember(29)]
+		public string Name { get; set; }
+
+		[DataMember, ProtoMember(30)]
+		public bool IsHidden { get; set; }
+
+		[DataMember, ProtoMember(31)]
+		public List<ProjectDto> OverlappedProjects { get; set; }
+
 		/// <summary>
 		/// Runs after binary deserialization. Afterwards the three cursor lists are never null,
 		/// though they may be empty. Other lists can still be null.

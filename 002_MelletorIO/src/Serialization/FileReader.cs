@@ -42,12 +42,11 @@ namespace Melletor.IO.Serialization
                 ParseFile(files, out sweepStartTimesMS, out signalsExported, out signalMeasureUnits,
                           out time, out signals, out tags, out times, out indexes);
 
-                // The built project is discarded; the returned projectDto only gets
-                // SignalChannelInfo.
-                CreateProject(sweepStartTimesMS, signalsExported, signalMeasureUnits, time, signals);
+                // Each batch's project replaces the previous one and is the one returned.
+                projectDto = CreateProject(sweepStartTimesMS, signalsExported, signalMeasureUnits, time, signals);
 
                 int i = 0;
-                // Channel numbers 0 to n-1 come from the first batch's signal list only.
+                // Channel numbers 0 to n-1 come from the batch's signal list.
                 if (projectDto.SignalChannelInfo == null)
                 {
                     projectDto.SignalChannelInfo = new List<int>();

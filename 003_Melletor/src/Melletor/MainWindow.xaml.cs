@@ -2,9 +2,7 @@ using Melletor.Common;
 using Melletor.Common;
 using Melletor.Controls;
 using Melletor.Domain;
-using Melletor.IO.Services;
 using Melletor.Tools.Extensions;
-using Melletor.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Melletor.Tools.Extensions;
 using Melletor.IO.Domain;
-using Melletor.IO.Services;
 using Melletor.Common;
 using DataAcquisitionLibrary;
 using System.Windows.Data;
@@ -87,7 +84,7 @@ namespace Melletor
 
 		private void Row_MouseEnter(object sender, MouseEventArgs e)
 		{
-			if (Constants.CurrentApplicationMode == ApplicationMode.RE_ANALYZING)
+			if (Constants.CurrentApplicationMode == ApplicationMode.Event)
 				return;
 			var currentRow = e.Source as DataGridRow;
 			// The tooltip is built once per row and reused on later hovers.
@@ -105,7 +102,7 @@ namespace Melletor
 
 		private void Row_MouseMove(object sender, MouseEventArgs e)
 		{
-			if (Constants.CurrentApplicationMode == ApplicationMode.RE_ANALYZING)
+			if (Constants.CurrentApplicationMode == ApplicationMode.Event)
 				return;
 			var currentRow = sender as DataGridRow;
 			var toolTip = currentRow.ToolTip as ToolTip;

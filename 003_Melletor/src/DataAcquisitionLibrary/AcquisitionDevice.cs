@@ -1,0 +1,7 @@
+namespace DataAcquisitionLibrary
+{
+    public partial class AcquisitionDevice
+    {
+        public static bool IsDemoMode { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Melletor.Controls
+{
+    public partial class WellPlateControl : UserControl
+    {
+    }
+}
