@@ -399,9 +399,11 @@ namespace Melletor.IO.Serialization
             // assign a rectangular array of values to a range of cells.
             ws.Cells[headerRowIndex + 1, 1, data.GetLength(0) + 1, numCols].Value = data;
 
-            // Formatting the numbers
-            ws.Cells[headerRowIndex + 1, leftNumberFormatColumn,
-                     data.GetLength(0) + 1, numCols].Style.Numberformat.Format = "#,##0.000";
+            // Formatting the numbers; a sheet narrower than leftNumberFormatColumn (a metadata
+            // sheet of one or two columns) has none to format.
+            if (leftNumberFormatColumn <= numCols)
+                ws.Cells[headerRowIndex + 1, leftNumberFormatColumn,
+                         data.GetLength(0) + 1, numCols].Style.Numberformat.Format = "#,##0.000";
 
             // When the value is 3 or less, no one-decimal range is applied.
             if (leftNumberFormatColumn > 3)

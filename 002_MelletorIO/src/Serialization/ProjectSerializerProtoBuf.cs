@@ -31,6 +31,12 @@ namespace Melletor.IO.Serialization
 		{
 			using (FileStream sw = new FileStream(fileName, FileMode.Open))
 			{
+				// A text (JSON) project starts with '{', never a valid first byte of this format;
+				// null hands it on to the JSON reader.
+				if (sw.ReadByte() == '{')
+					return null;
+				sw.Position = 0;
+
 				ProjectDto newProject;
 				try
 				{

@@ -122,6 +122,9 @@ public class Project
     /// </summary>
     public Project(List<Project> projects) : this(projects[0].CreateOverlapDto())
     {
+        // The overlap DTO carries the first project's own overlaid projects; they are added
+        // again below, so they are dropped here rather than counted twice.
+        _overlappedProjects.Clear();
         for (var p = 0; p < projects.Count; p++)
         {
             // A project that is already an overlay is flattened, so its overlaid projects are
