@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using Melletor.Common;
+using Melletor.IO;
 
 namespace Melletor.Tools.Converters;
 
