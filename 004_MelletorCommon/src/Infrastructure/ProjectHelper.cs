@@ -403,6 +403,14 @@ namespace Melletor.Common.Infrastructure
 		}
 
 		/// <summary>
+		/// The last point of a sweep (sweepNum 0-based), as GetSignalPoint gives it.
+		/// </summary>
+		public static SignalPoint GetLastSignalPoint(string signalName, int sweepNum, int? overlappedIndex)
+		{
+			return GetSignalPoint(signalName, sweepNum, NumberOfSamplesInSweep - 1, overlappedIndex);
+		}
+
+		/// <summary>
 		/// The time is shifted by the overlap offset. With sweepNum -1 the time is absolute;
 		/// otherwise sweepNum is 1-based. Unlike the index overload, no baseline offset is
 		/// subtracted.

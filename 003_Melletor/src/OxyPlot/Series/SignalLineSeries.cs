@@ -13,9 +13,10 @@ namespace OxyPlot.Series;
 /// <summary>
 /// Provides a line series for the plot model.
 /// </summary>
-public class SignalLineSeries : LineSeries
+public class MelletorLineSeries : LineSeries
 {
     public string SignalName = "";
+    public int? OverlappedIndex = null;
     public int SweepNumber = -1;
     public DataViewMode ViewMode = DataViewMode.Continuous;
 
@@ -35,11 +36,9 @@ public class SignalLineSeries : LineSeries
     /// <param name="rc">
     /// The render context.
     /// </param>
-    /// <param name="model">
-    /// The model.
-    /// </param>
-    public override void Render(IRenderContext rc, PlotModel model)
+    public override void Render(IRenderContext rc)
     {
+        var model = this.PlotModel;
         //Config Visibily of Series
         if (LineSeriesHelper.IsWindowSizeChanged || LineSeriesHelper.IsDataLoading)
         {
@@ -163,7 +162,7 @@ public class SignalLineSeries : LineSeries
                         s = s + _skipSampleFactor;
                     }
 
-                    SignalPoint sp = ProjectHelper.GetLastSignalPoint(SignalName, i);
+                    SignalPoint sp = ProjectHelper.GetLastSignalPoint(SignalName, i, OverlappedIndex);
                     // Adds the last point of each sweep so the trace reaches the sweep end even
                     // when the skip step passes over it.
                     _actualPoints.Add(ConvertSignalPoint(sp, ProjectHelper.SweepStartTimes[i]));
@@ -190,7 +189,7 @@ public class SignalLineSeries : LineSeries
                 {
                     if (i >= startIndex)
                     {
-                        _actualPoints.Add(ConvertSignalPoint(ProjectHelper.GetSignalPoint(SignalName, SweepNumber - 1, i), 0));
+                        _actualPoints.Add(ConvertSignalPoint(ProjectHelper.GetSignalPoint(SignalName, SweepNumber - 1, i, OverlappedIndex), 0));
                     }
                     i = i + _skipSampleFactor;
                 }
@@ -215,17 +214,12 @@ public class SignalLineSeries : LineSeries
 
         this.VerifyAxes();
 
-        var rect = this.GetClippingRect();
-        rc.SetClip(rect);
-
-        this.RenderPoints(rc, rect, _actualPoints);
+        this.RenderPoints(rc, _actualPoints);
 
         if (this.LabelFormatString != null)
         {
-            this.RenderPointLabels(rc, rect);
+            this.RenderPointLabels(rc);
         }
-
-        rc.ResetClip();
 
         if (this.LineLegendPosition != LineLegendPosition.None
             && !string.IsNullOrEmpty(this.Title))
@@ -241,12 +235,16 @@ public class SignalLineSeries : LineSeries
             sweepNum = ProjectHelper.GetSweepNumber(pointNum) - 1;
         }
         int relativeSweepStartIndex = pointNum - ProjectHelper.SweepStartTimesIndex[sweepNum];
-        SignalPoint sp = ProjectHelper.GetSignalPoint(SignalName, sweepNum, relativeSweepStartIndex);
+        SignalPoint sp = ProjectHelper.GetSignalPoint(SignalName, sweepNum, relativeSweepStartIndex, OverlappedIndex);
         _actualPoints.Add(ConvertSignalPoint(sp, ProjectHelper.SweepStartTimes[sweepNum]));
     }
 
+    /// <summary>
+    /// A point ProjectHelper does not give (a hidden project, or an overlap offset past the data)
+    /// becomes a gap in the line.
+    /// </summary>
     private DataPoint ConvertSignalPoint(SignalPoint sp, double timeOffset = 0)
     {
-        return new DataPoint(sp.Time + timeOffset, sp.Voltage);
+        return sp == null ? DataPoint.Undefined : new DataPoint(sp.Time + timeOffset, sp.Voltage);
     }
 }

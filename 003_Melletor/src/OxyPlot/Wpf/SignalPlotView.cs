@@ -12,7 +12,7 @@ public class SignalPlotView : PlotView
     private bool isMouseButtonPressed = false;
 
     /// <summary>
-    /// Static, so SignalLineSeries can see it during rendering; it is shared by every view.
+    /// Static, so MelletorLineSeries can see it during rendering; it is shared by every view.
     /// </summary>
     public static bool IsFastModePanning = false;
 
@@ -23,9 +23,9 @@ public class SignalPlotView : PlotView
             if (LineSeriesHelper.IsFastPanningModeOn)
             {
                 // The point budget and series counter are static, so switching them here affects
-                // every SignalLineSeries.
-                OxyPlot.Series.SignalLineSeries.NumOfPointsToDisplay = LineSeriesHelper.NumOfPointsToDisplayInFastPanning;
-                OxyPlot.Series.SignalLineSeries.SeriesNumber = 1;
+                // every MelletorLineSeries.
+                OxyPlot.Series.MelletorLineSeries.NumOfPointsToDisplay = LineSeriesHelper.NumOfPointsToDisplayInFastPanning;
+                OxyPlot.Series.MelletorLineSeries.SeriesNumber = 1;
                 IsFastModePanning = true;
             }
         }
@@ -48,10 +48,10 @@ public class SignalPlotView : PlotView
     {
         if(IsFastModePanning)
         {
-             OxyPlot.Series.SignalLineSeries.NumOfPointsToDisplay = LineSeriesHelper.NumOfPointsToDisplay;
+             OxyPlot.Series.MelletorLineSeries.NumOfPointsToDisplay = LineSeriesHelper.NumOfPointsToDisplay;
              IsFastModePanning = false;
              // Lets the next render work out the skip factor again with the normal point budget.
-             OxyPlot.Series.SignalLineSeries.IsSkipSampleFactorDetermined = false;
+             OxyPlot.Series.MelletorLineSeries.IsSkipSampleFactorDetermined = false;
         }
 
         isMouseButtonPressed = false;
