@@ -61,12 +61,14 @@ namespace OxyPlot.Wpf
         }
 
         /// <summary>
-        /// A model belongs to one view at a time, so it is attached while this view is loaded.
+        /// A model belongs to one view at a time: it is attached while this view is loaded, taken
+        /// over from a view that has not let it go yet.
         /// </summary>
         private void AttachModel()
         {
             if (Model == null || _attachedModel == Model)
                 return;
+            ((IPlotModel)Model).AttachPlotView(null);
             ((IPlotModel)Model).AttachPlotView(this);
             _attachedModel = Model;
             InvalidatePlot();
