@@ -27,7 +27,6 @@ namespace OxyPlot.Wpf
         public PlotView()
         {
             Focusable = true;
-            Background = Brushes.Transparent;
             Loaded += (s, e) => AttachModel();
             Unloaded += (s, e) => DetachModel();
         }
@@ -93,6 +92,8 @@ namespace OxyPlot.Wpf
         protected override void OnRender(DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
+            // A transparent ground, so the mouse is caught over the whole view.
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
             var model = Model;
             if (model == null || ActualWidth <= 0 || ActualHeight <= 0)
                 return;

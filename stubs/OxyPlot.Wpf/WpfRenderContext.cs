@@ -12,6 +12,7 @@ namespace OxyPlot.Wpf
     {
         private readonly DrawingContext _dc;
         private readonly double _pixelsPerDip;
+        private bool _isClipped;
 
         public WpfRenderContext(DrawingContext dc, double pixelsPerDip)
         {
@@ -64,14 +65,20 @@ namespace OxyPlot.Wpf
             return new OxySize(formatted.Width, formatted.Height);
         }
 
+        /// <summary>
+        /// One clip is in force at a time; the base class resets it before it sets the next.
+        /// </summary>
         protected override void SetClip(OxyRect clippingRectangle)
         {
             _dc.PushClip(new RectangleGeometry(new Rect(clippingRectangle.Left, clippingRectangle.Top, clippingRectangle.Width, clippingRectangle.Height)));
+            _isClipped = true;
         }
 
         protected override void ResetClip()
         {
-            _dc.Pop();
+            if (_isClipped)
+                _dc.Pop();
+            _isClipped = false;
         }
 
         private FormattedText CreateText(string text, string fontFamily, double fontSize, double fontWeight, Brush brush)
