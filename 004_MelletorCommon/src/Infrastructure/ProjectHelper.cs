@@ -334,7 +334,7 @@ namespace Melletor.Common.Infrastructure
 		/// A sweepNum of -1 means pointNum counts across all sweeps. The voltage is then scaled and
 		/// reduced by the baseline offset, on the returned point object itself.
 		/// </summary>
-		public static SignalPoint GetSignalPoint(string signalName, int sweepNum, int pointNum, int? overlappedIndex)
+		public static SignalPoint GetSignalPoint(string signalName, int sweepNum, int pointNum, int? overlappedIndex = null)
 		{
 			var project = overlappedIndex.HasValue ? _project.GetOverlappedProject(overlappedIndex.Value) : _project;
 			if (project.IsHidden)

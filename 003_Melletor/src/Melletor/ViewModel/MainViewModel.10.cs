@@ -136,7 +136,7 @@ namespace Melletor.ViewModel
         dt.Columns.Add("Id", typeof(Guid));
         // Rows are keyed by cursor ID, which the update and add methods look up.
         dt.PrimaryKey = new DataColumn[] { dt.Columns[0] };
-        if (Constants.CurrentApplicationMode == ApplicationMode.IV)
+        if (Constants.CurrentApplicationMode == ApplicationMode.Event)
         {
           dt.Columns.Add("Signal", typeof(string));
         }
@@ -146,7 +146,7 @@ namespace Melletor.ViewModel
 
         // IC mode gets one voltage column per signal. The add and update methods write to these by
         // chart name.
-        if (Constants.CurrentApplicationMode == ApplicationMode.IC)
+        if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
         {
           var signalNames = CurrentProject.GetAllSignalNames();
           foreach (var signalName in signalNames)
@@ -168,7 +168,7 @@ namespace Melletor.ViewModel
         var cursor = CurrentProject.GetCursorByID((Guid)row["Id"]);
         row["Time"] = Math.Round(cursor.Time);
         row["Sweep"] = cursor.SweepNumber;
-        if (Constants.CurrentApplicationMode == ApplicationMode.IC)
+        if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
         {
           foreach (var signalInfo in SignalCollection)
           {
@@ -195,7 +195,7 @@ namespace Melletor.ViewModel
         row["Time"] = Math.Round(cursorInfo.Time, 1);
         row["Tag"] = cursorInfo.Tag;
         row["Sweep"] = cursorInfo.SweepNumber;
-        if (Constants.CurrentApplicationMode == ApplicationMode.IC)
+        if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
         {
           foreach (var signalInfo in SignalCollection)
           {

@@ -20,22 +20,15 @@ namespace Melletor.ViewModel
     using OxyPlot.Wpf;
     using Melletor.Analysis;
     using Melletor.Analysis.Domain;
-    using Melletor.Analysis.Infrastructure;
     using Melletor.Common;
-    using Melletor.Common.Configuration;
-    using Melletor.Common.Converters;
     using Melletor.Common.Domain;
-    using Melletor.Common.DAL;
     using Melletor.Common.Infrastructure;
-    using Melletor.ViewModel.Infrastructure;
     using Melletor.Controls;
     using Melletor.Infrastructure;
-    using Melletor.IO.CSV;
     using Melletor.IO;
+    using Constants = Melletor.Common.Constants;
     using CommunityToolkit.Mvvm.ComponentModel;
     using CommunityToolkit.Mvvm.Input;
-    using Melletor.ViewModel.Infrastructure.Message;
-    using Melletor.ViewModel.Infrastructure.Message.MessageData;
     using System.Collections.Generic;
     using System.Windows.Controls;
     
@@ -291,7 +284,7 @@ namespace Melletor.ViewModel
 
                     // If we are in the Cursor mode - remove respective column from the CursorDetails datatable
 
-                    if(Constants.CurrentApplicationMode == ApplicationMode.Cursor)
+                    if(Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                     {
                         CursorDetailsDataGridItemSource.Columns.Remove(signalInfo.Name);
                         var dt = CursorDetailsDataGridItemSource;

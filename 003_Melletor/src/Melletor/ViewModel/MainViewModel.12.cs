@@ -16,14 +16,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Melletor.Common;
-using Melletor.Common.Configurations;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
-using Melletor.Configurations.Service;
 using Melletor.Controls;
-using Melletor.DAL;
 using Melletor.Infrastructure;
-using Melletor.ViewModel.Commands;
 using Cursor = Melletor.Common.Domain.Cursor;
 
 namespace Melletor.ViewModel
@@ -209,7 +205,7 @@ namespace Melletor.ViewModel
             return newCursor;
         }
 
-        private void AddCursorToView(Cursor cursor, bool lead, double distanceFromLead)
+        private void AddCursorToView(Cursor cursor, bool lead = true, double distanceFromLead = 0)
         {
             // adds the cursor to graphs
             if (LineSeriesHelper.DataViewMode == DataViewMode.Continuous)
@@ -417,8 +413,8 @@ namespace Melletor.ViewModel
             MoveAnnotationTotop(currentAnnotation);
 
             // if cursor is one of the static cursors and is not lead return;
-            if (!currentAnnotation.Lead && (currentAnnotation.Cursor.Tag == StaticCursorTag.A.ToString() || 
-                    currentAnnotation.Cursor.Tag == StaticCursorTag.S.ToString()))
+            if (!currentAnnotation.Lead && (currentAnnotation.Cursor.Tag == StaticCursorTag.Baseline.ToString() || 
+                    currentAnnotation.Cursor.Tag == StaticCursorTag.ROI.ToString()))
                 return;
             
             // Only single clicks change the selection, while DeleteCursorCommandCanExecute is
@@ -533,7 +529,7 @@ namespace Melletor.ViewModel
                     // For A and S cursors every line with that tag on the chart is removed, copies
                     // for all sweeps included, together with their SweepModeAnnotations entries.
                     // ToList() takes a snapshot so the removals do not break the enumeration.
-                    if (cursor.Tag == StaticCursorTag.A.ToString() || cursor.Tag == StaticCursorTag.S.ToString())
+                    if (cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())
                     {
                         //remove all annotations
                         foreach (var ann in annotation.CurrentPlotModel.Annotations.OfType<MovableLineAnnotation>().Where(ann => ann.Cursor.Tag == annotation.Cursor.Tag).ToList())
@@ -557,7 +553,7 @@ namespace Melletor.ViewModel
 
                 // Likewise every project cursor with this tag is removed, not just the clicked
                 // one.
-                if (cursor.Tag == StaticCursorTag.A.ToString() || cursor.Tag == StaticCursorTag.S.ToString())
+                if (cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())
                 {
                     //remove all cursor records
                     foreach (var cur in CurrentProject.GetAllCursors().Where(cur => cur.Tag == cursor.Tag).ToList())
@@ -639,7 +635,7 @@ namespace Melletor.ViewModel
         /// ApplicationIdle priority (the constructor with a handler starts it). The busy state is
         /// therefore cleared once the dispatcher has finished its pending higher-priority work.
         /// </summary>
-        private void SetBusyState(bool busy)
+        private void SetBusyState(bool busy = true)
         {
             if (busy != ProgressbarIsIndeterminate)
             {

@@ -2,9 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using JsonFx.Json;
-using JsonFxAdapter;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.Xaml.Behaviors;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -14,21 +12,16 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Globalization;
-using Melletor.Analysis.Analysis;
-using Melletor.Analysis.Analysis.Extensions;
-using Melletor.Analysis.Filters;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
 using Melletor.Common.Messages;
-using Melletor.Common.SharedFunctions;
 using Melletor.Controls;
 using Melletor.Domain;
 using Melletor.Infrastructure;
 using Melletor.Messages;
 using Melletor.Messages.Data;
 using Melletor.Tools.Extensions;
-using Melletor.Tools.Extensions.Legend;
 using Melletor.ViewModel;
 using Melletor.Properties;
 using Stopwatch = System.Diagnostics.Stopwatch;
@@ -36,18 +29,15 @@ using System.Linq;
 using System.Windows.Input;
 using System.Windows.Controls;
 using Melletor.IO;
+using Constants = Melletor.Common.Constants;
 using System.IO;
 using System.Threading.Tasks;
 using Melletor.Common.Messages.Data;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
-using Melletor.Common.ZeroMQ;
 using Point = OxyPlot.DataPoint;
 using PointAnnotation = OxyPlot.Annotations.PointAnnotation;
-using PC = Melletor.Tools.Extensions.ProjectConverter;
 using System.Threading;
-using Melletor.Controls.Tools;
-using Melletor.Controls.Events;
 using System.Windows.Controls.Ribbon;
 using OxyPlot.Annotations;
 using System.Windows.Shapes;
@@ -77,13 +67,13 @@ namespace Melletor.ViewModel
                     {
                         double auxTemp = _tcAux.GetTemperatureSetpoint();
                         if (auxTemp != temp)
-                            SignalLogger.WriteLog("Setpoint on aux. controller doesn't match: " + auxTemp.ToString(), LogLevel.Exception);
+                            SignalLogger.WriteLog("Setpoint on aux. controller doesn't match: " + auxTemp.ToString(), LogLevel.Error);
                     }
                 }
                 catch (Exception e)
                 {
                     temp = double.NaN;
-                    SignalLogger.WriteLog(e, LogLevel.Exception);
+                    SignalLogger.WriteLog(e, LogLevel.Error);
                 }
             }
             else
@@ -104,7 +94,7 @@ namespace Melletor.ViewModel
                 }
                 catch (Exception e)
                 {
-                    SignalLogger.WriteLog(e, LogLevel.Exception);
+                    SignalLogger.WriteLog(e, LogLevel.Error);
                 }
             }
             return isEnabled;
@@ -131,7 +121,7 @@ namespace Melletor.ViewModel
                     }
                     catch (Exception e)
                     {
-                        SignalLogger.WriteLog(e, LogLevel.Exception);
+                        SignalLogger.WriteLog(e, LogLevel.Error);
                     }
                 }
 
@@ -144,7 +134,7 @@ namespace Melletor.ViewModel
                     }
                     catch (Exception e)
                     {
-                        SignalLogger.WriteLog(e, LogLevel.Exception);
+                        SignalLogger.WriteLog(e, LogLevel.Error);
                     }
                 }
 
@@ -198,7 +188,7 @@ namespace Melletor.ViewModel
                 // notice, and marks the exception handled so the application keeps running.
                 Application.Current.DispatcherUnhandledException += new System.Windows.Threading.DispatcherUnhandledExceptionEventHandler((s, exc) =>
                 {
-                    SignalLogger.WriteLog(exc.Exception, LogLevel.Exception);
+                    SignalLogger.WriteLog(exc.Exception, LogLevel.Error);
                     if (this.LoadingDataPopupVisibility == Visibility.Visible)
                     {
                         this.LoadingDataPopupVisibility = Visibility.Collapsed;
@@ -320,7 +310,7 @@ namespace Melletor.ViewModel
             if (NewCursorTag is null)
             {
                 Exception ex = new Exception("Fatal Error. Cursor tags do not exist.");
-                SignalLogger.WriteLog(ex, LogLevel.Exception);
+                SignalLogger.WriteLog(ex, LogLevel.Error);
             }
             CursorTime = Settings.Default.DefaultBaseCursorTime;
 
@@ -342,7 +332,7 @@ namespace Melletor.ViewModel
             Constants.TemperatureControlAuxCOMPort = appSettingsFromProgramData.ContainsKey("TemperatureControlAuxCOM") ? appSettingsFromProgramData["TemperatureControlAuxCOM"] : string.Empty;
             Constants.WakeUpDelay = Settings.Default.WakeUpDelay; // initialize value from user settings
             // Only the flag matching the current mode is set here.
-            if (Constants.CurrentApplicationMode == ApplicationMode.SweepMode)
+            if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
                 SetSweepModeCommandCanExecute = true;
             }

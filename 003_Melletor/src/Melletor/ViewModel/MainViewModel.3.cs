@@ -382,12 +382,12 @@ namespace Melletor.ViewModel
                     break;
             }
 
-            if (currentSweepIndex != 1 && (newCursorTag == StaticCursorTag.base_cursor.ToString() || newCursorTag == StaticCursorTag.ROI_cursor.ToString())) //if its the first one,its already added
+            if (currentSweepIndex != 1 && (newCursorTag == StaticCursorTag.Baseline.ToString() || newCursorTag == StaticCursorTag.ROI.ToString())) //if its the first one,its already added
             {
                 MessageBox.Show("Cursor with this tag is only allowed in the first sweep", "An error occured when adding new cursor", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            if (newCursorTag == StaticCursorTag.base_cursor.ToString() || newCursorTag == StaticCursorTag.ROI_cursor.ToString())
+            if (newCursorTag == StaticCursorTag.Baseline.ToString() || newCursorTag == StaticCursorTag.ROI.ToString())
             {
                 ReplicateStaticCursorInAllSweeps(newCursorPosition, newCursorTag);
             }
@@ -449,12 +449,12 @@ namespace Melletor.ViewModel
                 // tag in all sweeps. Static to custom deletes the other cursors with that tag and
                 // renames only this one. Custom to static renames it and then replicates it into
                 // every sweep.
-                if (cursor.Tag == StaticCursorTag.base_cursor.ToString() || cursor.Tag == StaticCursorTag.ROI_cursor.ToString())
+                if (cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())
                 {
                     //ako se updateuje static cursor onda razlikujemo dva slucaja
                     //1. staticcursortag
                     //2. custom cursortag
-                    if (UpdatedCursorTag == StaticCursorTag.base_cursor.ToString() || UpdatedCursorTag == StaticCursorTag.ROI_cursor.ToString())
+                    if (UpdatedCursorTag == StaticCursorTag.Baseline.ToString() || UpdatedCursorTag == StaticCursorTag.ROI.ToString())
                     {
                         //ovde menjamo samo tag i primecujemo izmene u svakoj sweep
 
@@ -486,7 +486,7 @@ namespace Melletor.ViewModel
                 {
                     cursor.Tag = UpdatedCursorTag;
                     CursorDetailsDataGridItemSource.Rows.Find(cursor.CursorID)["Tag"] = cursor.Tag;
-                    if (UpdatedCursorTag == StaticCursorTag.base_cursor.ToString() || UpdatedCursorTag == StaticCursorTag.ROI_cursor.ToString())
+                    if (UpdatedCursorTag == StaticCursorTag.Baseline.ToString() || UpdatedCursorTag == StaticCursorTag.ROI.ToString())
                     {
                         ReplicateStaticCursorInAllSweeps(cursor.Time, cursor.Tag);
                     }
@@ -548,17 +548,17 @@ namespace Melletor.ViewModel
                 // least one sweep is loaded, and the time lies within the first sweep. Other tags
                 // may go up to the end of the last sweep. Choosing a static tag also resets
                 // CursorTime to its saved default.
-                if (NewCursorTag == StaticCursorTag.base_cursor.ToString())
+                if (NewCursorTag == StaticCursorTag.Baseline.ToString())
                 {
                     CursorTime = Melletor.Properties.Settings.Default.DefaultBaseCursorTime;
                     // double.Parse uses the current culture and throws FormatException on text
                     // that does not parse.
-                    AddCursorCommandCanExecute = CurrentProject != null ? (CurrentProject.GetCursorCountByTag(StaticCursorTag.base_cursor.ToString()) == 0 && ProjectHelper.CountOfSweeps > 0 && double.Parse(CursorTime) <= ProjectHelper.SweepEndTimes[0]) : false;
+                    AddCursorCommandCanExecute = CurrentProject != null ? (CurrentProject.GetCursorCountByTag(StaticCursorTag.Baseline.ToString()) == 0 && ProjectHelper.CountOfSweeps > 0 && double.Parse(CursorTime) <= ProjectHelper.SweepEndTimes[0]) : false;
                 }
-                else if (NewCursorTag == StaticCursorTag.ROI_cursor.ToString())
+                else if (NewCursorTag == StaticCursorTag.ROI.ToString())
                 {
                     CursorTime = Melletor.Properties.Settings.Default.DefaultROICursorTime;
-                    AddCursorCommandCanExecute = CurrentProject != null ? (CurrentProject.GetCursorCountByTag(StaticCursorTag.ROI_cursor.ToString()) == 0 && ProjectHelper.CountOfSweeps > 0 && double.Parse(CursorTime) <= ProjectHelper.SweepEndTimes[0]) : false;
+                    AddCursorCommandCanExecute = CurrentProject != null ? (CurrentProject.GetCursorCountByTag(StaticCursorTag.ROI.ToString()) == 0 && ProjectHelper.CountOfSweeps > 0 && double.Parse(CursorTime) <= ProjectHelper.SweepEndTimes[0]) : false;
                 }
                 else
                 {
@@ -604,7 +604,7 @@ namespace Melletor.ViewModel
                 }
 
                 var selectedSignalNames = SignalCollection.Where(sc => sc.IsVisible).Select(vis => vis.Name).Distinct().ToList();
-                if(Constants.CurrentApplicationMode == ApplicationMode.SWEEP_MODE)
+                if(Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     var measurements = CollectSweepModeMeasurements(selectedSignalNames);
                     ExcelOpenWriter writer = new ExcelOpenWriter(measurements, CurrentProject.Metadata, file);

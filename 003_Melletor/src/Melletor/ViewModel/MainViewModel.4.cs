@@ -2,10 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OxyPlot;
 using ServiceStack;
-using ServiceStack.Common.Extensions;
 using ServiceStack.Text;
 using Melletor.Common;
-using Melletor.ViewModel.CustomDialogService;
 using Microsoft.Win32;
 using OxyPlot.Axes;
 using OxyPlot.Annotations;
@@ -21,21 +19,17 @@ using System.Windows.Input;
 using System.Data;
 using System.Collections.Generic;
 using Melletor.Controls;
-using Melletor.Common.Interface;
 using Melletor.Common.Domain;
 using DataAcquisitionLibrary;
 using Melletor.Analysis;
 using System.ComponentModel;
 using System.Data.SqlTypes;
-using Melletor.Analysis.Interface;
 using Melletor.IO.Serialization;
-using Melletor.IO.Interface;
 using Melletor.IO.Domain;
 using Melletor.Common.Infrastructure;
 using Melletor.Infrastructure;//Needed for using SerializerHelper's xml extension methods
 using Melletor.Tools;
 using Melletor.Tools.Extensions;
-using Microsoft.Extensions.DependencyInjection;
 using Melletor.Domain;
 
 namespace Melletor.ViewModel
@@ -72,7 +66,7 @@ namespace Melletor.ViewModel
             // plot models reachable.
             LineSeriesHelper.SweepModeAnnotations = new System.Collections.Generic.Dictionary<MovableLineAnnotation, OxyPlot.PlotModel>();
             ClearLegend();
-            OnPropertyChanged("SweepChartModels");
+            OnPropertyChanged("ChartModels");
             OnPropertyChanged(nameof(CursorDetailsDataGridItemSource));
             OnPropertyChanged(nameof(ResultsDataGridItemSource));
             OnPropertyChanged(nameof(EventModeResultCollection));
@@ -92,7 +86,7 @@ namespace Melletor.ViewModel
         /// </summary>
         private void ExecuteDetermineZoomDeltaCommand()
         {
-            SignalLogger.WriteLog("Determine Zoom Delta Command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Determine Zoom Delta Command executed", LogLevel.Info);
             CalculateZoomDelta();
         }
 
@@ -101,13 +95,13 @@ namespace Melletor.ViewModel
         /// Command for UI: (xmla:Ribbon.ApplicationMenu) - tooltip: "Open File"
         /// </summary>
         private void ExecuteOpenFileCommand(){
-            SignalLogger.WriteLog("Open File command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Open File command executed", LogLevel.Info);
             try{
               // Only exceptions thrown on this thread reach this handler; the project itself is
               // loaded on the background thread started in ShowOpenFileDialogAndLoadProject.
               ShowOpenFileDialogAndLoadProject();
             }catch(Exception ex){
-               SignalLogger.WriteLog(ex, LogLevel.ERROR);
+               SignalLogger.WriteLog(ex, LogLevel.Error);
                System.Windows.MessageBox.Show("Incompatible file format!\n"+ex.Message, "Error", MessageBoxButton.OK);
             }
         }
@@ -118,7 +112,7 @@ namespace Melletor.ViewModel
         /// Command for UI: ---
         /// </summary>
         private void ExecuteOpenDoc(string filePath){
-            SignalLogger.WriteLog("Open Document command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Open Document command executed", LogLevel.Info);
             ShowOpenFileDialogAndLoadProject(filePath);
         }
 
@@ -131,7 +125,7 @@ namespace Melletor.ViewModel
        /// <param name="project"></param>
        private void ExecuteSaveFileAsCommand(Project project = null, string fileName = "")
        {
-            SignalLogger.WriteLog("Save File As command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Save File As command executed", LogLevel.Info);
             SetBusyState(true);
             // With no project passed, the current one is saved; with neither, nothing happens.
             if (project == null)
@@ -164,7 +158,7 @@ namespace Melletor.ViewModel
        /// <param name="project"></param>
        private void ExecuteSaveFileCommand(string filePath, Project project = null)
        {
-            SignalLogger.WriteLog("Save File command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Save File command executed", LogLevel.Info);
             if (project == null)
                 project = CurrentProject;
             // The comparison is ordinal, so an empty path, another extension or ".PHSW" goes to
@@ -210,7 +204,7 @@ namespace Melletor.ViewModel
        /// <param name="e"></param>
        private bool ExecuteWindowClosingCommand(CancelEventArgs e)
        {
-            SignalLogger.WriteLog("Close window command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Close window command executed", LogLevel.Info);
 
             // Save application settings.
             var registryPersister = new RegistryPersister();
@@ -273,7 +267,7 @@ namespace Melletor.ViewModel
        /// <param name="e"></param>
        private void ExecuteDisplayModeTabSelectedCommand(RoutedEventArgs e)
        {
-            SignalLogger.WriteLog("Display Mode Tab Changed", LogLevel.INFO);
+            SignalLogger.WriteLog("Display Mode Tab Changed", LogLevel.Info);
 
             SetBusyState(true);
 
@@ -322,7 +316,7 @@ namespace Melletor.ViewModel
             }
             else
             {
-                if (TabControlSelectedItemTag != "Results" && Constants.CurrentApplicationMode == ApplicationMode.Development)
+                if (TabControlSelectedItemTag != "Results" && Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     PublishExcelReportCommandCanExecute = false;
                 }
@@ -341,7 +335,7 @@ namespace Melletor.ViewModel
                         UpdateSweepModeResultsDataGridItemsSource();
                         break;
                     case "Cursors":
-                        if (Constants.CurrentApplicationMode == ApplicationMode.Development)
+                        if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                             UpdateCursorDetailsTableData();
                         break;
                     case "Continuous":
@@ -388,7 +382,7 @@ namespace Melletor.ViewModel
        }
        private void ShownSweepChanged(string shownSweep)
        {
-            SignalLogger.WriteLog("Shown Sweep Changed command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Shown Sweep Changed command executed", LogLevel.Info);
 
             //For protecting the offset setting during method execution.
             SetBusyState(true);
@@ -415,7 +409,7 @@ namespace Melletor.ViewModel
                 }
                 
                 AdjustCursorsAfterShownSweepChanged(ShownSweep);
-                if (Constants.CurrentApplicationMode == ApplicationMode.Development)
+                if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     AdjustSeriesfterShownSweepChanged(ShownSweep);
                     DeleteCursorCommandCanExecute = (SelectedCursors.Count != 0) && (shownSweep == "All" || shownSweep == "Continuous" || shownSweep == "1");
@@ -454,7 +448,7 @@ namespace Melletor.ViewModel
        /// <param name="fitXAxis"></param>
        private void ExecuteShowAllCommand(bool fitXAxis = false)
        {
-            SignalLogger.WriteLog("Show All command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Show All command executed", LogLevel.Info);
             SetBusyState(true);
 
             if (ChartModels == null)
@@ -549,7 +543,7 @@ namespace Melletor.ViewModel
         /// <param name="filePath"></param>
         private void ShowOpenFileDialogAndLoadProject(string filePath = null)
         {
-            SignalLogger.WriteLog("Show Open File Dialog And Load Project command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Show Open File Dialog And Load Project command executed", LogLevel.Info);
             SetBusyState(true);
 
             bool? result;
@@ -603,7 +597,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteUpdateOffsetsCommand()
        {
-            SignalLogger.WriteLog("Update Offsets command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Update Offsets command executed", LogLevel.Info);
 
             //For protecting the offset setting during method execution.
             SetBusyState(true);
@@ -614,7 +608,7 @@ namespace Melletor.ViewModel
 
             // Takes the earliest A cursor and the earliest V cursor of sweep 1; there are at most
             // two.
-            var AVCursors = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.A.ToString()).OrderBy(c => c.Time).Take(1).Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.V.ToString()).OrderBy(c => c.Time).Take(1)).ToList();
+            var AVCursors = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()).OrderBy(c => c.Time).Take(1).Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()).OrderBy(c => c.Time).Take(1)).ToList();
             
             for (int i = 0; i < AVCursors.Count; i++)
             {
@@ -635,7 +629,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteMergeSweepsCommand()
        {
-            SignalLogger.WriteLog("Merge Sweeps command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Merge Sweeps command executed", LogLevel.Info);
             if (CurrentProject != null)
             {
                 var sweepNumber = CurrentProject.GetSweepCount();
@@ -700,7 +694,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteShowLPFWindowCommand()
        {
-            SignalLogger.WriteLog("Show LPF Window command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Show LPF Window command executed", LogLevel.Info);
             var window = new LPFWindow(LPFWindowWidth)
             {
                 Owner = System.Windows.Application.Current.MainWindow,
@@ -729,7 +723,7 @@ namespace Melletor.ViewModel
         /// </summary>
         private void ExecuteZoomOutCommand()
         {
-            SignalLogger.WriteLog("Zoom Out command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Zoom Out command executed", LogLevel.Info);
 
             SetBusyState(true);
 
@@ -749,7 +743,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteZoomInCommand()
        {
-            SignalLogger.WriteLog("Zoom In command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Zoom In command executed", LogLevel.Info);
 
             SetBusyState(true);
 
@@ -770,7 +764,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteExportMetadataCommand()
        {
-            SignalLogger.WriteLog("Export Metadata command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Export Metadata command executed", LogLevel.Info);
 
             SetBusyState(true);
             if( CurrentProject is null || CurrentProject.Metadata == null)
@@ -796,7 +790,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteAddMetadataCommand()
        {
-            SignalLogger.WriteLog("Add Metadata command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Add Metadata command executed", LogLevel.Info);
 
             var openFileDialog = new OpenFileDialog()
             {
@@ -815,7 +809,7 @@ namespace Melletor.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    SignalLogger.WriteLog(ex, LogLevel.ERROR);
+                    SignalLogger.WriteLog(ex, LogLevel.Error);
                     // Error showing the info window
                     InfoWindow infoWindow = new InfoWindow("Metadata File Format Error", "Metadata file format is invalid" + Environment.NewLine +
                         "Please check the file format.")
@@ -837,7 +831,7 @@ namespace Melletor.ViewModel
        private void ExecuteShowAcquisitionSettingsCommand()
        {
 
-            SignalLogger.WriteLog("Show Acquisition Settings command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Show Acquisition Settings command executed", LogLevel.Info);
             if (CurrentProject.AcqSettings != null)
             {
                 //Set the project acquisition settings in the secondary window.
@@ -855,7 +849,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteEjectTrayCommand()
        {
-            SignalLogger.WriteLog("Eject Tray command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Eject Tray command executed", LogLevel.Info);
 
             // A new port is opened for each press and closed again after the single write.
             var serialPort = new SerialPort
@@ -878,7 +872,7 @@ namespace Melletor.ViewModel
             }
             catch (Exception ex)
             {
-                SignalLogger.WriteLog(ex, LogLevel.ERROR);
+                SignalLogger.WriteLog(ex, LogLevel.Error);
                 MessageBox.Show(ex.Message, "Hardware error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
        }
@@ -889,7 +883,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteDetectSignalsCommand()
        {
-            SignalLogger.WriteLog("Detect Signals command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Detect Signals command executed", LogLevel.Info);
 
             SetBusyState(true);
 
@@ -918,7 +912,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void ExecuteExportToCSVCommand()
        {
-            SignalLogger.WriteLog("Export To CSV command executed", LogLevel.INFO);
+            SignalLogger.WriteLog("Export To CSV command executed", LogLevel.Info);
 
             SetBusyState(true);
 

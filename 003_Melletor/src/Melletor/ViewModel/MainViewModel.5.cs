@@ -16,22 +16,16 @@ namespace Melletor.ViewModel
     using OxyPlot.Annotations;
     using OxyPlot.Series;
     using Melletor.Analysis;
-    using Melletor.Analysis.IEngines;
     using Melletor.Common;
     using Melletor.Common.Domain;
-    using Melletor.Common.Exceptions;
     using Melletor.Common.Infrastructure;
-    using Melletor.Common.Model;
     using Melletor.Common.Properties;
     using Melletor.Common.Tools;
-    using Melletor.Common.Utilities;
-    using Melletor.ExcelReporting;
     using Melletor.IO;
-    using Melletor.IO.Acquisition;
+    using Constants = Melletor.Common.Constants;
     using Melletor.IO.Serialization;
-    using HardwareConfigurationWindow = Controls.HardwareConfigurationWindow;
+    using HardwareConfigurationWindow = Melletor.HardwareConfigurationWindow;
     using Infrastructure;
-    using Melletor.Services;
     using Melletor.Controls;
     using Melletor.Domain;
     using CommunityToolkit.Mvvm.ComponentModel;
@@ -337,7 +331,7 @@ namespace Melletor.ViewModel
             }
 
             // Only done in Advanced mode.
-            if (Constants.CurrentApplicationMode == ApplicationMode.Advanced)
+            if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
                 AdjustSeriesfterShownSweepChanged(ShownSweep);
             }

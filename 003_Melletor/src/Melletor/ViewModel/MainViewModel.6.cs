@@ -23,7 +23,6 @@ using Melletor.Common;
 using Melletor.Common.Domain;
 using Constants = Melletor.Common.Constants;
 using LogLevel = Melletor.Common.LogLevel;
-using Microsoft.Xaml.Behaviors;
 using OxyPlot.Axes;
 
 namespace Melletor.ViewModel;
@@ -87,7 +86,7 @@ public partial class MainViewModel : ObservableRecipient
             // Spreadsheet results are produced only in BES mode and only for non-overlapped
             // workspaces.
             if (autoSaveExcel
-                && Constants.CurrentApplicationMode == ApplicationMode.BES
+                && Constants.CurrentApplicationMode == ApplicationMode.Event
                 && !CurrentProject.IsOverlappedProject)
                 AutoSaveExcel(autoSavePath, filename);
         }
@@ -242,7 +241,7 @@ public partial class MainViewModel : ObservableRecipient
         // Dividing by a double avoids integer division. For example, 10000 Hz gives 0.1 ms, and
         // with DoubleBandwidth demultiplexing and DecimationFactor 4 it becomes 0.2 ms.
         var samplingPeriodMs = 1000 / (double)acqProtocol.SamplingRate;
-        if (arguments.AcquisitionSettings.AcqMultiplexMode == (int)MultiplexMode.DoubleBandwidth &&
+        if (arguments.AcquisitionSettings.AcqMultiplexMode == (int)MultiplexMode.Time &&
             arguments.AcquisitionSettings.AcqDemultiplexResponse)
         {
             samplingPeriodMs = samplingPeriodMs * acqProtocol.DecimationFactor / 2;
@@ -507,7 +506,7 @@ public partial class MainViewModel : ObservableRecipient
                 (acqProtocol.NumberOfSamplesInAllSweeps +
                  (acqProtocol.NumberOfSamplesInAllSweeps * acqProtocol.Channels.Length)));
             double lastAcquiredSampleInMs = excSamplesReceived * acqProtocol.SamplingPeriodMs;
-            if (acqProtocol.Multiplex == (int)MultiplexMode.MinimizeReadWrite && CurrentProject.IsOverlappedProject)
+            if (acqProtocol.Multiplex == (int)MultiplexMode.Sweep && CurrentProject.IsOverlappedProject)
             {
                 // Folds the paired sweeps into one time axis. With 1000 samples per sweep, 2500
                 // received and excSweepNumber 2, the time is (1*1000 + 500) periods. At exactly
@@ -655,7 +654,7 @@ public partial class MainViewModel : ObservableRecipient
                     }
 
                     break;
-                case MultiplexMode.DoubleBandwidth:
+                case MultiplexMode.Time:
                     // DoubleBandwidth keeps only the last sample of each half decimation block.
                     // For example, with DecimationFactor 4, samples 2, 4, 6 and so on are kept.
                     // The index sends sample 2 to overlapped project 0 and sample 4 to project 1.
@@ -680,7 +679,7 @@ public partial class MainViewModel : ObservableRecipient
                     }
 
                     break;
-                case MultiplexMode.MinimizeReadWrite:
+                case MultiplexMode.Sweep:
                     // In MinimizeReadWrite, consecutive device sweeps alternate between the two
                     // overlapped projects and share one workspace sweep. sweepNumber 0 and 1 map
                     // to sweep 0, and 2 maps to sweep 1. Even numbers go to project index 1 and

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DataAcquisitionLibrary;
-using DataAcquisitionLibrary.DataModel;
 using Microsoft.Win32;
 using OxyPlot;
 using OxyPlot.Annotations;
@@ -16,28 +15,16 @@ using System.Windows.Markup;
 
 using Melletor.Analysis;
 using Melletor.Analysis.Domain;
-using Melletor.Analysis.Filters;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
-using Melletor.Common.Model;
-using Melletor.Common.Services;
 using Melletor.Common.Tools;
-using Melletor.Common.Tools.OxyPlotHelpers;
-using Melletor.Common.Tools.OxyPlotHelpers.Controllers;
-using Melletor.Common.Tools.OxyPlotHelpers.Rendering;
-using Melletor.Common.Valves;
 using Melletor.Domain;
 using Melletor.Infrastructure;
 using Melletor.IO;
-using Melletor.IO.Algorithms;
+using Constants = Melletor.Common.Constants;
 using Melletor.IO.Domain;
-using Melletor.IO.Infrastructure;
-using Melletor.Model;
-using Melletor.Module;
-using Melletor.View;
 
-using DataPoint = DataAcquisitionLibrary.DataModel.DataPoint;
 using Point = System.Windows.Point;
 
 namespace Melletor.ViewModel 
@@ -91,7 +78,7 @@ namespace Melletor.ViewModel
 
                 switch (overlappedType)
                 {
-                    case MultiplexMode.Standard:
+                    case MultiplexMode.None:
                         // A sweep is created lazily when the first point of a new sweep number
                         // arrives.
                         Sweep sweep = project.GetSweepByNumber(sweepNumber) ?? CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
@@ -99,7 +86,7 @@ namespace Melletor.ViewModel
                         sig.AddSignalPoint(value);
                         sig.AddFilteredSignalPoint(lpf[project][nm].AddValue(value));
                         break;
-                    case MultiplexMode.ChannelChaining:
+                    case MultiplexMode.Time:
                         // Only every (DecimationFactor / 2)-th frame is kept. With
                         // DecimationFactor 4 that is samples 2, 4, 6 and so on, since sample is
                         // 1-based. DecimationFactor must be at least 2, or D / 2 is 0 and the
@@ -191,7 +178,7 @@ namespace Melletor.ViewModel
                             }
                         }
                         break;
-                    case MultiplexMode.OddEven:
+                    case MultiplexMode.Sweep:
                         // Two consecutive acquired sweeps share one sweep index. Even acquired
                         // sweeps go to overlapped project 1 and odd ones to project 0. For
                         // example, acquired sweep 5 lands in sweep 2 of project 0. That project is
@@ -273,7 +260,7 @@ namespace Melletor.ViewModel
             {
                 // Time points receive the decimation factor only for channel chaining, and 0
                 // otherwise.
-                ProjectHelper.CreateTimePoints(acqp.Multiplex == (int)MultiplexMode.ChannelChaining ? acqp.DecimationFactor : 0);
+                ProjectHelper.CreateTimePoints(acqp.Multiplex == (int)MultiplexMode.Time ? acqp.DecimationFactor : 0);
             }
 
             return sweep;
@@ -472,7 +459,7 @@ namespace Melletor.ViewModel
 
             SetBusyState(true);
 
-            if (Constants.CurrentApplicationMode == ApplicationMode.EventMode)
+            if (Constants.CurrentApplicationMode == ApplicationMode.Event)
             {
                 SignalAnalyzer a = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset);
                 IList<SignalEventModeMeasurement> measurements;

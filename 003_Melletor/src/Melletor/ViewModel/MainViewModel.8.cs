@@ -35,11 +35,11 @@ namespace Melletor.ViewModel
 
             SetBusyState(true);
 
-            if (Constants.CurrentApplicationMode == ApplicationMode.SweepMode)
+            if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
                 // Results are only built when sweep 1 has at most two Startx and at most two Endx
                 // cursors. Returning here leaves the previous table contents in place.
-                if (CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.Startx.ToString()) > 2 || CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.Endx.ToString()) > 2)
+                if (CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()) > 2 || CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()) > 2)
                     return;
 
                 ResultsDataGridItemSource.Clear();
@@ -174,7 +174,7 @@ namespace Melletor.ViewModel
         {
             // The mode must be set before the cursor pass below, because that pass adds
             // annotations back only outside event mode.
-            Constants.CurrentApplicationMode = ApplicationMode.SweepMode;
+            Constants.CurrentApplicationMode = ApplicationMode.Sweep;
 
             CreateCursorDetailsDataGridItemSource();
 
@@ -197,7 +197,7 @@ namespace Melletor.ViewModel
 
         private void LoadEventMode()
         {
-            Constants.CurrentApplicationMode = ApplicationMode.EventMode;
+            Constants.CurrentApplicationMode = ApplicationMode.Event;
 
             // When ShownSweep is already "Continuous", the cursor pass is called directly. With
             // the mode now set to event mode, it removes the sweep-mode cursor annotations.
@@ -266,7 +266,7 @@ namespace Melletor.ViewModel
                 
                 // In event mode this loop only strips the sweep-mode cursor annotations and adds
                 // none back.
-                if(Constants.CurrentApplicationMode == ApplicationMode.EventMode)
+                if(Constants.CurrentApplicationMode == ApplicationMode.Event)
                     continue;
                 // In "All" the sweeps are overlaid, so only sweep 1 cursors are shown.
                 // "Continuous" shows every cursor. A numbered sweep shows only its own cursors.
@@ -398,7 +398,7 @@ namespace Melletor.ViewModel
                     // Static Startx/Endx cursors are kept only for sweep 1, and only the earliest
                     // per tag. That cursor is then copied into every sweep. All other static
                     // cursors are dropped.
-                    if(cursor.Tag == StaticCursorTag.Startx.ToString() || cursor.Tag == StaticCursorTag.Endx.ToString())
+                    if(cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())
                     {
                         if(cursor.SweepNumber != 1)
                         {
@@ -522,7 +522,7 @@ namespace Melletor.ViewModel
 
             // The double-click handler is attached only if the model is created in event mode.
             // Charts built in sweep mode do not get it.
-            if (Constants.CurrentApplicationMode == ApplicationMode.EventMode)
+            if (Constants.CurrentApplicationMode == ApplicationMode.Event)
             {
                 plot.MouseDown += (s, e) =>
                 {

@@ -7,7 +7,6 @@ using OxyPlot.Series;
 using ServiceStack.Text;
 using Melletor.Analysis;
 using Melletor.Common;
-using Melletor.Common.AbfLibWrapper;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
 using Melletor.Common.Tools;
@@ -15,10 +14,10 @@ using Melletor.Controls;
 using Melletor.Domain;
 using Melletor.Infrastructure;
 using Melletor.IO;
+using Constants = Melletor.Common.Constants;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Xaml.Behaviors;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -425,7 +424,7 @@ namespace Melletor.ViewModel
                 DTOffsetUIValue = DTOffset = "0";
                 PWTresholdUIValue = PWTreshold = "80";
                 CloseProjectCommandCanExecute = false;
-                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.RTAPlay;
+                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event;
                 RealTimeAcqisitionIsInProgress = true;
             }
             catch (ThreadAbortException tEx)
@@ -491,11 +490,11 @@ namespace Melletor.ViewModel
 
                 ShowAcqSettingsCommandCanExecute = CurrentProject.AcqSettings != null;
                 CloseProjectCommandCanExecute = true;
-                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.RTAPlay;
+                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event;
 
                 ExecuteCursorTagChangedCommand();
 
-                if (Constants.CurrentApplicationMode == ApplicationMode.Viewer)
+                if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     DrawAllCursors();
                 }
@@ -547,7 +546,7 @@ namespace Melletor.ViewModel
                 {
                     CreateChartModels();
                     CreateChartSeries();
-                    if (Constants.CurrentApplicationMode == ApplicationMode.Viewer)
+                    if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                     {
                         DrawAllCursors();
                     }
@@ -600,7 +599,7 @@ namespace Melletor.ViewModel
                 DeleteCursorCommandCanExecute = TabControlSelectedItemTag != "Results" && TabControlSelectedItemTag != "Signals" && SelectedCursors.Count != 0;
                 // Event-mode cursor detection is offered only in RTAPlay mode, and never for
                 // overlapped projects.
-                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.RTAPlay && !CurrentProject.IsOverlappedProject;
+                DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event && !CurrentProject.IsOverlappedProject;
                 SelectedCursors = new List<Cursor>();
 
                 if (TabControlSelectedItemTag == "Results")

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DataAcquisitionLibrary;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using OxyPlot;
 using OxyPlot.Annotations;
@@ -26,6 +25,7 @@ using Melletor.Common.Infrastructure;
 using Melletor.Controls;
 using Melletor.Domain;
 using Melletor.IO;
+using Constants = Melletor.Common.Constants;
 using Melletor.IO.Domain;
 using Melletor.Properties;
 
@@ -416,7 +416,7 @@ namespace Melletor.ViewModel
 
         #region Application Mode Properties
 
-        private IAcquisitionWindow _acquisitionWindow = new AcquisitionWindowOxyPlot();
+        private IAcquisitionWindow _acquisitionWindow = new AcquisitionWindow();
 
         public List<BindableKeyValue> ApplicationModes
         {
@@ -602,7 +602,7 @@ namespace Melletor.ViewModel
                             // Only one Base and one ROI cursor are allowed per project, and their
                             // time may not exceed the end of the first sweep. Any other tag is
                             // checked against the end of the last sweep.
-                            if (NewCursorTag == StaticCursorTag.Base.ToString())
+                            if (NewCursorTag == StaticCursorTag.Baseline.ToString())
                             {
                                 // The chosen time becomes the default for the next Base cursor. It
                                 // is assigned here but not saved to disk in this setter.
@@ -611,7 +611,7 @@ namespace Melletor.ViewModel
                                 // and the && short-circuit keeps the index safe. double.Parse uses
                                 // the current culture and throws on text that is not a number.
                                 AddCursorCommandCanExecute = CurrentProject != null
-                                    && CurrentProject.GetCursorCountByTag(StaticCursorTag.Base.ToString()) == 0
+                                    && CurrentProject.GetCursorCountByTag(StaticCursorTag.Baseline.ToString()) == 0
                                     && ProjectHelper.CountOfSweeps > 0 && double.Parse(CursorTime) <= ProjectHelper.SweepEndTimes[0];
                             }
                             else if (NewCursorTag == StaticCursorTag.ROI.ToString())

@@ -24,7 +24,6 @@ using Melletor.Controls.WellPlateControl.Infrastracture;
 using Melletor.Domain;
 using Melletor.IO.Serialization;
 using Melletor.Tools.Extensions;
-using DataAcquisitionLibrary.API;
 using SelectionMode = Melletor.Controls.WellPlateControl.SelectionMode;
 
 namespace Melletor.ViewModel
@@ -522,7 +521,7 @@ namespace Melletor.ViewModel
                         if (existingWell == null)
                         {
                             Exception ex = new Exception("Fatal Error. Requested well is not present in the config.");
-                            SignalLogger.WriteLog(ex, LogLevel.Fatal);
+                            SignalLogger.WriteLog(ex, LogLevel.Error);
                             continue;
                         }
                         well.Channel = existingWell.Channel;
