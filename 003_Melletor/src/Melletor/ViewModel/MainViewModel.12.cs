@@ -871,12 +871,12 @@ namespace Melletor.ViewModel
         }
 
         /// <summary>
-        /// On .NET Framework, Abort raises ThreadAbortException in the loading thread. The current
-        /// project is then dropped and the info window closed.
+        /// The loading thread is let finish and its project discarded. The current project is
+        /// then dropped and the info window closed.
         /// </summary>
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            _backgroundThread.Abort();
+            _backgroundThread = null;
             ProgressbarIsIndeterminate = false;
             CurrentProject = null;
             _infoWindow.Close();

@@ -42,9 +42,9 @@ namespace Melletor.ViewModel
 
             if (File.Exists(logFile))
             {
-                // Process.Start with a file path opens it in the program Windows associates with
+                // Shell-executing a file path opens it in the program Windows associates with
                 // its type.
-                Process.Start(logFile);
+                Process.Start(new ProcessStartInfo(logFile) { UseShellExecute = true });
             }
             else
             {
@@ -61,7 +61,7 @@ namespace Melletor.ViewModel
         private void ExecuteViewLogfileCommand()
         {
             // The log path is %LOCALAPPDATA%\Melletor\Melletor.log.
-            Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melletor", "Melletor.log"));
+            Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melletor", "Melletor.log")) { UseShellExecute = true });
         }
 
         private void ExecuteAlignSignalsToBaselineCommand(RoutedEventArgs e)

@@ -97,8 +97,8 @@ namespace Melletor.ViewModel
         private void ExecuteOpenFileCommand(){
             SignalLogger.WriteLog("Open File command executed", LogLevel.Info);
             try{
-              // Only exceptions thrown on this thread reach this handler; the project itself is
-              // loaded on the background thread started in ShowOpenFileDialogAndLoadProject.
+              // A load error of the background thread started in ShowOpenFileDialogAndLoadProject
+              // is rethrown there, on this thread.
               ShowOpenFileDialogAndLoadProject();
             }catch(Exception ex){
                SignalLogger.WriteLog(ex, LogLevel.Error);
@@ -567,13 +567,16 @@ namespace Melletor.ViewModel
             if (result ?? false)
             {
                 Project loadedProject = null;
+                Exception loadError = null;
+                Thread loadThread = null;
                 // Start background thread.
-                _backgroundThread = new Thread(new ThreadStart(() =>
+                loadThread = _backgroundThread = new Thread(new ThreadStart(() =>
                 {
                     // Loads off the UI thread while the modal cancel window below keeps the UI
                     // waiting.
-                    loadedProject = ProjectSerializer.Load(filePath);
-
+                    try { loadedProject = ProjectSerializer.Load(filePath); } catch (Exception ex) { loadError = ex; }
+                    // A cancelled load runs to its end and is discarded; its window is already closed.
+                    Application.Current.Dispatcher.Invoke(() => { if (_backgroundThread == loadThread) _infoWindow.Close(); });
                 }))
                 {
                     // As a background thread it does not keep the process alive when the
@@ -588,6 +591,12 @@ namespace Melletor.ViewModel
                 _infoWindow = CreateCancelWindow();
                 // Blocks until the cancel window is closed.
                 _infoWindow.ShowDialog();
+                if (_backgroundThread != loadThread)
+                    return;
+                if (loadError != null)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(loadError).Throw();
+                AddProjectTab(loadedProject);
+                FilePath = filePath;
             }
         }
 
@@ -731,7 +740,7 @@ namespace Melletor.ViewModel
                 return;
             foreach (var sweepModel in ChartModels)
             {
-                OxyPlot.PlotCommands.ZoomOut.Execute(sweepModel.PlotModel.PlotView, Controller, null);
+                OxyPlot.PlotCommands.ZoomOut.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
 
             RefreshShownSignals();
@@ -751,7 +760,7 @@ namespace Melletor.ViewModel
                 return;
             foreach (var sweepModel in ChartModels)
             {
-                OxyPlot.PlotCommands.ZoomIn.Execute(sweepModel.PlotModel.PlotView, Controller, null);
+                OxyPlot.PlotCommands.ZoomIn.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
 
             RefreshShownSignals();
