@@ -1,8 +1,0 @@
-using System.Windows.Controls;
-
-namespace Melletor.Controls
-{
-    public partial class WellPlateControl : UserControl
-    {
-    }
-}
