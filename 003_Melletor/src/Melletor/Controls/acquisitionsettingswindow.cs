@@ -310,9 +310,9 @@ namespace Melletor.Controls
             });
 
 
-            // The stored int is cast to MultiplexMode, so the whole group is skipped in Normal
+            // The stored int is cast to MultiplexMode, so the whole group is skipped in None
             // mode.
-            if ((MultiplexMode)_settings.AcqMultiplexMode != MultiplexMode.Normal)
+            if ((MultiplexMode)_settings.AcqMultiplexMode != MultiplexMode.None)
             {
                 StackPanel panelMultiplex = new StackPanel();
                 GroupBox groupbox_Multiplex = new GroupBox()
@@ -328,9 +328,9 @@ namespace Melletor.Controls
                     Text = $"Multiplex mode: {(MultiplexMode)_settings.AcqMultiplexMode}"
                 });
 
-                // The decimation factor matters only in Decimation mode, and the effective-rate
+                // The decimation factor matters only in Time (decimation) mode, and the effective-rate
                 // formulas below read it only in that mode.
-                if ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Decimation)
+                if ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Time)
                 {
                     panelMultiplex.Children.Add(new TextBlock()
                     {
@@ -348,7 +348,7 @@ namespace Melletor.Controls
                 if (_settings.AcqDemultiplexResponse)
                 {
                     //Correct sampling rate displayed if data was unmultiplexed
-                    int effectSampleRate = ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Decimation) ? (int.Parse(_settings.AcqSamplingRate) / int.Parse(_settings.AcqMultiplexDecimationFactor)) * 2 : int.Parse(_settings.AcqSamplingRate);
+                    int effectSampleRate = ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Time) ? (int.Parse(_settings.AcqSamplingRate) / int.Parse(_settings.AcqMultiplexDecimationFactor)) * 2 : int.Parse(_settings.AcqSamplingRate);
 
                     panelMultiplex.Children.Add(new TextBlock()
                     {
@@ -356,7 +356,7 @@ namespace Melletor.Controls
                     });
 
                     // Timepoint computed differently (assume an equal set of points to the 1 kHz data used)
-                    int effectTimePoints = ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Decimation) ? ((int.Parse(_settings.AcqSamplingRate) / int.Parse(_settings.AcqMultiplexDecimationFactor)) * 2 * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000) : int.Parse(_settings.AcqSamplingRate) * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000 / 2;
+                    int effectTimePoints = ((MultiplexMode)_settings.AcqMultiplexMode == MultiplexMode.Time) ? ((int.Parse(_settings.AcqSamplingRate) / int.Parse(_settings.AcqMultiplexDecimationFactor)) * 2 * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000) : int.Parse(_settings.AcqSamplingRate) * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000 / 2;
 
                     panelMultiplex.Children.Add(new TextBlock()
                     {
