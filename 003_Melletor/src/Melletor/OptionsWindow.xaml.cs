@@ -1,5 +1,7 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
+using Melletor.ViewModel;
 
 namespace Melletor
 {
@@ -25,6 +27,20 @@ namespace Melletor
         {
             // Handled so selecting an item doesn't scroll the list to it.
             e.Handled = true;
+        }
+
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Selection changes of the lists and combos inside the tabs bubble up here as well.
+            if (e.OriginalSource == sender)
+            {
+                ((OptionsViewModel)DataContext).WellPlateConfigSelectedTabChangedCommand.Execute(e);
+            }
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            ((OptionsViewModel)DataContext).WindowClosedCommand.Execute(null);
         }
     }
 }

@@ -132,8 +132,8 @@ namespace Melletor.Controls
             _saveWaveformTxt.Text = Properties.Settings.Default.AcqAutosaveFolder;
             _saveWaveformTxt.ToolTip = Properties.Settings.Default.AcqAutosaveFolder;
 
-            // Pulse settings can only be edited in BulkImaging mode.
-            _pulseExcGBox.IsEnabled = Constants.CurrentApplicationMode == ApplicationMode.BulkImaging;
+            // Pulse settings can only be edited in Sweep mode.
+            _pulseExcGBox.IsEnabled = Constants.CurrentApplicationMode == ApplicationMode.Sweep;
 
             // IMPORTANT: This approach has two unchecked assumptions:
             // 1. The order of the names of exc. channels does not change - both dictionary and _deviceExcitationChannels use indexes for
@@ -160,12 +160,12 @@ namespace Melletor.Controls
                 indexMod.ItemsSource = indexModItems; indexMod.IsEnabled = true;
 
                 // The constant combo lists the last two channels, then the mode entries. With four
-                // channels it offers c2, c3 and Interleaved, plus Alternated in BulkImaging.
+                // channels it offers c2, c3 and Interleaved, plus Alternated in Sweep mode.
                 // IndexConst_SelectionChanged maps these positions 0 to 3 onto mode and channel
                 // indices.
                 var indexConstItems = _deviceExcitationChannels.Skip(_deviceExcitationChannels.Count - 2).Take(2).ToList();
                 indexConstItems.Add("Interleaved");
-                if (Constants.CurrentApplicationMode == ApplicationMode.BulkImaging)
+                if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     indexConstItems.Add("Alternated");
                 }
@@ -187,7 +187,7 @@ namespace Melletor.Controls
             // Check autosave checkbox status
             saveProjectChk.IsEnabled = _saveWaveformTxt.Text != string.Empty;
             saveWaveformChk.IsEnabled = _saveWaveformTxt.Text != string.Empty;
-            saveExcelChk.IsEnabled = _saveWaveformTxt.Text != string.Empty && Constants.CurrentApplicationMode == ApplicationMode.TimeTraces;
+            saveExcelChk.IsEnabled = _saveWaveformTxt.Text != string.Empty && Constants.CurrentApplicationMode == ApplicationMode.Event;
         }
 
         /// <summary>
@@ -223,9 +223,9 @@ namespace Melletor.Controls
             comment.Text = Properties.Settings.Default.AcqComment;
 
             sweepLength.Text = Properties.Settings.Default.AcqDefaultSweepLength;
-            // Outside BulkImaging a run always has one sweep, and the field is locked.
-            sweepNum.Text = Constants.CurrentApplicationMode == ApplicationMode.BulkImaging ? Properties.Settings.Default.AcqDefaultSweepNum : "1";
-            sweepNum.IsEnabled = Constants.CurrentApplicationMode == ApplicationMode.BulkImaging;
+            // Outside Sweep mode a run always has one sweep, and the field is locked.
+            sweepNum.Text = Constants.CurrentApplicationMode == ApplicationMode.Sweep ? Properties.Settings.Default.AcqDefaultSweepNum : "1";
+            sweepNum.IsEnabled = Constants.CurrentApplicationMode == ApplicationMode.Sweep;
             samplingRate.Text = Properties.Settings.Default.AcqSamplingRate;
             delayStart.Text = Properties.Settings.Default.AcqDelayStart;
             firstPulseDuration.Text = Properties.Settings.Default.AcqFirstPulseDuration;
@@ -256,7 +256,7 @@ namespace Melletor.Controls
             // CustomInitialization.
             if (srcIndexItems.Count > 1)
             {
-                if (Constants.CurrentApplicationMode == ApplicationMode.BulkImaging)
+                if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
                     // The modulated channel is saved by name, so a renamed or missing channel
                     // falls back to the first item.
@@ -292,8 +292,8 @@ namespace Melletor.Controls
                     _chanBInd = _deviceExcitationChannels.Count - 2;
                 }
 
-                // Mode 2 is only offered in BulkImaging, so in TimeTraces it falls back to mode 0.
-                if ((_multiplexMode == 0) || ((_multiplexMode == 2) && (Constants.CurrentApplicationMode == ApplicationMode.TimeTraces)))
+                // Mode 2 is only offered in Sweep mode, so in Event mode it falls back to mode 0.
+                if ((_multiplexMode == 0) || ((_multiplexMode == 2) && (Constants.CurrentApplicationMode == ApplicationMode.Event)))
                 {
                     if ((_chanAInd == 1) && (_chanBInd == 2))
                     {
@@ -594,7 +594,7 @@ namespace Melletor.Controls
                     _deviceExcitationChannels.IndexOf((string)indexMod.SelectedValue),
                     _chanAInd, _chanBInd, 
                     int.Parse(Properties.Settings.Default.AcqDecimationFactor), 
-                    Constants.CurrentApplicationMode == ApplicationMode.TimeTraces,
+                    Constants.CurrentApplicationMode == ApplicationMode.Event,
                     _multiplexMode
                 )
                 { 
@@ -981,7 +981,7 @@ namespace Melletor.Controls
                         _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantAChannel),
                         _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantBChannel),
                         int.Parse(Properties.Settings.Default.AcqDecimationFactor),
-                        Constants.CurrentApplicationMode == ApplicationMode.TimeTraces,
+                        Constants.CurrentApplicationMode == ApplicationMode.Event,
                         false,
                         false,
                         (int)(numberOfWells.SelectedItem as ComboBoxItem).Content,
@@ -1010,7 +1010,7 @@ namespace Melletor.Controls
 
                         // Assigning the fields triggers InputTextChanged each time, and
                         // intermediate states may fail validation until the last field is set.
-                        sweepNum.Text = Constants.CurrentApplicationMode == ApplicationMode.BulkImaging ? acqProtocol.NumberOfSweeps.ToString() : "1";
+                        sweepNum.Text = Constants.CurrentApplicationMode == ApplicationMode.Sweep ? acqProtocol.NumberOfSweeps.ToString() : "1";
                         sweepLength.Text = acqProtocol.SweepDurationMs.ToString();
                         // Single throws if no item or more than one item matches. The catch below
                         // logs this, and fields set before the failure keep their new values.
@@ -1253,7 +1253,7 @@ namespace Melletor.Controls
                 _saveWaveformTxt.ToolTip = folderBrowserDialog.FileName;
                 saveProjectChk.IsEnabled = _saveWaveformTxt.Text != string.Empty;
                 saveWaveformChk.IsEnabled = _saveWaveformTxt.Text != string.Empty;
-                saveExcelChk.IsEnabled = _saveWaveformTxt.Text != string.Empty && Constants.CurrentApplicationMode == ApplicationMode.TimeTraces;
+                saveExcelChk.IsEnabled = _saveWaveformTxt.Text != string.Empty && Constants.CurrentApplicationMode == ApplicationMode.Event;
                 Properties.Settings.Default.AcqAutosaveFolder = folderBrowserDialog.FileName;
                 Properties.Settings.Default.Save();
             }
