@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using OxyPlot.Axes;
+using OxyPlot.Series;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;

@@ -6,6 +6,7 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
+using OxyPlot.Series;
 using ServiceStack;
 using System;
 using System.Collections.Generic;

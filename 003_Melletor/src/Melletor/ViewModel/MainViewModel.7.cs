@@ -594,7 +594,7 @@ namespace Melletor.ViewModel
         {
             try
             {
-                SignalAnalyzer analyzer = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset);
+                SignalAnalyzer analyzer = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset) { PWTreshold = CurrentProject.GetPWTreshold() };
 
                 Dictionary<int, Dictionary<int, List<SignalSweepModeMeasurement>>> capturedSignalBuffers =
                     new Dictionary<int, Dictionary<int, List<SignalSweepModeMeasurement>>>();
