@@ -19,12 +19,11 @@ using System.Xml.XPath;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
-using Melletor.Controls.WellPlateControl;
-using Melletor.Controls.WellPlateControl.Infrastracture;
+using static Melletor.Controls.WellPlateControl;
+using Melletor.Infrastructure;
 using Melletor.Domain;
 using Melletor.IO.Serialization;
 using Melletor.Tools.Extensions;
-using DataAcquisitionLibrary.API;
 using SelectionMode = Melletor.Controls.WellPlateControl.SelectionMode;
 
 namespace Melletor.ViewModel
@@ -522,7 +521,7 @@ namespace Melletor.ViewModel
                         if (existingWell == null)
                         {
                             Exception ex = new Exception("Fatal Error. Requested well is not present in the config.");
-                            SignalLogger.WriteLog(ex, LogLevel.Fatal);
+                            SignalLogger.WriteLog(ex, LogLevel.Error);
                             continue;
                         }
                         well.Channel = existingWell.Channel;
