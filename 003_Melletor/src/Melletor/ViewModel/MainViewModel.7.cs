@@ -607,8 +607,8 @@ namespace Melletor.ViewModel
                 var sweeps = CurrentProject.GetAllSweeps();
                 // The cursors are taken from sweep 1 only and applied to every sweep.
                 // SingleOrDefault throws if sweep 1 has more than one cursor of a tag.
-                var startCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.SignalStart.ToString()).SingleOrDefault();
-                var endCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.SignalEnd.ToString()).SingleOrDefault();
+                var startCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.Baseline.ToString()).SingleOrDefault();
+                var endCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.ROI.ToString()).SingleOrDefault();
 
                 // Without both cursors, the result holds the pair keys with no sweeps.
                 if (startCursor != null && endCursor != null)

@@ -416,7 +416,7 @@ namespace Melletor.ViewModel
 
         #region Application Mode Properties
 
-        private IAcquisitionWindow _acquisitionWindow = new AcquisitionWindow();
+        private IAcquisitionWindow _acquisitionWindow;
 
         public List<BindableKeyValue> ApplicationModes
         {
