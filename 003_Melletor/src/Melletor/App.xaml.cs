@@ -1,4 +1,5 @@
 using System.Windows;
+using Melletor.ViewModel;
 
 namespace Melletor
 {
@@ -10,7 +11,8 @@ namespace Melletor
             if (e.Args.Length > 0)
                 Properties["DocumentArgName"] = e.Args[0];
 
-            new MainWindow().Show();
+            // The window is made first: the view-model's start reads Application.Current.MainWindow.
+            new MainWindow { DataContext = new MainViewModel() }.Show();
         }
     }
 }

@@ -18,6 +18,8 @@ using Melletor.IO.Domain;
 using Melletor.Common;
 using DataAcquisitionLibrary;
 using System.Windows.Data;
+using System.ComponentModel;
+using Melletor.ViewModel;
 
 namespace Melletor
 {
@@ -31,6 +33,41 @@ namespace Melletor
 
 			// Initialize demo mode from settings
 			AcquisitionDevice.IsDemoMode = Melletor.Properties.Settings.Default.AcqIsDemoModeEnabled;
+		}
+
+		private MainViewModel ViewModel => DataContext as MainViewModel;
+
+		// The window's and its controls' events are handed on to the view-model's commands.
+		private void Window_Loaded(object sender, RoutedEventArgs e) => ViewModel?.WindowLoadedCommand.Execute(ContinuousScrollViewer);
+
+		private void Window_ContentRendered(object sender, EventArgs e) => ViewModel?.WindowContentRenderedCommand.Execute(null);
+
+		private void Window_Closing(object sender, CancelEventArgs e) => ViewModel?.WindowClosingCommand.Execute(e);
+
+		private void ProjectTabs_SelectionChanged(object sender, SelectionChangedEventArgs e) => ViewModel?.SelectedProjectChangedCommand.Execute(e);
+
+		private void CloseProjectButton_Click(object sender, RoutedEventArgs e) => ViewModel?.CloseProjectFromToolbarCommand.Execute(e);
+
+		private void AlignToBaselineButton_Click(object sender, RoutedEventArgs e) => ViewModel?.AlignSignalsToBaselineCommand.Execute(e);
+
+		private void CursorTag_SelectionChanged(object sender, SelectionChangedEventArgs e) => ViewModel?.CursorTagChangedCommand.Execute(null);
+
+		private void ZoomLevel_SelectionChanged(object sender, SelectionChangedEventArgs e) => ViewModel?.StatusBarZoomLevelChangedCommand.Execute(null);
+
+		// The combo boxes inside the tabs raise SelectionChanged too; only the tab control's own and
+		// the grids' selections are display-mode changes.
+		private void DisplayModeTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (e.Source == _tabControl || e.Source is DataGrid)
+				ViewModel?.DisplayModeTabSelectedCommand.Execute(e);
+		}
+
+		// Serves ScrollChanged and SizeChanged; the chart list's inner scroll viewer raises
+		// ScrollChanged too, and only the outer one's count.
+		private void ContinuousScrollViewer_Changed(object sender, RoutedEventArgs e)
+		{
+			if (e.OriginalSource == ContinuousScrollViewer)
+				ViewModel?.ContinuousScrollViewerScrollChangedCommand.Execute(e);
 		}
 
 		private void CursorDetails_DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
