@@ -27,7 +27,6 @@ namespace OxyPlot.Wpf
         public PlotView()
         {
             Focusable = true;
-            Background = Brushes.Transparent;
             Loaded += (s, e) => AttachModel();
             Unloaded += (s, e) => DetachModel();
         }
@@ -61,12 +60,14 @@ namespace OxyPlot.Wpf
         }
 
         /// <summary>
-        /// A model belongs to one view at a time, so it is attached while this view is loaded.
+        /// A model belongs to one view at a time: it is attached while this view is loaded, taken
+        /// over from a view that has not let it go yet.
         /// </summary>
         private void AttachModel()
         {
             if (Model == null || _attachedModel == Model)
                 return;
+            ((IPlotModel)Model).AttachPlotView(null);
             ((IPlotModel)Model).AttachPlotView(this);
             _attachedModel = Model;
             InvalidatePlot();
@@ -91,6 +92,8 @@ namespace OxyPlot.Wpf
         protected override void OnRender(DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
+            // A transparent ground, so the mouse is caught over the whole view.
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
             var model = Model;
             if (model == null || ActualWidth <= 0 || ActualHeight <= 0)
                 return;
