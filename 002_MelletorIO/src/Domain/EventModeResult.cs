@@ -1,10 +1,12 @@
+using System.ComponentModel;
+
 namespace Melletor.IO.Domain
 {
 	/// <summary>
 	/// Measured values for one detected event, including action potential durations at several
 	/// repolarization levels.
 	/// </summary>
-	public class EventModeResult
+	public class EventModeResult : INotifyPropertyChanged
 	{
 		// Name
 		public string Name { get; set; }
@@ -52,8 +54,20 @@ namespace Melletor.IO.Domain
 
 		public double DF { get; set; }
 
-		// Included in aggregate results
-		public bool? IsIncludedInAggregateResults { get; set; }
+		// Included in aggregate results; the change is announced so the results grid's row
+		// checkboxes follow a per-well "include all".
+		private bool? _isIncludedInAggregateResults;
+		public bool? IsIncludedInAggregateResults
+		{
+			get { return _isIncludedInAggregateResults; }
+			set
+			{
+				_isIncludedInAggregateResults = value;
+				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsIncludedInAggregateResults)));
+			}
+		}
+
+		public event PropertyChangedEventHandler PropertyChanged;
 
 		public double CycleLength { get; set; }
 
