@@ -38,7 +38,19 @@ namespace Melletor
 		private MainViewModel ViewModel => DataContext as MainViewModel;
 
 		// The window's and its controls' events are handed on to the view-model's commands.
-		private void Window_Loaded(object sender, RoutedEventArgs e) => ViewModel?.WindowLoadedCommand.Execute(ContinuousScrollViewer);
+		private void Window_Loaded(object sender, RoutedEventArgs e)
+		{
+			ViewModel?.WindowLoadedCommand.Execute(ContinuousScrollViewer);
+			// Cursors picked on a chart are added to the view-model's selection; the grid shows them.
+			if (ViewModel != null)
+				ViewModel.CursorDetailsDataGridSelectedItems.CollectionChanged += (s, args) =>
+				{
+					foreach (var item in args.NewItems ?? new object[0])
+						if (!cursorDetailsDataGrid.SelectedItems.Contains(item)) cursorDetailsDataGrid.SelectedItems.Add(item);
+					foreach (var item in args.OldItems ?? new object[0])
+						cursorDetailsDataGrid.SelectedItems.Remove(item);
+				};
+		}
 
 		private void Window_ContentRendered(object sender, EventArgs e) => ViewModel?.WindowContentRenderedCommand.Execute(null);
 
