@@ -13,8 +13,6 @@ namespace Melletor.Common.Domain
     public enum StaticCursorTag
     {
         Baseline,
-        ROI,
-        SignalStart,
-        SignalEnd
+        ROI
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using OxyPlot;
 using OxyPlot.Annotations;
 using Melletor.Common.Domain;
@@ -9,8 +10,8 @@ namespace Melletor.Controls
 {
     /// <summary>
     /// A cursor line the user drags along the time axis. Its counterparts on the other charts
-    /// (Annotations) move with it, and the cursor's time follows: in the sweep view X counts from
-    /// the start of the cursor's sweep.
+    /// (Annotations) and, for a lead, its copies in the other sweeps move with it, and the cursors'
+    /// times follow: in the sweep view X counts from the start of the cursor's sweep.
     /// </summary>
     public class MovableLineAnnotation : LineAnnotation
     {
@@ -64,6 +65,19 @@ namespace Melletor.Controls
             {
                 annotation.X = X;
                 annotation.CurrentPlotModel?.InvalidatePlot(false);
+            }
+            // The lead's copies in the other sweeps (its tag, not lead) keep DistanceFromLead from
+            // its time within the sweep.
+            if (Lead)
+            {
+                var time = Cursor.Time - ProjectHelper.SweepStartTimes[Cursor.SweepNumber - 1];
+                foreach (var copy in LineSeriesHelper.SweepModeAnnotations.Keys.Where(a => !a.Lead && a.Cursor.Tag == Cursor.Tag))
+                {
+                    var sweepStart = ProjectHelper.SweepStartTimes[copy.Cursor.SweepNumber - 1];
+                    copy.Cursor.Time = sweepStart + time + copy.DistanceFromLead;
+                    copy.X = LineSeriesHelper.DataViewMode == DataViewMode.Sweep ? copy.Cursor.Time - sweepStart : copy.Cursor.Time;
+                    copy.CurrentPlotModel?.InvalidatePlot(false);
+                }
             }
             e.Handled = true;
         }

@@ -540,6 +540,7 @@ namespace Melletor.Controls
                     AcqSamplingRate = samplingRate.Text,
                     AcqInputRange = (double)(inputRange.SelectedItem as ComboBoxItem).Content,
                     AcqDelayStart = delayStart.Text,
+                    AcqDelayBetweenQuadrants = delayBetweenQuadrants.IsChecked.GetValueOrDefault(),
                     AcqFirstPulseAmplitude = $"{Constants.PulseAmplitudeV}",
                     AcqFirstPulseDuration = firstPulseDuration.Text,
                     AcqFirstPulseStart = firstPulseStart.Text,

@@ -328,14 +328,14 @@ namespace Melletor.ViewModel
             // Check for AUX controller
             Constants.TemperatureControlAuxCOMPort = appSettingsFromProgramData.ContainsKey("TemperatureControlAuxCOM") ? appSettingsFromProgramData["TemperatureControlAuxCOM"] : string.Empty;
             Constants.WakeUpDelay = Settings.Default.WakeUpDelay; // initialize value from user settings
-            // Only the flag matching the current mode is set here.
+            // Only the flag of the mode not currently shown is set here, as the mode setter does.
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
-                SetSweepModeCommandCanExecute = true;
+                SetEventModeCommandCanExecute = true;
             }
             else
             {
-                SetEventModeCommandCanExecute = true;
+                SetSweepModeCommandCanExecute = true;
             }
 
             ChartModels = new ObservableCollection<ChartModel>();

@@ -471,15 +471,17 @@ namespace Melletor.ViewModel
                     else
                     {
                         //ovde brisemo ostale cursors na istom mestu i primecujemo izmenu samo u tom sweep. znaci odsecemo od trenutnog
+                        // The cursor is renamed first: deleting a static cursor removes every
+                        // cursor and line that still carries its tag.
+                        cursor.Tag = UpdatedCursorTag;
                         for (int i = 1; i <= CurrentProject.GetSweepCount(); i++)
                         {
                             // The list is built before any deletion, so deleting cannot disturb
                             // the query being enumerated.
-                            var cursorsToDelete = CurrentProject.GetCursorBySweepNumberAndTag(i, cursor.Tag).Where(cc => cc!=cursor).ToList();
+                            var cursorsToDelete = CurrentProject.GetCursorBySweepNumberAndTag(i, oldTag).Where(cc => cc!=cursor).ToList();
                             for (var j = 0; j < cursorsToDelete.Count; j++)
                                 DeleteCursor(cursorsToDelete[j]);
                         }
-                        cursor.Tag = UpdatedCursorTag;
                         CursorDetailsDataGridItemSource.Rows.Find(cursor.CursorID)["Tag"] = cursor.Tag;
                     }
                 }

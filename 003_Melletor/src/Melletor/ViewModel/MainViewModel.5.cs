@@ -193,9 +193,10 @@ namespace Melletor.ViewModel
             {
                 foreach (var chartModel in ChartModels.Union(HiddenChartModels))
                 {
-                    // ToList takes a copy first, because removing from the annotation collection
-                    // while enumerating it would throw.
-                    foreach (var annotation in chartModel.PlotModel.Annotations.OfType<LineAnnotation>().ToList())
+                    // Only the plain marker lines go; the cursor lines are LineAnnotations too and
+                    // stay. ToList takes a copy first, because removing from the annotation
+                    // collection while enumerating it would throw.
+                    foreach (var annotation in chartModel.PlotModel.Annotations.OfType<LineAnnotation>().Where(a => !(a is MovableLineAnnotation)).ToList())
                     {
                         chartModel.PlotModel.Annotations.Remove(annotation);
                     }
@@ -592,8 +593,8 @@ namespace Melletor.ViewModel
                 return;
             }
 
-            var events = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.SignalStart.ToString())
-                    .Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.SignalEnd.ToString())).ToList();
+            var events = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString())
+                    .Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString())).ToList();
 
             // With no start or end cursors there is nothing to push out of range, so the update is
             // allowed.

@@ -97,7 +97,11 @@ public partial class MainViewModel : ObservableRecipient
         _acqStatusWindow.AcquisitionStopped -= SendStopAcquisitionSignal;
         _acqStatusWindow.FollowLatestSampleValueChanged -= FollowLatestSampleValueChanged;
         _acqStatusWindow.Close();
-        UpdateWorkspaceAfterRealTimeAcquisition();
+        // A failed acquisition has closed its workspace, so only the in-progress flag is reset.
+        if (CurrentProject == project)
+            UpdateWorkspaceAfterRealTimeAcquisition();
+        else
+            RealTimeAcqisitionIsInProgress = false;
     }
 
 
@@ -122,6 +126,7 @@ public partial class MainViewModel : ObservableRecipient
         if (IsHeaterEnabled && PauseHeaterWhileAcqInProgress)
         {
             IsHeaterEnabled = false;
+            ExecuteToggleHeaterOnOffCommand();
         }
 
         // Seeded with the starting temperature under key 0, so the Min and Max at the end never
@@ -139,6 +144,7 @@ public partial class MainViewModel : ObservableRecipient
         if (PauseHeaterWhileAcqInProgress && _wasHeaterEnabledBeforeAcquisition)
         {
             IsHeaterEnabled = true;
+            ExecuteToggleHeaterOnOffCommand();
         }
     }
 

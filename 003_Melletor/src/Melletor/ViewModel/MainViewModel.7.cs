@@ -605,10 +605,11 @@ namespace Melletor.ViewModel
                     capturedSignalBuffers.Add(2, new Dictionary<int, List<SignalSweepModeMeasurement>>());
 
                 var sweeps = CurrentProject.GetAllSweeps();
-                // The cursors are taken from sweep 1 only and applied to every sweep.
-                // SingleOrDefault throws if sweep 1 has more than one cursor of a tag.
-                var startCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.Baseline.ToString()).SingleOrDefault();
-                var endCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.ROI.ToString()).SingleOrDefault();
+                // The cursors are taken from sweep 1 only and applied to every sweep. With an
+                // input signal offset sweep 1 also holds the pair 2 copy of each tag, so the
+                // earliest one, the lead, is taken.
+                var startCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.Baseline.ToString()).OrderBy(c => c.Time).FirstOrDefault();
+                var endCursor = CurrentProject.GetAllCursors().Where(c => c.SweepNumber == 1 && c.Tag == StaticCursorTag.ROI.ToString()).OrderBy(c => c.Time).FirstOrDefault();
 
                 // Without both cursors, the result holds the pair keys with no sweeps.
                 if (startCursor != null && endCursor != null)
