@@ -507,11 +507,13 @@ namespace Melletor.ViewModel
                     var selectedAnnotations = pm.PlotModel.Annotations.OfType<MovableLineAnnotation>();
                     foreach (MovableLineAnnotation ann in selectedAnnotations)
                     {
-                        // Annotation X is relative to the sweep: the absolute cursor time minus
-                        // the start of its sweep, with SweepNumber 1-based. For example, time 250
-                        // in sweep 3 starting at 200 gives X = 50.
+                        // In the sweep view annotation X is relative to the sweep: the absolute
+                        // cursor time minus the start of its sweep, with SweepNumber 1-based. For
+                        // example, time 250 in sweep 3 starting at 200 gives X = 50. The
+                        // continuous view keeps the absolute time, as AddCursorToView does.
                         ann.X = ann.Cursor.Time;
-                        ann.X -= ProjectHelper.SweepStartTimes[ann.Cursor.SweepNumber - 1];
+                        if (LineSeriesHelper.DataViewMode == DataViewMode.Sweep)
+                            ann.X -= ProjectHelper.SweepStartTimes[ann.Cursor.SweepNumber - 1];
                         var signalPoint = LineSeriesHelper.GetSignalPoint(ann.X, pm.PlotModel.Series[0] as MelletorLineSeries);
                     
                         // The point is read from Series[0] alone, so with every sweep overlaid
