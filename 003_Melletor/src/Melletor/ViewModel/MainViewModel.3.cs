@@ -471,15 +471,17 @@ namespace Melletor.ViewModel
                     else
                     {
                         //ovde brisemo ostale cursors na istom mestu i primecujemo izmenu samo u tom sweep. znaci odsecemo od trenutnog
+                        // The cursor is renamed first: deleting a static cursor removes every
+                        // cursor and line that still carries its tag.
+                        cursor.Tag = UpdatedCursorTag;
                         for (int i = 1; i <= CurrentProject.GetSweepCount(); i++)
                         {
                             // The list is built before any deletion, so deleting cannot disturb
                             // the query being enumerated.
-                            var cursorsToDelete = CurrentProject.GetCursorBySweepNumberAndTag(i, cursor.Tag).Where(cc => cc!=cursor).ToList();
+                            var cursorsToDelete = CurrentProject.GetCursorBySweepNumberAndTag(i, oldTag).Where(cc => cc!=cursor).ToList();
                             for (var j = 0; j < cursorsToDelete.Count; j++)
                                 DeleteCursor(cursorsToDelete[j]);
                         }
-                        cursor.Tag = UpdatedCursorTag;
                         CursorDetailsDataGridItemSource.Rows.Find(cursor.CursorID)["Tag"] = cursor.Tag;
                     }
                 }
@@ -505,11 +507,13 @@ namespace Melletor.ViewModel
                     var selectedAnnotations = pm.PlotModel.Annotations.OfType<MovableLineAnnotation>();
                     foreach (MovableLineAnnotation ann in selectedAnnotations)
                     {
-                        // Annotation X is relative to the sweep: the absolute cursor time minus
-                        // the start of its sweep, with SweepNumber 1-based. For example, time 250
-                        // in sweep 3 starting at 200 gives X = 50.
+                        // In the sweep view annotation X is relative to the sweep: the absolute
+                        // cursor time minus the start of its sweep, with SweepNumber 1-based. For
+                        // example, time 250 in sweep 3 starting at 200 gives X = 50. The
+                        // continuous view keeps the absolute time, as AddCursorToView does.
                         ann.X = ann.Cursor.Time;
-                        ann.X -= ProjectHelper.SweepStartTimes[ann.Cursor.SweepNumber - 1];
+                        if (LineSeriesHelper.DataViewMode == DataViewMode.Sweep)
+                            ann.X -= ProjectHelper.SweepStartTimes[ann.Cursor.SweepNumber - 1];
                         var signalPoint = LineSeriesHelper.GetSignalPoint(ann.X, pm.PlotModel.Series[0] as MelletorLineSeries);
                     
                         // The point is read from Series[0] alone, so with every sweep overlaid
