@@ -13,6 +13,8 @@ namespace Melletor.Common.Domain
     public enum StaticCursorTag
     {
         Baseline,
-        ROI
+        ROI,
+        SignalStart,
+        SignalEnd
     }
 }
