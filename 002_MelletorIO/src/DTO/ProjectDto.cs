@@ -116,10 +116,13 @@ namespace Melletor.IO.DTO
 
 		/// <summary>
 		/// Runs after binary deserialization. Afterwards the three cursor lists are never null,
-		/// though they may be empty. Other lists can still be null.
+		/// though they may be empty, in this DTO and in its overlapped projects' DTOs. Other lists
+		/// can still be null.
 		/// </summary>
 		public void InitOnDeserialized()
 		{
+			this.OverlappedProjects?.ForEach(dto => dto.InitOnDeserialized());
+
 			if (this.CursorTags == null)
 			{
 				this.CursorTags = new List<string>();

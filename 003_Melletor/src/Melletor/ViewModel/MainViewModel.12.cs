@@ -871,14 +871,13 @@ namespace Melletor.ViewModel
         }
 
         /// <summary>
-        /// The loading thread is let finish and its project discarded. The current project is
-        /// then dropped and the info window closed.
+        /// The loading thread is let finish and its project discarded; the project already shown
+        /// stays. The info window is closed.
         /// </summary>
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             _backgroundThread = null;
             ProgressbarIsIndeterminate = false;
-            CurrentProject = null;
             _infoWindow.Close();
         }
 

@@ -328,14 +328,15 @@ namespace Melletor.ViewModel
             // Check for AUX controller
             Constants.TemperatureControlAuxCOMPort = appSettingsFromProgramData.ContainsKey("TemperatureControlAuxCOM") ? appSettingsFromProgramData["TemperatureControlAuxCOM"] : string.Empty;
             Constants.WakeUpDelay = Settings.Default.WakeUpDelay; // initialize value from user settings
-            // Only the flag matching the current mode is set here.
+            // Only the flag of the other mode is set here, as SelectedApplicationMode does: the mode
+            // shown cannot be selected again.
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
-                SetSweepModeCommandCanExecute = true;
+                SetEventModeCommandCanExecute = true;
             }
             else
             {
-                SetEventModeCommandCanExecute = true;
+                SetSweepModeCommandCanExecute = true;
             }
 
             ChartModels = new ObservableCollection<ChartModel>();
@@ -533,6 +534,9 @@ namespace Melletor.ViewModel
         {
             if (CurrentProject.IsOverlappedProject)
             {
+                // Building the new projects resets the shared time points; the shown project's are
+                // put back below.
+                var timePoints = ProjectHelper.TimePoints;
                 var overlappedProjects = CurrentProject.GetOverlappedProjects();
                 foreach (Project overlappedProject in overlappedProjects)
                 {
@@ -550,6 +554,7 @@ namespace Melletor.ViewModel
                     };
                     _openedProjects.Add(projectTab);
                 }
+                ProjectHelper.TimePoints = timePoints;
             }
         }
 

@@ -724,7 +724,8 @@ namespace Melletor.ViewModel
                 project = CurrentProject;
             }
 
-            var filePath = _openedProjectsCacheData.ContainsKey(project) ? _openedProjectsCacheData[project].FilePath : null;
+            // The shown project's path is FilePath; the cache holds it only from the last tab change.
+            var filePath = project == CurrentProject ? FilePath : _openedProjectsCacheData.ContainsKey(project) ? _openedProjectsCacheData[project].FilePath : null;
 
             if (project != null)
             {

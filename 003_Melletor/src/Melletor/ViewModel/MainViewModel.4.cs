@@ -144,9 +144,11 @@ namespace Melletor.ViewModel
                 if (dialog.FileName != "")
                 {
                     // A chosen name without the .phsw extension makes ExecuteSaveFileCommand show
-                    // this dialog again. FilePath is updated only after that call returns.
+                    // this dialog again. FilePath is updated only after that call returns, and
+                    // only when the shown project was saved.
                     ExecuteSaveFileCommand(dialog.FileName, project);
-                    FilePath = dialog.FileName;
+                    if (project == CurrentProject)
+                        FilePath = dialog.FileName;
                 }
             }
        }
@@ -244,9 +246,10 @@ namespace Melletor.ViewModel
                             e.Cancel = true;
                         return false;
                     case NoToAllMessageBox.ResultType.Yes:
-                        // Saving goes through ExecuteSaveFileCommand, so a FilePath without the
-                        // .phsw extension opens the Save As dialog.
-                        ExecuteSaveFileCommand(FilePath);
+                        // Saving goes through ExecuteSaveFileCommand, so a path without the .phsw
+                        // extension opens the Save As dialog. Each tab saves its own project to
+                        // its own path: the shown one's is FilePath, the others' are cached.
+                        ExecuteSaveFileCommand(projectTab.Project == CurrentProject ? FilePath : _openedProjectsCacheData[projectTab.Project].FilePath, projectTab.Project);
                         break;
                     case NoToAllMessageBox.ResultType.NoToAll:
                         toAll = true;
@@ -454,12 +457,12 @@ namespace Melletor.ViewModel
             if (ChartModels == null)
                 return;
 
-            //AxisChanged event is off.
-            _isAxisInternalChange = true;
-
             var sweepChartZoomAreas = new Dictionary<ChartModel, double>();
             if (ExtendedSignalCollection != null)
             {
+                //AxisChanged event is off (only here, where it is also turned on again).
+                _isAxisInternalChange = true;
+
                 if (!IsAlignedToBaseline)
                 {
                     //Calculate zoom areas
@@ -573,8 +576,11 @@ namespace Melletor.ViewModel
                 loadThread = _backgroundThread = new Thread(new ThreadStart(() =>
                 {
                     // Loads off the UI thread while the modal cancel window below keeps the UI
-                    // waiting.
+                    // waiting. Building a project resets the shared time points, so the shown
+                    // project's are put back (a loaded project gets its own when it is shown).
+                    var timePoints = ProjectHelper.TimePoints;
                     try { loadedProject = ProjectSerializer.Load(filePath); } catch (Exception ex) { loadError = ex; }
+                    ProjectHelper.TimePoints = timePoints;
                     // A cancelled load runs to its end and is discarded; its window is already closed.
                     Application.Current.Dispatcher.Invoke(() => { if (_backgroundThread == loadThread) _infoWindow.Close(); });
                 }))
@@ -667,11 +673,11 @@ namespace Melletor.ViewModel
                             // Samples are appended in sweep order, so the merged signal is the
                             // sweeps laid end to end. Every sweep must hold every project signal
                             // with at least NumberOfSamplesInSweep points, otherwise the lookup or
-                            // the point read fails.
+                            // the point read fails. The raw samples are copied: the well's offset
+                            // and gain are applied when the merged signal is read.
                             for (int k = 0; k < CurrentProject.NumberOfSamplesInSweep; k++)
                             {
-                                var signalPoint = currentSignal.GetSignalPoint(k);
-                                mergedSignal.AddSignalPoint(signalPoint.Voltage);
+                                mergedSignal.AddSignalPoint(currentSignal.GetVoltagePoints()[k]);
                             }
                         }
                     }
@@ -713,12 +719,12 @@ namespace Melletor.ViewModel
             window.Closed += (object s, EventArgs e) =>
             {
                 // An empty width leaves the filter as it is; series are rebuilt only for a changed
-                // width.
+                // width, which is applied first (CreateChartSeries filters with LPFWindowWidth).
                 if (window.LPFWidth != string.Empty)
                 {
                     if (window.LPFWidth != LPFWindowWidth)
                     {
-                        LPFWindowWidthUIValue = window.LPFWidth;
+                        LPFWindowWidth = window.LPFWidth;
                         CreateChartSeries();
                     }
                 }
@@ -738,10 +744,18 @@ namespace Melletor.ViewModel
 
             if (ChartModels == null)
                 return;
+            // Each chart zooms its own axes once; handing every time-axis change on to the other
+            // charts would zoom their shared time axis once per chart. The thumbs follow after.
+            _isAxisInternalChange = true;
             foreach (var sweepModel in ChartModels)
             {
                 OxyPlot.PlotCommands.ZoomOut.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
+            _isAxisInternalChange = false;
+            foreach (var sweepModel in ChartModels)
+                Axis_VerticalAxisChanged(sweepModel.PlotModel.Axes.Single(a => a.Position == AxisPosition.Left), null);
+            if (ChartModels.Count > 0)
+                Axis_HorizontalAxisChanged(ChartModels[0].PlotModel.Axes.Single(a => a.Position == AxisPosition.Bottom), null);
 
             RefreshShownSignals();
        }
@@ -758,10 +772,18 @@ namespace Melletor.ViewModel
 
             if (ChartModels == null)
                 return;
+            // Each chart zooms its own axes once; handing every time-axis change on to the other
+            // charts would zoom their shared time axis once per chart. The thumbs follow after.
+            _isAxisInternalChange = true;
             foreach (var sweepModel in ChartModels)
             {
                 OxyPlot.PlotCommands.ZoomIn.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
+            _isAxisInternalChange = false;
+            foreach (var sweepModel in ChartModels)
+                Axis_VerticalAxisChanged(sweepModel.PlotModel.Axes.Single(a => a.Position == AxisPosition.Left), null);
+            if (ChartModels.Count > 0)
+                Axis_HorizontalAxisChanged(ChartModels[0].PlotModel.Axes.Single(a => a.Position == AxisPosition.Bottom), null);
 
             RefreshShownSignals();
        }

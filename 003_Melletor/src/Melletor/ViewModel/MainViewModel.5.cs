@@ -646,6 +646,7 @@ namespace Melletor.ViewModel
                 CloseProjectCommand.NotifyCanExecuteChanged();
                 ShowAllCommand.NotifyCanExecuteChanged();
                 MergeSweepsCommand.NotifyCanExecuteChanged();
+                MergeProjectsCommand.NotifyCanExecuteChanged();
                 RemoveArtifactsCommand.NotifyCanExecuteChanged();
                 ZoomInCommand.NotifyCanExecuteChanged();
                 ZoomOutCommand.NotifyCanExecuteChanged();

@@ -178,7 +178,9 @@ namespace Melletor.ViewModel
 
             CreateCursorDetailsDataGridItemSource();
 
-            if (CurrentProject != null)
+            // A tab change sets the tab's mode before its signals and charts are back; their rows
+            // are added then by InitWorkspaceAfterProjectLoad.
+            if (CurrentProject != null && SignalCollection != null)
             {
                 foreach (var cursor in CurrentProject.GetAllCursors())
                 {

@@ -205,12 +205,13 @@ namespace Melletor.ViewModel
 
         private void InitTemperatureSensor()
         {
-            // In demo mode both controllers stay null. Every read below then takes its
-            // no-controller path.
+            // In demo mode both controllers stay null, and so does one whose port is not set (a
+            // serial port refuses an empty name). Every read below then takes its no-controller
+            // path.
             if (!AcquisitionDevice.IsDemoMode)
             {
-                _tc = new TemperatureController(Common.Constants.TemperatureControlCOMPort);
-                _tcAux = new TemperatureController(Common.Constants.TemperatureControlAuxCOMPort);
+                _tc = string.IsNullOrEmpty(Common.Constants.TemperatureControlCOMPort) ? null : new TemperatureController(Common.Constants.TemperatureControlCOMPort);
+                _tcAux = string.IsNullOrEmpty(Common.Constants.TemperatureControlAuxCOMPort) ? null : new TemperatureController(Common.Constants.TemperatureControlAuxCOMPort);
             }
 
             CurrentTemperature = ReadTemperature();
