@@ -248,8 +248,9 @@ namespace Melletor.ViewModel
                     case NoToAllMessageBox.ResultType.Yes:
                         // Saving goes through ExecuteSaveFileCommand, so a path without the .phsw
                         // extension opens the Save As dialog. Each tab saves its own project to
-                        // its own path: the shown one's is FilePath, the others' are cached.
-                        ExecuteSaveFileCommand(projectTab.Project == CurrentProject ? FilePath : _openedProjectsCacheData[projectTab.Project].FilePath, projectTab.Project);
+                        // its own path: the shown one's is FilePath, the others' are cached (none
+                        // for a tab never shown).
+                        ExecuteSaveFileCommand(projectTab.Project == CurrentProject ? FilePath : _openedProjectsCacheData.GetValueOrDefault(projectTab.Project)?.FilePath, projectTab.Project);
                         break;
                     case NoToAllMessageBox.ResultType.NoToAll:
                         toAll = true;
@@ -602,6 +603,9 @@ namespace Melletor.ViewModel
                 if (loadError != null)
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(loadError).Throw();
                 AddProjectTab(loadedProject);
+                // The state as shown (sweep-mode cursors replicated) is the unchanged state that
+                // HasChanges compares with.
+                loadedProject.SetSnapshotCode();
                 FilePath = filePath;
             }
         }

@@ -406,6 +406,8 @@ namespace Melletor.ViewModel
             };
 
             window.ShowDialog();
+            // The window switches demo mode, so bindings re-read it.
+            OnPropertyChanged("IsDemoMode");
         }
 
         public RelayCommand<RoutedEventArgs> ContinuousScrollViewerScrollChangedCommand { get; private set; }
