@@ -407,6 +407,8 @@ namespace Melletor.ViewModel
             };
 
             window.ShowDialog();
+            // The window switches demo mode, so bindings re-read it.
+            OnPropertyChanged("IsDemoMode");
         }
 
         public RelayCommand<RoutedEventArgs> ContinuousScrollViewerScrollChangedCommand { get; private set; }
@@ -647,6 +649,7 @@ namespace Melletor.ViewModel
                 CloseProjectCommand.NotifyCanExecuteChanged();
                 ShowAllCommand.NotifyCanExecuteChanged();
                 MergeSweepsCommand.NotifyCanExecuteChanged();
+                MergeProjectsCommand.NotifyCanExecuteChanged();
                 RemoveArtifactsCommand.NotifyCanExecuteChanged();
                 ZoomInCommand.NotifyCanExecuteChanged();
                 ZoomOutCommand.NotifyCanExecuteChanged();
