@@ -31,6 +31,19 @@ namespace Melletor.Tests
 			string.Join(",", p.GetAllSweeps().SelectMany(s => s.GetAllSignals().SelectMany(g => g.GetVoltagePoints()))),
 			"[" + string.Join(";", p.GetOverlappedProjects().Select(Describe)) + "]");
 
+		[Fact]
+		public void MergedProjectsWithoutCursors_SavedAsPhsw_Reopen()
+		{
+			// protobuf leaves the overlapped members' empty cursor lists null.
+			Project Bare(string name) { var p = Make.Project(name); foreach (var c in p.GetAllCursors().ToList()) p.RemoveCursor(c); return p; }
+			var merged = new Project(new List<Project> { Bare("a"), Bare("b") }) { Name = "Merged project" };
+			ProjectHelper.Initialize(merged);
+			new ProjectSerializerProtoBuf().WriteProject(merged.CreateDto(), F("m.phsw"));
+
+			var back = new Project(new ProjectSerializerProtoBuf().ReadProject(F("m.phsw")));
+			Assert.Equal(new[] { "a", "b" }, back.GetOverlappedProjects().Select(o => o.Name));
+		}
+
 		[Theory]
 		[InlineData("phsw", "phsw")]
 		[InlineData("json", "json")]
