@@ -345,11 +345,12 @@ namespace Melletor.ViewModel
             InitDefaultPalette();
 
             // The command-line document is opened last, after the chart collections and palette
-            // exist.
+            // exist, and once the main window is shown and bound to this view-model (its loading
+            // window needs a shown owner, and the tab selection reaches the view-model).
             if (Application.Current.Properties["DocumentArgName"] != null)
             {
                 var path = Application.Current.Properties["DocumentArgName"].ToString();
-                ExecuteOpenDoc(path);
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => ExecuteOpenDoc(path)));
             }
         }
 
