@@ -6,9 +6,10 @@ using System.Windows.Controls.Primitives;
 namespace Melletor.Controls
 {
     /// <summary>
-    /// The main window's tab control. Every tab's content stays in the visual tree, and only the
-    /// selected one is visible, so the charts keep their plot views attached while another tab is
-    /// shown (zooming goes through the model's plot view).
+    /// The main window's tab control. Every tab's content stays in the visual tree and laid out, and
+    /// only the selected one is visible: the others are hidden, not collapsed, since a collapsed
+    /// tab builds no view for a chart added meanwhile. So the charts keep their plot views attached
+    /// while another tab is shown (zooming goes through the model's plot view).
     /// </summary>
     public class NotVirtualizedTabControl : TabControl
     {
@@ -54,7 +55,7 @@ namespace Melletor.Controls
                     presenter = new ContentPresenter { Content = item.Content, Tag = item };
                     _itemsHolder.Children.Add(presenter);
                 }
-                presenter.Visibility = item.IsSelected ? Visibility.Visible : Visibility.Collapsed;
+                presenter.Visibility = item.IsSelected ? Visibility.Visible : Visibility.Hidden;
             }
         }
     }
