@@ -1198,10 +1198,11 @@ namespace Melletor.Controls
                 HashSet<string> persistedWellNames = Properties.Settings.Default.AcqSelectedWells.Split(',').ToHashSet(); wells = wells.Where(w => persistedWellNames.Contains(w.Name)).ToList();
             }
 
-            // This only adds wells. Wells selected earlier on the same plate stay selected.
+            // This only adds wells. Wells selected earlier on the same plate stay selected, once.
             foreach (var well in wells)
             {
-                wellPlateControl.WellPlate.SelectedWells.Add(well);
+                if (!wellPlateControl.WellPlate.SelectedWells.Contains(well))
+                    wellPlateControl.WellPlate.SelectedWells.Add(well);
             }
         }
 
