@@ -30,7 +30,7 @@ namespace Melletor.Analysis
         /// <summary>
         /// Event start and end times in ms, alternating (start, end, start, end, ...).
         /// </summary>
-        public IList<double> DetectSignalCursors(IList<double> data, double initialTrimming, double startTresholdDivider,
+        public IList<double> DetectSignalCursors(IList<double> data, int initialTrimming, double startTresholdDivider,
             double startCursorOffsetInMs, double endTresholdDivider, bool useMinimumMethod)
         {
             var cursors = new List<double>();
