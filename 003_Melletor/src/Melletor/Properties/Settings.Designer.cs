@@ -482,7 +482,7 @@ namespace Melletor.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("#FF000000,#FFFF0000,#FF0000FF,#FF008000,#FFFF8C00,#FF800080,#FF00CED1,#FFA52A2A,#FFFF1493,#FF808000")]
+        [global::System.Configuration.DefaultSettingValueAttribute("#ff4e9a06,#ffc88d00,#ffcc0000,#ff204a87,#ffff0000,#ffffa500,#ffffff00,#ff008000,#ff0000ff,#ff4b0082,#ffee82ee")]
         public string DefaultPalette {
             get {
                 return ((string)(this["DefaultPalette"]));
