@@ -147,10 +147,8 @@ public class Project
         
     public Project(ProjectDto projectDto)
     {
-        // This resets a shared static list, so building any project clears time points set up by
-        // an earlier one.
-        ProjectHelper.TimePoints = new List<double>();
-
+        // The shared time points stay those of the shown project; ProjectHelper.Initialize makes
+        // this project's when it is shown.
         ProjectColor = projectDto.ProjectColor ?? Constants.DefaultPlotColors[0];
         OverlapOffset = projectDto.OverlapOffset;
         ScalingFactor = projectDto.ScalingFactor ?? 1d;

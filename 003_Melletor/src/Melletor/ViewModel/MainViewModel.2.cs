@@ -534,9 +534,6 @@ namespace Melletor.ViewModel
         {
             if (CurrentProject.IsOverlappedProject)
             {
-                // Building the new projects resets the shared time points; the shown project's are
-                // put back below.
-                var timePoints = ProjectHelper.TimePoints;
                 var overlappedProjects = CurrentProject.GetOverlappedProjects();
                 foreach (Project overlappedProject in overlappedProjects)
                 {
@@ -554,7 +551,6 @@ namespace Melletor.ViewModel
                     };
                     _openedProjects.Add(projectTab);
                 }
-                ProjectHelper.TimePoints = timePoints;
             }
         }
 

@@ -577,11 +577,8 @@ namespace Melletor.ViewModel
                 loadThread = _backgroundThread = new Thread(new ThreadStart(() =>
                 {
                     // Loads off the UI thread while the modal cancel window below keeps the UI
-                    // waiting. Building a project resets the shared time points, so the shown
-                    // project's are put back (a loaded project gets its own when it is shown).
-                    var timePoints = ProjectHelper.TimePoints;
+                    // waiting.
                     try { loadedProject = ProjectSerializer.Load(filePath); } catch (Exception ex) { loadError = ex; }
-                    ProjectHelper.TimePoints = timePoints;
                     // A cancelled load runs to its end and is discarded; its window is already closed.
                     Application.Current.Dispatcher.Invoke(() => { if (_backgroundThread == loadThread) _infoWindow.Close(); });
                 }))
