@@ -745,18 +745,13 @@ namespace Melletor.ViewModel
 
             if (ChartModels == null)
                 return;
-            // Each chart zooms its own axes once; handing every time-axis change on to the other
-            // charts would zoom their shared time axis once per chart. The thumbs follow after.
+            // Each chart zooms its own axes once (see SyncAxesAfterChartZoom).
             _isAxisInternalChange = true;
             foreach (var sweepModel in ChartModels)
             {
                 OxyPlot.PlotCommands.ZoomOut.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
-            _isAxisInternalChange = false;
-            foreach (var sweepModel in ChartModels)
-                Axis_VerticalAxisChanged(sweepModel.PlotModel.Axes.Single(a => a.Position == AxisPosition.Left), null);
-            if (ChartModels.Count > 0)
-                Axis_HorizontalAxisChanged(ChartModels[0].PlotModel.Axes.Single(a => a.Position == AxisPosition.Bottom), null);
+            SyncAxesAfterChartZoom();
 
             RefreshShownSignals();
        }
@@ -773,21 +768,30 @@ namespace Melletor.ViewModel
 
             if (ChartModels == null)
                 return;
-            // Each chart zooms its own axes once; handing every time-axis change on to the other
-            // charts would zoom their shared time axis once per chart. The thumbs follow after.
+            // Each chart zooms its own axes once (see SyncAxesAfterChartZoom).
             _isAxisInternalChange = true;
             foreach (var sweepModel in ChartModels)
             {
                 OxyPlot.PlotCommands.ZoomIn.Execute(sweepModel.PlotModel.PlotView, Controller, new OxyKeyEventArgs());
             }
+            SyncAxesAfterChartZoom();
+
+            RefreshShownSignals();
+       }
+
+        /// <summary>
+        /// The charts zoom with the axis hand-on off: handing every time-axis change on to the
+        /// other charts would zoom their shared time axis once per chart. The thumbs then follow
+        /// each chart's value axis and the first chart's time axis.
+        /// </summary>
+        private void SyncAxesAfterChartZoom()
+        {
             _isAxisInternalChange = false;
             foreach (var sweepModel in ChartModels)
                 Axis_VerticalAxisChanged(sweepModel.PlotModel.Axes.Single(a => a.Position == AxisPosition.Left), null);
             if (ChartModels.Count > 0)
                 Axis_HorizontalAxisChanged(ChartModels[0].PlotModel.Axes.Single(a => a.Position == AxisPosition.Bottom), null);
-
-            RefreshShownSignals();
-       }
+        }
 
        
        /// <summary>
