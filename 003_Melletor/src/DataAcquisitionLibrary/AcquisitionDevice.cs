@@ -229,26 +229,25 @@ namespace DataAcquisitionLibrary
                 var sweep = sample / samplesInSweep;
                 var t = sample % samplesInSweep * _protocol.SamplingPeriodMs;
                 var shift = _protocol.ExtendFirstPulse ? sweep * _protocol.SecondPulseDOffset : 0;
-                var onsets = _protocol.SecondPulseEnabled
-                    ? new[] { _protocol.FirstPulseStart, _protocol.SecondPulseStart + shift }
-                    : new[] { _protocol.FirstPulseStart };
+                var first = _protocol.FirstPulseStart;
+                var second = _protocol.SecondPulseStart + shift;
 
                 double value;
                 if (excitation)
                 {
                     value = 0;
-                    if (t >= onsets[0] && t < onsets[0] + _protocol.PulseDuration1[sweep] + shift)
+                    if (t >= first && t < first + _protocol.PulseDuration1[sweep] + shift)
                         value = _protocol.PulseAmplitude1[sweep];
-                    else if (onsets.Length > 1 && t >= onsets[1] && t < onsets[1] + _protocol.PulseDuration2[sweep])
+                    else if (_protocol.SecondPulseEnabled && t >= second && t < second + _protocol.PulseDuration2[sweep])
                         value = _protocol.PulseAmplitude2[sweep];
                     value = value / Constants.OutRangeV * max;
                 }
                 else
                 {
                     var range = _protocol.InputRange;
-                    value = range / 5;
-                    foreach (var onset in onsets.Where(onset => t >= onset))
-                        value += range / 2 / (1 + point % channels) * (1 - Math.Exp(-(t - onset) / 2)) * Math.Exp(-(t - onset) / 20);
+                    value = range / 5 + Transient(range / 2 / (1 + point % channels), t - first);
+                    if (_protocol.SecondPulseEnabled)
+                        value += Transient(range / 2 / (1 + point % channels), t - second);
                     value = Math.Min(value, range) / range * max;
                 }
 
@@ -257,6 +256,13 @@ namespace DataAcquisitionLibrary
                 data[2 * i + 1] = (byte)(raw >> 8);
             }
             return data;
+        }
+
+        // The response to a pulse onset sinceOnset ms ago (none before it): a rise over ~2 ms and
+        // a decay over ~20 ms.
+        private static double Transient(double size, double sinceOnset)
+        {
+            return sinceOnset < 0 ? 0 : size * (1 - Math.Exp(-sinceOnset / 2)) * Math.Exp(-sinceOnset / 20);
         }
 
         /// <summary>
