@@ -26,6 +26,7 @@ namespace Melletor
 	public partial class MainWindow : Window
 	{
 		private bool _isInternalRefreshOperation = false;
+		private bool _isSyncingCursorSelection;
 
 		public MainWindow()
 		{
@@ -42,14 +43,31 @@ namespace Melletor
 		{
 			ViewModel?.WindowLoadedCommand.Execute(ContinuousScrollViewer);
 			// Cursors picked on a chart are added to the view-model's selection; the grid shows them.
+			// Rows picked in the grid enter that selection too; the flag keeps the two from feeding
+			// each other.
 			if (ViewModel != null)
+			{
 				ViewModel.CursorDetailsDataGridSelectedItems.CollectionChanged += (s, args) =>
 				{
+					if (_isSyncingCursorSelection) return;
+					_isSyncingCursorSelection = true;
 					foreach (var item in args.NewItems ?? new object[0])
 						if (!cursorDetailsDataGrid.SelectedItems.Contains(item)) cursorDetailsDataGrid.SelectedItems.Add(item);
 					foreach (var item in args.OldItems ?? new object[0])
 						cursorDetailsDataGrid.SelectedItems.Remove(item);
+					_isSyncingCursorSelection = false;
 				};
+				cursorDetailsDataGrid.SelectionChanged += (s, args) =>
+				{
+					if (_isSyncingCursorSelection) return;
+					_isSyncingCursorSelection = true;
+					foreach (var item in args.RemovedItems)
+						ViewModel.CursorDetailsDataGridSelectedItems.Remove(item);
+					foreach (var item in args.AddedItems)
+						if (!ViewModel.CursorDetailsDataGridSelectedItems.Contains(item)) ViewModel.CursorDetailsDataGridSelectedItems.Add(item);
+					_isSyncingCursorSelection = false;
+				};
+			}
 		}
 
 		private void Window_ContentRendered(object sender, EventArgs e) => ViewModel?.WindowContentRenderedCommand.Execute(null);

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using OxyPlot;
 using OxyPlot.Annotations;
+using OxyPlot.Series;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
 using Melletor.Infrastructure;
@@ -46,7 +48,8 @@ namespace Melletor.Controls
             base.OnMouseDown(e);
             if (e.ChangedButton != OxyMouseButton.Left)
                 return;
-            _isDragged = true;
+            // A non-lead Baseline/ROI copy follows its lead and is not dragged on its own.
+            _isDragged = Lead || (Cursor.Tag != StaticCursorTag.Baseline.ToString() && Cursor.Tag != StaticCursorTag.ROI.ToString());
             e.Handled = true;
         }
 
@@ -56,16 +59,12 @@ namespace Melletor.Controls
             if (!_isDragged)
                 return;
 
-            X = InverseTransform(e.Position).X;
+            MoveTo(InverseTransform(e.Position).X);
             Cursor.Time = LineSeriesHelper.DataViewMode == DataViewMode.Sweep
                 ? X + ProjectHelper.SweepStartTimes[Cursor.SweepNumber - 1]
                 : X;
-            CurrentPlotModel?.InvalidatePlot(false);
             foreach (var annotation in Annotations)
-            {
-                annotation.X = X;
-                annotation.CurrentPlotModel?.InvalidatePlot(false);
-            }
+                annotation.MoveTo(X);
             // The lead's copies in the other sweeps (its tag, not lead) keep DistanceFromLead from
             // its time within the sweep.
             if (Lead)
@@ -74,12 +73,29 @@ namespace Melletor.Controls
                 foreach (var copy in LineSeriesHelper.SweepModeAnnotations.Keys.Where(a => !a.Lead && a.Cursor.Tag == Cursor.Tag))
                 {
                     var sweepStart = ProjectHelper.SweepStartTimes[copy.Cursor.SweepNumber - 1];
-                    copy.Cursor.Time = sweepStart + time + copy.DistanceFromLead;
-                    copy.X = LineSeriesHelper.DataViewMode == DataViewMode.Sweep ? copy.Cursor.Time - sweepStart : copy.Cursor.Time;
-                    copy.CurrentPlotModel?.InvalidatePlot(false);
+                    var inSweepView = LineSeriesHelper.DataViewMode == DataViewMode.Sweep;
+                    copy.MoveTo((inSweepView ? 0 : sweepStart) + time + copy.DistanceFromLead);
+                    copy.Cursor.Time = inSweepView ? copy.X + sweepStart : copy.X;
                 }
             }
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// Places the line at x, kept between the first and the last point of its chart's data, and
+        /// rebuilds its label from the point on the chart's first series, as the view-model does.
+        /// </summary>
+        private void MoveTo(double x)
+        {
+            var series = CurrentPlotModel.Series[0] as MelletorLineSeries;
+            var first = series.SweepNumber == -1 ? ProjectHelper.SweepStartTimes[0] : 0;
+            var last = (series.SweepNumber == -1 ? ProjectHelper.SweepStartTimes.Last() : 0) + ProjectHelper.SweepDuration;
+            X = Math.Max(first, Math.Min(last, x));
+            var point = LineSeriesHelper.GetSignalPoint(X, series, null);
+            Text = LineSeriesHelper.ShowAllSweepsInSweepMode && LineSeriesHelper.DataViewMode == DataViewMode.Sweep
+                ? $"{Cursor.Tag}{Environment.NewLine}{point.Time:0.00} ms"
+                : $"{Cursor.Tag}{Environment.NewLine}{point.Time:0.00} ms{Environment.NewLine}{point.Voltage:0.000} V";
+            CurrentPlotModel.InvalidatePlot(false);
         }
 
         protected override void OnMouseUp(OxyMouseEventArgs e)

@@ -72,6 +72,7 @@ namespace Melletor.ViewModel
             // Runs for both toggle states. It uses the last applied offset and interval, not the
             // current text box contents.
             ProjectHelper.AlignToBaseline(_baselineDCOffset, _baselineExclusionInterval);
+            ExecuteShowAllCommand(false);
         }
 
         private void ExecuteApplyBaselineDCOffsetCommand()

@@ -355,8 +355,11 @@ namespace Melletor.ViewModel
                                     {
                                         // Each annotation is moved back onto its cursor time and
                                         // its label is rebuilt from the point found on the first
-                                        // series of the chart.
+                                        // series of the chart. Outside "Continuous", X counts from
+                                        // the start of the cursor's sweep.
                                         annotation.X = annotation.Cursor.Time;
+                                        if (ShownSweep != "Continuous")
+                                            annotation.X -= ProjectHelper.SweepStartTimes[annotation.Cursor.SweepNumber - 1];
                                         var signalPoint = LineSeriesHelper.GetSignalPoint(annotation.X, sweepModel.PlotModel.Series[0] as MelletorLineSeries);
                                         // When all sweeps are shown, the label carries the tag and
                                         // time only; otherwise the voltage is added too, e.g. "A",
