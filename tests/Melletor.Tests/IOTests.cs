@@ -95,7 +95,9 @@ namespace Melletor.Tests
 			Assert.Equal(new[] { "A01 mean", "A01 SD" }, agg.Name);
 			Assert.Equal(new[] { 50.0, 10.0 }, agg.APD);
 			Assert.Equal(new[] { 260.0, 250.0 }, agg.Tp);
-			Assert.Equal(500.0, agg.CycleLength[0]);      // two beats bound one interval
+			Assert.Equal(new[] { 500.0, 0.0 }, agg.CycleLength);    // the 0 of a signal's last beat is left out
+			var gaps = new List<EventModeResult> { Ev("B01", 0, 40, 400), Ev("B01", 400, 40, 400), Ev("B01", 800, 40, 400) };
+			Assert.Equal(new[] { 400.0, 0.0 }, ((IList<EventModeResultAggregate>)Converters.GroupsToAverageConverter(gaps)).Single().CycleLength);
 			Assert.Equal(200.0, agg.BeatRate, 9);         // 2 beats in 600 ms
 			Assert.Null(agg.IsIncludedInAggregateResults);
 			Assert.True(((List<EventModeResultAggregate>)Converters.GroupsToAverageConverter(events.Take(2).ToList()))[0].IsIncludedInAggregateResults);

@@ -34,6 +34,7 @@ namespace Melletor.IO.Tools
                 string name = (lst[0] as EventModeResult).Name;
                 aggregator.Name = new List<string>() { name + " mean", name + " SD" };
                 int i = 0;
+                int cycleCount = 0;
                 foreach (EventModeResult item in lst)
                 {
                     // Only items whose flag is true are counted; a null flag throws when Value is
@@ -60,6 +61,7 @@ namespace Melletor.IO.Tools
                         avg.Vmin += item.Vmin;
                         avg.RiseTime += item.RiseTime;
                         avg.CycleLength += item.CycleLength;
+                        if (item.CycleLength != 0) cycleCount++;
                         i++;
                     }
                 }
@@ -78,9 +80,9 @@ namespace Melletor.IO.Tools
                 avg.Tmin /= i;
                 avg.Vmin /= i;
                 avg.RiseTime /= i;
-                // Cycle length is averaged over i - 1 because n beats bound n - 1 intervals; with
-                // one included item this divides by zero.
-                avg.CycleLength /= i - 1;
+                // Cycle length is averaged over the included items that have one (not 0): a
+                // signal's last beat bounds no interval.
+                avg.CycleLength /= cycleCount;
 
                 foreach (EventModeResult item in lst)
                 {
@@ -99,7 +101,8 @@ namespace Melletor.IO.Tools
                         sd.Tmin += Math.Pow((item.Tmin - avg.Tmin), 2);
                         sd.Vmin += Math.Pow((item.Vmin - avg.Vmin), 2);
                         sd.RiseTime += Math.Pow((item.RiseTime - avg.RiseTime), 2);
-                        sd.CycleLength += Math.Pow((item.CycleLength - avg.CycleLength), 2);
+                        if (item.CycleLength != 0)
+                            sd.CycleLength += Math.Pow((item.CycleLength - avg.CycleLength), 2);
                     }
                 }
 
@@ -118,8 +121,8 @@ namespace Melletor.IO.Tools
                 sd.Tmin = Math.Sqrt(sd.Tmin / i);
                 sd.Vmin = Math.Sqrt(sd.Vmin / i);
                 sd.RiseTime = Math.Sqrt(sd.RiseTime / i);
-                // Cycle length spread uses i - 1, matching its mean.
-                sd.CycleLength = Math.Sqrt(sd.CycleLength / (i - 1));
+                // Cycle length spread uses the same items as its mean.
+                sd.CycleLength = Math.Sqrt(sd.CycleLength / cycleCount);
                 // True means every item was included, false means none, and null means some were.
                 if (i == lst.Count)
                     avg.IsIncludedInAggregateResults = true;

@@ -1017,9 +1017,9 @@ namespace Melletor.Controls
                         // logs this, and fields set before the failure keep their new values.
                         inputRange.SelectedItem = inputRange.Items.OfType<ComboBoxItem>().Where(cbi => (double)cbi.Content == acqProtocol.InputRange).Single();
                         
-                        // Delete all previously selected wells
-                        wellPlateControl.WellPlate.SelectedWells.Clear();
                         quadrant.SelectedItem = quadrant.Items.OfType<ComboBoxItem>().Where(cbi => cbi.Content.ToString() == acqProtocol.ActiveQuadrant).Single();
+                        // Delete all previously selected wells, the quadrant's own included
+                        wellPlateControl.WellPlate.SelectedWells.Clear();
 
                         foreach (var wellChannel in acqProtocol.Channels)
                         {

@@ -61,8 +61,8 @@ public partial class MainViewModel : ObservableRecipient
         _acqStatusWindow.SetProgressIndeterminate(true);
         // prepare project
         var project = CreateEmptyProjectForRealTimeAcquisition(arguments);
-        FilePath = project.Name;
         AddProjectTab(project);
+        FilePath = project.Name;
 
         StartHeaterStateAcquisition();
         _acqStatusWindow.SetProgressIndeterminate(false);
