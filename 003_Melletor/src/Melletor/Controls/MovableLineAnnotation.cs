@@ -59,8 +59,9 @@ namespace Melletor.Controls
             if (!_isDragged)
                 return;
 
+            var inSweepView = LineSeriesHelper.DataViewMode == DataViewMode.Sweep;
             MoveTo(InverseTransform(e.Position).X);
-            Cursor.Time = LineSeriesHelper.DataViewMode == DataViewMode.Sweep
+            Cursor.Time = inSweepView
                 ? X + ProjectHelper.SweepStartTimes[Cursor.SweepNumber - 1]
                 : X;
             foreach (var annotation in Annotations)
@@ -73,7 +74,6 @@ namespace Melletor.Controls
                 foreach (var copy in LineSeriesHelper.SweepModeAnnotations.Keys.Where(a => !a.Lead && a.Cursor.Tag == Cursor.Tag))
                 {
                     var sweepStart = ProjectHelper.SweepStartTimes[copy.Cursor.SweepNumber - 1];
-                    var inSweepView = LineSeriesHelper.DataViewMode == DataViewMode.Sweep;
                     copy.MoveTo((inSweepView ? 0 : sweepStart) + time + copy.DistanceFromLead);
                     copy.Cursor.Time = inSweepView ? copy.X + sweepStart : copy.X;
                 }
