@@ -167,7 +167,7 @@ namespace Melletor.ViewModel
       foreach (DataRow row in CursorDetailsDataGridItemSource.Rows)
       {
         var cursor = CurrentProject.GetCursorByID((Guid)row["Id"]);
-        row["Time"] = Math.Round(cursor.Time);
+        row["Time"] = Math.Round(cursor.Time, 1);
         row["Sweep"] = cursor.SweepNumber;
         if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
         {

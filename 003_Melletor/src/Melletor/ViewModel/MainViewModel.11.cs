@@ -282,7 +282,7 @@ namespace Melletor.ViewModel
                         si.Order--;
                     }
 
-                    // If we are in the Cursor mode - remove respective column from the CursorDetails datatable
+                    // If we are in the Sweep mode - remove respective column from the CursorDetails datatable
 
                     if(Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                     {

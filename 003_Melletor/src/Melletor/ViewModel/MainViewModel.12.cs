@@ -678,7 +678,7 @@ namespace Melletor.ViewModel
             // Quadrants 0 to 4 each send one command; any other value opens and closes the port
             // without writing. Open throws if the port is absent or in use, and Write throws once
             // 500 ms pass without completing.
-            var sP = new SerialPort
+            using var sP = new SerialPort
             {
                 PortName = Common.Constants.PlateStageCOMPort,
                 BaudRate = 9600,

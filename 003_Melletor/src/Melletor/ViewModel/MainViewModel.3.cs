@@ -127,7 +127,7 @@ namespace Melletor.ViewModel
                 Owner = Application.Current.MainWindow,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            win.ScalingFactorChangedEvent += () =>
+            Action scalingFactorChanged = () =>
             {
                 if (IsAlignedToBaseline)
                 {
@@ -138,8 +138,9 @@ namespace Melletor.ViewModel
                     RefreshAllWithDelay();
                 }
             }; 
+            win.ScalingFactorChangedEvent += scalingFactorChanged;
 
-            win.Closed += (object sender, EventArgs e) => win.ScalingFactorChangedEvent -= RefreshAllWithDelay;
+            win.Closed += (object sender, EventArgs e) => win.ScalingFactorChangedEvent -= scalingFactorChanged;
             win.Show();
         }
 
@@ -277,6 +278,7 @@ namespace Melletor.ViewModel
                 _openedProjectsCacheData[pt.Project].ThumbModels = ThumbModels.ToArray();
                 _openedProjectsCacheData[pt.Project].SweepModeAnnotations = LineSeriesHelper.SweepModeAnnotations;
                 _openedProjectsCacheData[pt.Project].SelectedApplicationMode = SelectedApplicationMode;
+                _openedProjectsCacheData[pt.Project].DataViewMode = LineSeriesHelper.DataViewMode;
                 _openedProjectsCacheData[pt.Project].IsAlignedToBaseline = IsAlignedToBaseline;
                 _openedProjectsCacheData[pt.Project].BaselineDcOffset = _baselineDCOffset;
                 _openedProjectsCacheData[pt.Project].FilePath = FilePath;
@@ -387,6 +389,7 @@ namespace Melletor.ViewModel
             if (currentSweepIndex != 1 && (newCursorTag == StaticCursorTag.Baseline.ToString() || newCursorTag == StaticCursorTag.ROI.ToString())) //if its the first one,its already added
             {
                 MessageBox.Show("Cursor with this tag is only allowed in the first sweep", "An error occured when adding new cursor", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             if (newCursorTag == StaticCursorTag.Baseline.ToString() || newCursorTag == StaticCursorTag.ROI.ToString())

@@ -891,7 +891,7 @@ namespace Melletor.ViewModel
             SignalLogger.WriteLog("Eject Tray command executed", LogLevel.Info);
 
             // A new port is opened for each press and closed again after the single write.
-            var serialPort = new SerialPort
+            using var serialPort = new SerialPort
             {
                 PortName = Constants.PlateStageCOMPort,
                 BaudRate = 9600,

@@ -381,8 +381,9 @@ public partial class MainViewModel : ObservableRecipient
                 return false;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            SignalLogger.WriteLog(ex, LogLevel.Error);
             return false;
         }
     }
@@ -460,79 +461,89 @@ public partial class MainViewModel : ObservableRecipient
             _acqStatusWindow.SetStatus("Acquiring data from the 96 well-plate");
 
         _acqStatusWindow.SetProgress(0);
-        while (!device.IsExcitationAcquisitionFinished || !device.IsResponseAcquisitionFinished)
+        try
         {
-            if (_cancelAcquisition)
+            while (!device.IsExcitationAcquisitionFinished || !device.IsResponseAcquisitionFinished)
             {
-                break;
-            }
-
-            // process the data of the excitation signal as well
-            var excDataFromDevice =
-                await GetDataFromDeviceAsync(device, DataType.Excitation);
-            if (excDataFromDevice != null)
-            {
-                ProcessExcDataInRealTime(
-                    CurrentProject,
-                    acqProtocol,
-                    excDataFromDevice,
-                    ref excSweepNumber,
-                    ref excBytesRead,
-                    ref excTime,
-                    ref excSample,
-                    ref residualExcData,
-                    excQuantV);
-                excSamplesReceived += excDataFromDevice.Length / AcquisitionDevice.SizeOfSignalPoint;
-            }
-
-            var dataFromDevice =
-                await GetDataFromDeviceAsync(device, DataType.Response);
-            if (dataFromDevice != null)
-            {
-                ProcessResponseDataInRealTime(
-                    CurrentProject,
-                    acqProtocol,
-                    dataFromDevice,
-                    ref responseSweepNumber,
-                    ref responseBytesRead,
-                    ref responseTime,
-                    ref responseSample,
-                    ref currentChannel,
-                    ref residualResponseData,
-                    quantV,
-                    selectedWells,
-                    lpf);
-                responseSamplesReceived += dataFromDevice.Length / AcquisitionDevice.SizeOfSignalPoint;
-            }
-
-            // Expected total is N excitation samples plus N per channel. For example, N=1000 with
-            // 8 channels gives 9000, so 4500 received shows 50. Integer division truncates.
-            _acqStatusWindow.SetProgress(
-                100 * (excSamplesReceived + responseSamplesReceived) /
-                (acqProtocol.NumberOfSamplesInAllSweeps +
-                 (acqProtocol.NumberOfSamplesInAllSweeps * acqProtocol.Channels.Length)));
-            double lastAcquiredSampleInMs = excSamplesReceived * acqProtocol.SamplingPeriodMs;
-            if (acqProtocol.Multiplex == (int)MultiplexMode.Sweep && CurrentProject.IsOverlappedProject)
-            {
-                // Folds the paired sweeps into one time axis. With 1000 samples per sweep, 2500
-                // received and excSweepNumber 2, the time is (1*1000 + 500) periods. At exactly
-                // 2000, sweepNumber has already advanced to 2, so the last-chunk branch gives
-                // (0*1000 + 1000) periods.
-                double samplesInSweep = acqProtocol.SweepDurationMs * acqProtocol.SamplingRate / 1000d;
-                double samplesInCurrentSweep = excSamplesReceived % samplesInSweep;
-                bool isLastChunkOfTheSweep = samplesInCurrentSweep == 0;
-                int overlappedProjectSweepNumber = (excSweepNumber - (isLastChunkOfTheSweep ? 1 : 0)) / 2;
-                if (isLastChunkOfTheSweep)
+                if (_cancelAcquisition)
                 {
-                    samplesInCurrentSweep = samplesInSweep;
+                    break;
                 }
 
-                lastAcquiredSampleInMs = (overlappedProjectSweepNumber * samplesInSweep +
-                                          samplesInCurrentSweep) *
-                                         acqProtocol.SamplingPeriodMs;
-            }
+                // process the data of the excitation signal as well
+                var excDataFromDevice =
+                    await GetDataFromDeviceAsync(device, DataType.Excitation);
+                if (excDataFromDevice != null)
+                {
+                    ProcessExcDataInRealTime(
+                        CurrentProject,
+                        acqProtocol,
+                        excDataFromDevice,
+                        ref excSweepNumber,
+                        ref excBytesRead,
+                        ref excTime,
+                        ref excSample,
+                        ref residualExcData,
+                        excQuantV);
+                    excSamplesReceived += excDataFromDevice.Length / AcquisitionDevice.SizeOfSignalPoint;
+                }
 
-            MoveAndRefreshShownSignals(lastAcquiredSampleInMs, true);
+                var dataFromDevice =
+                    await GetDataFromDeviceAsync(device, DataType.Response);
+                if (dataFromDevice != null)
+                {
+                    ProcessResponseDataInRealTime(
+                        CurrentProject,
+                        acqProtocol,
+                        dataFromDevice,
+                        ref responseSweepNumber,
+                        ref responseBytesRead,
+                        ref responseTime,
+                        ref responseSample,
+                        ref currentChannel,
+                        ref residualResponseData,
+                        quantV,
+                        selectedWells,
+                        lpf);
+                    responseSamplesReceived += dataFromDevice.Length / AcquisitionDevice.SizeOfSignalPoint;
+                }
+
+                // Expected total is N excitation samples plus N per channel. For example, N=1000 with
+                // 8 channels gives 9000, so 4500 received shows 50. Integer division truncates.
+                _acqStatusWindow.SetProgress(
+                    100 * (excSamplesReceived + responseSamplesReceived) /
+                    (acqProtocol.NumberOfSamplesInAllSweeps +
+                     (acqProtocol.NumberOfSamplesInAllSweeps * acqProtocol.Channels.Length)));
+                double lastAcquiredSampleInMs = excSamplesReceived * acqProtocol.SamplingPeriodMs;
+                if (acqProtocol.Multiplex == (int)MultiplexMode.Sweep && CurrentProject.IsOverlappedProject)
+                {
+                    // Folds the paired sweeps into one time axis. With 1000 samples per sweep, 2500
+                    // received and excSweepNumber 2, the time is (1*1000 + 500) periods. At exactly
+                    // 2000, sweepNumber has already advanced to 2, so the last-chunk branch gives
+                    // (0*1000 + 1000) periods.
+                    double samplesInSweep = acqProtocol.SweepDurationMs * acqProtocol.SamplingRate / 1000d;
+                    double samplesInCurrentSweep = excSamplesReceived % samplesInSweep;
+                    bool isLastChunkOfTheSweep = samplesInCurrentSweep == 0;
+                    int overlappedProjectSweepNumber = (excSweepNumber - (isLastChunkOfTheSweep ? 1 : 0)) / 2;
+                    if (isLastChunkOfTheSweep)
+                    {
+                        samplesInCurrentSweep = samplesInSweep;
+                    }
+
+                    lastAcquiredSampleInMs = (overlappedProjectSweepNumber * samplesInSweep +
+                                              samplesInCurrentSweep) *
+                                             acqProtocol.SamplingPeriodMs;
+                }
+
+                MoveAndRefreshShownSignals(lastAcquiredSampleInMs, true);
+            }
+        }
+        catch
+        {
+            // A failed read surfaces at the await above; the device is released before the
+            // exception leaves.
+            device.Close();
+            throw;
         }
 
         var resultCode = 0;

@@ -150,7 +150,7 @@ namespace Melletor.ViewModel
                                     sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(value));
 
                                     // extra point interpolation
-                                    if (ovlProjIdx == 0 && sig2.NumOfSignalPoints == (numberOfSamplesPerSweep*2/10 - 1))
+                                    if (ovlProjIdx == 0 && sig2.NumOfSignalPoints == (numberOfSamplesPerSweep*2/acqProtocol.DecimationFactor - 1))
                                     {
                                         double extraPoint = sig2.GetSignalPoint(sig2.NumOfSignalPoints - 2).Voltage - value;
                                         double extraPointTime = time + timeLag;

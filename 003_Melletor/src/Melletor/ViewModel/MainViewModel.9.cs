@@ -349,10 +349,12 @@ namespace Melletor.ViewModel
                     foreach (WellDefinition item in e.OldItems)
                     {
                         string wellName = item.ToString();
-                        // First throws if a deselected well has no matching signal. Added wells
-                        // use FirstOrDefault and skip missing signals.
-                        var wellToRemove = SignalCollection.Where(s => s.Name == wellName).First();
-                        wellToRemove.IsVisible = false;
+                        // As for added wells, a well with no matching signal is skipped.
+                        var wellToRemove = SignalCollection.Where(s => s.Name == wellName).FirstOrDefault();
+                        if (wellToRemove != null)
+                        {
+                            wellToRemove.IsVisible = false;
+                        }
                         var rows = ExtendedSignalCollection.Select(string.Format("Name = '{0}'", wellName?.Replace("'", "''")));
                         if (rows.Length == 1)
                         {

@@ -872,6 +872,8 @@ namespace Melletor.ViewModel
                 {
                     _dtOffsetUIValue = value;
 
+                    CheckIfUpdateOffsetsCommandCanExecute();
+
                     IsDTOffsetValueSynced = DTOffsetUIValue == DTOffset;
 
                     OnPropertyChanged(nameof(DTOffsetUIValue));

@@ -462,10 +462,19 @@ namespace Melletor.ViewModel
                         for (int j = 0; j < curData.Length; j++)
                         {
                             // Columns whose header names no WellDefinition property are skipped,
-                            // so extra spreadsheet columns are tolerated.
+                            // so extra spreadsheet columns are tolerated. A blank or non-numeric
+                            // cell under a numeric column is skipped too, keeping that well's value.
                             var prop = typeof(WellDefinition).GetProperty(properties[j]);
                             if (prop != null)
-                                prop.SetValue(ProjectHelper.WellPlateConfig.Wells[i - 1], Convert.ChangeType(curData[j], prop.PropertyType)); // i -1 because of the header
+                            {
+                                try
+                                {
+                                    prop.SetValue(ProjectHelper.WellPlateConfig.Wells[i - 1], Convert.ChangeType(curData[j], prop.PropertyType)); // i -1 because of the header
+                                }
+                                catch (FormatException)
+                                {
+                                }
+                            }
                         }
                     }
                 }
@@ -509,7 +518,7 @@ namespace Melletor.ViewModel
             sfd.Multiselect = false;
             if (sfd.ShowDialog() == true)
             {
-                using (FileStream fs = new FileStream(sfd.FileName, FileMode.Open))
+                using (FileStream fs = new FileStream(sfd.FileName, FileMode.Open, FileAccess.Read))
                 {
                     DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(WellPlateDefinition));
                     var importedData = deserializer.ReadObject(fs) as WellPlateDefinition;
