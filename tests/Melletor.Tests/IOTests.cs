@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Melletor.Common.Domain;
@@ -48,6 +49,7 @@ namespace Melletor.Tests
 		[InlineData("phsw", "phsw")]
 		[InlineData("json", "json")]
 		[InlineData("json", "phsw")]   // an older text project opened through the .phsw reader
+		[InlineData("json\n", "phsw")] // the same, beginning with a line break
 		public void SaveAndReopen_KeepsSweepsSignalsCursorsAndOverlapMembers(string writeAs, string readAs)
 		{
 			ISerializer Ser(string kind) => kind == "phsw" ? new ProjectSerializerProtoBuf() : new ProjectSerializerJSON();
@@ -60,9 +62,10 @@ namespace Melletor.Tests
 			p.AddOverlappedProject(new Project(p.CreateDto(false)) { Name = "B", ProjectColor = "#ff0000ff", OverlapOffset = 3, ScalingFactor = 1.5, IsHidden = true });
 			ProjectHelper.Initialize(p);
 
-			var file = F("p." + writeAs);
+			var file = F("p." + writeAs.Trim());
 			Ser(writeAs).WriteProject(p.CreateDto(), file);
 			Ser(writeAs).WriteProject(p.CreateDto(), file);   // saving again over the file
+			if (writeAs.EndsWith("\n")) File.WriteAllText(file, "\n" + File.ReadAllText(file));
 			var back = new Project(Ser(readAs).ReadProject(file));
 
 			// Baseline/ROI cursors are kept for sweep 1 only.
@@ -76,7 +79,10 @@ namespace Melletor.Tests
 			var p = Make.Project();
 			ProjectHelper.Initialize(p);
 			var file = F("w.csv");
-			new ProjectSerializerCSV().WriteProject(p.CreateDto(false), file);
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a comma as decimal separator
+			try { new ProjectSerializerCSV().WriteProject(p.CreateDto(false), file); }
+			finally { CultureInfo.CurrentCulture = culture; }
 			var lines = File.ReadAllLines(file);
 			Assert.Equal(1 + 2 * Make.N, lines.Length);
 			Assert.Equal("Time [ms],Exc,A01,A02", lines[0]);
@@ -145,6 +151,16 @@ namespace Melletor.Tests
 			Assert.Equal(new object[] { "Sweep", "A01", "A02" }, new[] { c[1, 1].Value, c[1, 2].Value, c[1, 3].Value });
 			Assert.Equal(new[] { 2.0, 3.0, 4.0 }, new[] { c[3, 1].GetValue<double>(), c[3, 2].GetValue<double>(), c[3, 3].GetValue<double>() });
 			Assert.Equal(30.0, pkg.Workbook.Worksheets["Baseline_1"].Cells[3, 2].Value);
+
+			// A second well listing the signals in the other order is placed under well 1's header.
+			table[2] = new() { [1] = new() { M("A02", 6), M("A01", 5) }, [2] = new() { M("A01", 7), M("A02", 8) } };
+			var file2 = new FileInfo(F("sweep2.xlsx"));
+			new ExcelOpenWriter(table, null, file2);
+			using var pkg2 = new ExcelPackage(file2);
+			var c1 = pkg2.Workbook.Worksheets["Peak_voltage_1"].Cells;
+			var c2 = pkg2.Workbook.Worksheets["Peak_voltage_2"].Cells;
+			Assert.Equal(new object[] { "A01", "A02", "A01", "A02" }, new[] { c1[1, 2].Value, c1[1, 3].Value, c2[1, 2].Value, c2[1, 3].Value });
+			Assert.Equal(new[] { 1.0, 2.0, 5.0, 6.0 }, new[] { c1[2, 2].GetValue<double>(), c1[2, 3].GetValue<double>(), c2[2, 2].GetValue<double>(), c2[2, 3].GetValue<double>() });
 		}
 
 		[Fact]
@@ -217,6 +233,9 @@ namespace Melletor.Tests
 			Assert.Equal(new[] { 0, 1 }, dto.SignalChannelInfo);
 			Assert.Equal(new[] { "rec_IN 0", "rec_IN 1" }, dto.SignalNames.Select(n => n.Substring(n.LastIndexOf("rec"))));
 			Assert.Equal(new[] { 1, 1.5, 1.25, 10, 10.5, 10.25, 2, 2.5, 2.25, 20, 20.5, 20.25 }, dto.SignalValues);
+			// 16 kHz: the 62.5 us steps come out as 0.062 or 0.063 ms by their last bits.
+			var k16 = Atf("16k.atf", Enumerable.Range(0, 12).Select(k => (k * 0.0000625m).ToString(CultureInfo.InvariantCulture) + "\t1\t10\t2\t20").ToArray());
+			Assert.Equal(12, new AtfFileReader().ReadProject(new[] { k16 }).NumberOfSamplesInSweep);
 		}
 
 		[Fact]

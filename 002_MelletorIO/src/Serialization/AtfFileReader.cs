@@ -147,9 +147,11 @@ namespace Melletor.IO.Serialization
                             if (row > 0)
                             {
                                 // The step between samples must be the same in every file; the
-                                // first step seen becomes the reference.
+                                // first step seen becomes the reference. Each step is rounded to
+                                // 0.001 ms, so one step may come out one unit apart (0.062 and
+                                // 0.063 for 62.5 us).
                                 var ts1 = ConvertSecToMs(val - time[row - 1]);
-                                if (ts != ts1 && ts != 0)
+                                if (Math.Abs(ts - ts1) > 0.0015 && ts != 0)
                                     throw new Exception("Sample rate differs!");
                                 ts = ts1;
                             }
@@ -197,10 +199,10 @@ namespace Melletor.IO.Serialization
         {
             if (previousSweepStartTimes == "") return true;
 
-            // These values are parsed with the current culture, unlike the en-US parse used
-            // elsewhere in this reader.
-            var l1 = sweepStartTimes.Split(new char[] { ',' }).Select(double.Parse).ToList();
-            var l2 = previousSweepStartTimes.Split(new char[] { ',' }).Select(double.Parse).ToList();
+            // Parsed with the invariant culture, as the en-US parse elsewhere in this reader, so
+            // the '.' is the decimal point whatever the machine's culture.
+            var l1 = sweepStartTimes.Split(new char[] { ',' }).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToList();
+            var l2 = previousSweepStartTimes.Split(new char[] { ',' }).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToList();
 
             for (int i = 0; i < l1.Count; i++)
             {

@@ -44,8 +44,8 @@ namespace Melletor.IO.Serialization
             {
                 // An existing file is overwritten.
                 using (TextWriter twrite = new StreamWriter(absolutePath))
+                using (var writer = new CsvWriter(twrite, CultureInfo.InvariantCulture, false))
                 {
-                    var writer = new CsvWriter(twrite, CultureInfo.InvariantCulture, false);
                     writer.WriteRecords(metadata);
                 }
             }

@@ -257,14 +257,14 @@ namespace Melletor.IO.Serialization
                 int sweepCount = measurementsTable[1].Keys.Count;
                 // The extra column holds the sweep number in column 0.
                 int colCount = measurementsTable[1][1].Count + 1;
-                // Shared by all wells and rewritten for each one; the header written later uses
-                // the values left by the last well.
+                // Shared by all wells and filled from well 1 for each one, so every well's columns
+                // are placed in the order of the header written later.
                 object[] signalNames = new object[colCount];
                 for (int i = 1; i <= wellsCount; i++)
                 {
                     int j = 0;
                     signalNames[j] = _sweep;
-                    foreach (SignalSweepModeMeasurement signalSweepModeMeasurement in measurementsTable[i][1])
+                    foreach (SignalSweepModeMeasurement signalSweepModeMeasurement in measurementsTable[1][1])
                     {
                         signalNames[++j] = signalSweepModeMeasurement.SignalName;
                     }
@@ -299,7 +299,7 @@ namespace Melletor.IO.Serialization
 
                         foreach (SignalSweepModeMeasurement oo in measurementsTable[i][sweepIndex])
                         {
-                            // Gives -1 for a signal missing from sweep 1 of this well, and writing
+                            // Gives -1 for a signal missing from sweep 1 of well 1, and writing
                             // at -1 throws.
                             int columnIndex = Array.IndexOf(signalNames, oo.SignalName);
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 
 using Melletor.IO.DTO;
@@ -43,12 +44,12 @@ namespace Melletor.IO.Serialization
                             // Time is relative within a sweep, so adding the sweep start gives the
                             // absolute time. Each row begins on a new line, so no line break
                             // follows the header line.
-                            w.Write(t[i] + st[f]);
+                            w.Write((t[i] + st[f]).ToString(CultureInfo.InvariantCulture));
 
                             for (int j = 0; j < projectDto.NumberOfSignalsInSweep; j++)
                             {
                                 int index = offsetStart + j * projectDto.NumberOfSamplesInSweep + i;
-                                w.Write("," + projectDto.SignalValues[index].ToString());
+                                w.Write("," + projectDto.SignalValues[index].ToString(CultureInfo.InvariantCulture));
                             }
                         }
                     }

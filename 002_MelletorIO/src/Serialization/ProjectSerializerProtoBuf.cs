@@ -51,6 +51,12 @@ namespace Melletor.IO.Serialization
 					// message.
 					throw new Exception("Project loading aborted.");
 				}
+				catch (ProtoException)
+				{
+					// Not this format (a text project that starts with a space or line break, for
+					// one): null hands it on to the JSON reader.
+					return null;
+				}
 				catch (Exception e)
 				{
 					throw new Exception("File read error: " + e.Message);
