@@ -38,9 +38,10 @@ public class FrameSearcher : IFrameSearcher
     /// <returns></returns>
     public PositionFrame GetPosition(List<byte> internalMemoryBuffer, int startIndexSearch)
     {
-        // Check if there are enough bytes left to hold the start pattern
+        // Check if there are enough bytes left to hold the start pattern; a buffer shorter than the
+        // pattern restarts the search at 0.
         if (startIndexSearch > internalMemoryBuffer.Count - startPattern.Length)
-            return (new PositionFrame(needMoreBytes: true, startIndexSearch: internalMemoryBuffer.Count - startPattern.Length));
+            return (new PositionFrame(needMoreBytes: true, startIndexSearch: System.Math.Max(0, internalMemoryBuffer.Count - startPattern.Length)));
 
         // Find the current position of the start robust sequence.
         int currentPositionStartRobustSequence = FindPattern(internalMemoryBuffer, startPattern, startIndexSearch);

@@ -403,14 +403,16 @@ namespace Melletor
 			if (colGroup.Items.Count > 0)
 			{
 				_isInternalRefreshOperation = true;
-				// All rows but the last change while the flag suppresses OnChecked. The last
-				// change then triggers a single recalculation over the final state. Reordering
-				// this loop would recalculate once per row or not at all.
+				// All rows but the last change while the flag suppresses OnChecked, and the last
+				// is turned the other way, so its change then always triggers a single
+				// recalculation over the final state. Reordering this loop would recalculate once
+				// per row or not at all.
 				for (int i = 0; i < colGroup.Items.Count - 1; i++)
 				{
 					var ev = colGroup.Items[i] as EventModeResult;
 					ev.IsIncludedInAggregateResults = chc.IsChecked.HasValue && chc.IsChecked.Value;
 				}
+				(colGroup.Items[colGroup.Items.Count - 1] as EventModeResult).IsIncludedInAggregateResults = !(chc.IsChecked.HasValue && chc.IsChecked.Value);
 				_isInternalRefreshOperation = false;
 
 				var lastEev = colGroup.Items[colGroup.Items.Count - 1] as EventModeResult;

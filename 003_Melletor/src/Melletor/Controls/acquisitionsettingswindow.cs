@@ -185,12 +185,12 @@ namespace Melletor.Controls
             });
 
             // Sweep length is in ms, so dividing by 1000 gives samples. For example, 1000 Hz * 500
-            // ms * 10 sweeps / 1000 = 5000. The product is formed in int before the division, so
-            // it must stay below int.MaxValue, and each string must parse as an integer or this
-            // throws FormatException.
+            // ms * 10 sweeps / 1000 = 5000. The product is formed in long before the division, so
+            // long runs do not overflow, and each string must parse as an integer or this throws
+            // FormatException.
             panelParameters.Children.Add(new TextBlock()
             {
-                Text = $"Number Of Timepoints: {int.Parse(_settings.AcqSamplingRate) * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000}"
+                Text = $"Number Of Timepoints: {(long)int.Parse(_settings.AcqSamplingRate) * int.Parse(_settings.AcqDefaultSweepLength) * int.Parse(_settings.AcqDefaultSweepNum) / 1000}"
             });
 
             panelParameters.Children.Add(new TextBlock()

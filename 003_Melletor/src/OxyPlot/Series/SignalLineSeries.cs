@@ -51,7 +51,7 @@ public class MelletorLineSeries : LineSeries
             if (LineSeriesHelper.SignalsToShow.Contains<object>(Tag))
             {
                 // Each series removes its own tag once; when the list is empty, every expected
-                // series has drawn and the pending flag is cleared.
+                // series has drawn and the pending flags are cleared.
                 LineSeriesHelper.SignalsToShow.Remove((string)Tag);
             }
 
@@ -61,7 +61,7 @@ public class MelletorLineSeries : LineSeries
                 {
                     LineSeriesHelper.IsWindowSizeChanged = false;
                 }
-                else if (LineSeriesHelper.IsDataLoading)
+                if (LineSeriesHelper.IsDataLoading)
                 {
                     LineSeriesHelper.IsDataLoading = false;
                 }
@@ -164,8 +164,10 @@ public class MelletorLineSeries : LineSeries
 
                     SignalPoint sp = ProjectHelper.GetLastSignalPoint(SignalName, i, OverlappedIndex);
                     // Adds the last point of each sweep so the trace reaches the sweep end even
-                    // when the skip step passes over it.
-                    _actualPoints.Add(ConvertSignalPoint(sp, ProjectHelper.SweepStartTimes[i]));
+                    // when the skip step passes over it; a sweep cut by the window end is left to
+                    // the point past the window below.
+                    if (s > ProjectHelper.SweepEndTimesIndex[i])
+                        _actualPoints.Add(ConvertSignalPoint(sp, ProjectHelper.SweepStartTimes[i]));
 
                     if(s >= endIndex)
                     {
@@ -200,10 +202,14 @@ public class MelletorLineSeries : LineSeries
         }
 
         x2 = endIndex + 1;
-        // Adds the first point past the window so the line runs to the right edge.
-        if (x2 <= ProjectHelper.GetSignalPointsCount(SweepNumber) - 1)
+        // Adds the first point past the window so the line runs to the right edge; in Sweep mode
+        // x2 counts within the series' sweep, and nothing is added when no point was drawn.
+        if (_actualPoints.Count > 0 && x2 <= ProjectHelper.GetSignalPointsCount(SweepNumber) - 1)
         {
-            AddPointInContinuousMode(-1, x2);
+            if (ViewMode == DataViewMode.Sweep)
+                _actualPoints.Add(ConvertSignalPoint(ProjectHelper.GetSignalPoint(SignalName, SweepNumber - 1, x2, OverlappedIndex), 0));
+            else
+                AddPointInContinuousMode(-1, x2);
         }
 
      
