@@ -241,13 +241,14 @@ namespace Melletor.Controls
             intensityConstA.Text = Properties.Settings.Default.AcqConstAChannelIntensity;
             intensityConstB.Text = Properties.Settings.Default.AcqConstBChannelIntensity;
 
-            // An input range saved that no combo item matches leaves the selection empty. This is
-            // only logged; it is not replaced by a default.
+            // An input range saved that no combo item matches is logged and replaced by the
+            // settings' default of 10 V, so the selection is never empty.
             inputRange.SelectedItem = inputRange.Items.OfType<ComboBoxItem>().Where(cbitem => (double)cbitem.Content == Properties.Settings.Default.AcqInputRange).FirstOrDefault();
             if (inputRange.SelectedItem == null)
             {
                 var wrongValueEx = new Exception("Fatal Error. Input range combo item is invalid.");
                 SignalLogger.WriteLog(wrongValueEx, LogLevel.Error);
+                inputRange.SelectedItem = inputRange.Items.OfType<ComboBoxItem>().First(cbitem => (double)cbitem.Content == 10d);
             }
             extendFirstPulse.IsChecked = Properties.Settings.Default.AcqExtendFirstPulse;
 
@@ -295,11 +296,11 @@ namespace Melletor.Controls
                 // Mode 2 is only offered in Sweep mode, so in Event mode it falls back to mode 0.
                 if ((_multiplexMode == 0) || ((_multiplexMode == 2) && (Constants.CurrentApplicationMode == ApplicationMode.Event)))
                 {
-                    if ((_chanAInd == 1) && (_chanBInd == 2))
+                    if ((_chanAInd == _deviceExcitationChannels.Count - 2) && (_chanBInd == _deviceExcitationChannels.Count - 1))
                     {
                         indexConst.SelectedIndex = 0; // Interleaved A->B
                     }
-                    else if ((_chanAInd == 2) && (_chanBInd == 1))
+                    else if ((_chanAInd == _deviceExcitationChannels.Count - 1) && (_chanBInd == _deviceExcitationChannels.Count - 2))
                     {
                         indexConst.SelectedIndex = 1; // Interleaved B->A
                     }
@@ -366,8 +367,8 @@ namespace Melletor.Controls
 
         /// <summary>
         /// This maps each position in indexConst to a multiplex mode and to the channel indices
-        /// used for A and B. Positions 0 and 1 are interleaved in opposite orders. Positions 2 and
-        /// 3 set modes 1 and 2.
+        /// used for A and B, which are the last two channels that the combo lists. Positions 0
+        /// and 1 are interleaved in opposite orders. Positions 2 and 3 set modes 1 and 2.
         /// </summary>
         private void IndexConst_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -375,23 +376,23 @@ namespace Melletor.Controls
             {
                 case 0:
                     _multiplexMode = 0;
-                    _chanAInd = 1;
-                    _chanBInd = 2;
+                    _chanAInd = _deviceExcitationChannels.Count - 2;
+                    _chanBInd = _deviceExcitationChannels.Count - 1;
                     break;
                 case 1:
                     _multiplexMode = 0;
-                    _chanAInd = 2;
-                    _chanBInd = 1;
+                    _chanAInd = _deviceExcitationChannels.Count - 1;
+                    _chanBInd = _deviceExcitationChannels.Count - 2;
                     break;
                 case 2:
                     _multiplexMode = 1;
-                    _chanAInd = 2;
-                    _chanBInd = 1;
+                    _chanAInd = _deviceExcitationChannels.Count - 1;
+                    _chanBInd = _deviceExcitationChannels.Count - 2;
                     break;
                 case 3:
                     _multiplexMode = 2;
-                    _chanAInd = 2;
-                    _chanBInd = 1;
+                    _chanAInd = _deviceExcitationChannels.Count - 1;
+                    _chanBInd = _deviceExcitationChannels.Count - 2;
                     break;
             }
 
@@ -569,8 +570,8 @@ namespace Melletor.Controls
 
                 // int.Parse is used here without a fallback. This relies on the validation in
                 // InputTextChanged having succeeded, because that is the only path that enables
-                // runBtn. The second-pulse fields are parsed even when the second pulse is off, so
-                // they must still hold integers.
+                // runBtn. With the second pulse off its fields are not validated, so they are
+                // parsed only when they hold whole numbers, and are 0 otherwise.
                 RunButtonClicked(this, new Domain.AcquisitionEventArgs(
                     int.Parse(sweepNum.Text), 
                     int.Parse(sweepLength.Text), 
@@ -585,8 +586,8 @@ namespace Melletor.Controls
                     int.Parse(firstPulseDuration.Text), 
                     Constants.PulseAmplitudeV, 
                     secondPulseEnabled.IsChecked.GetValueOrDefault(), 
-                    int.Parse(secondPulseStart.Text), 
-                    int.Parse(secondPulseDuration.Text), 
+                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0, 
+                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0, 
                     Constants.PulseAmplitudeV, 
                     int.Parse(dOffset.Text), 
                     int.Parse(intensityMod.Text), 
@@ -624,7 +625,7 @@ namespace Melletor.Controls
         {
             int sweepNumVal = 0;
             int sweepLengthVal = 0;
-            double pulseStartVal = 0;
+            int pulseStartVal = 0;
             int pulseDurationVal = 0;
             Brush errColor = Brushes.Red;
             Brush txtErrColor = Brushes.Red;
@@ -702,13 +703,12 @@ namespace Melletor.Controls
                 return;
             }
 
-            // The first pulse start is accepted as a decimal here, while the run later parses it
-            // with int.Parse.
-            var acqFirstPulseStartOk = double.TryParse(firstPulseStart.Text, out pulseStartVal);
+            // The first pulse start has to be a whole number, as the run parses it with int.Parse.
+            var acqFirstPulseStartOk = int.TryParse(firstPulseStart.Text, out pulseStartVal);
             acqConfigOk &= acqFirstPulseStartOk;
             if (!acqFirstPulseStartOk)
             {
-                infoBlock.Text = "Start time of the first pulse has to be a number.";
+                infoBlock.Text = "Start time of the first pulse has to be a whole number.";
                 firstPulseStart.Background = errColor;
                 infoBlock.Foreground = txtErrColor;
                 runBtn.IsEnabled = false;
@@ -895,7 +895,7 @@ namespace Melletor.Controls
 
             // Samples per sweep is length in ms × rate in Hz / 1000, using integer division. For
             // example, 1000 ms at 10000 Hz gives 10000 samples. The total time ignores delays.
-            infoBlock.Text = $"Number of samples per sweep: {int.Parse(sweepLength.Text) * int.Parse(samplingRate.Text)/1000}, Total acquisition time: {sweepLengthVal * sweepNumVal} ms";
+            infoBlock.Text = $"Number of samples per sweep: {(long)int.Parse(sweepLength.Text) * int.Parse(samplingRate.Text)/1000}, Total acquisition time: {(long)sweepLengthVal * sweepNumVal} ms";
 
             Properties.Settings.Default.AcqDefaultSweepLength = sweepLength.Text;
             Properties.Settings.Default.AcqDefaultSweepNum = sweepNum.Text;
@@ -971,8 +971,8 @@ namespace Melletor.Controls
                         int.Parse(firstPulseDuration.Text),
                         Constants.PulseAmplitudeV,
                         secondPulseEnabled.IsChecked.GetValueOrDefault(),
-                        int.Parse(secondPulseStart.Text),
-                        int.Parse(secondPulseDuration.Text),
+                        secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0,
+                        secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0,
                         Constants.PulseAmplitudeV,
                         int.Parse(dOffset.Text),
                         int.Parse(intensityMod.Text),
@@ -1002,7 +1002,7 @@ namespace Melletor.Controls
             var dialog = new OpenFileDialog() { DefaultExt = ".acqp", Filter = "Melletor Acquisition Profile Files (*.acqp)|*.acqp", Multiselect = false };
             if (dialog.ShowDialog().GetValueOrDefault())
             {
-                using (FileStream fs = new FileStream(dialog.FileName, FileMode.Open))
+                using (FileStream fs = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read))
                 {
                     try
                     {
@@ -1014,9 +1014,14 @@ namespace Melletor.Controls
                         sweepNum.Text = Constants.CurrentApplicationMode == ApplicationMode.Sweep ? acqProtocol.NumberOfSweeps.ToString() : "1";
                         sweepLength.Text = acqProtocol.SweepDurationMs.ToString();
                         // Single throws if no item or more than one item matches. The catch below
-                        // logs this, and fields set before the failure keep their new values.
+                        // logs and shows this, and fields set before the failure keep their new
+                        // values.
                         inputRange.SelectedItem = inputRange.Items.OfType<ComboBoxItem>().Where(cbi => (double)cbi.Content == acqProtocol.InputRange).Single();
                         
+                        // The plate size is applied before the quadrant and the wells. If it differs
+                        // from the current size, the plate is rebuilt, so the wells are then looked
+                        // up on the new plate.
+                        numberOfWells.SelectedItem = numberOfWells.Items.OfType<ComboBoxItem>().Where(cbi => (int)cbi.Content == acqProtocol.NumberOfWells).Single();
                         quadrant.SelectedItem = quadrant.Items.OfType<ComboBoxItem>().Where(cbi => cbi.Content.ToString() == acqProtocol.ActiveQuadrant).Single();
                         // Delete all previously selected wells, the quadrant's own included
                         wellPlateControl.WellPlate.SelectedWells.Clear();
@@ -1043,10 +1048,6 @@ namespace Melletor.Controls
                         delayStart.Text = acqProtocol.DelayStart.ToString();
 
                         secondPulseEnabled.IsChecked = acqProtocol.SecondPulseEnabled;
-                        // The plate size is applied after the wells. If it differs from the
-                        // current size, the plate is rebuilt and the restored selection is
-                        // replaced by a full-quadrant selection.
-                        numberOfWells.SelectedItem = numberOfWells.Items.OfType<ComboBoxItem>().Where(cbi => (int)cbi.Content == acqProtocol.NumberOfWells).Single();
 
                         metadataLocation.Text = acqProtocol.MetadataFileName;
                         comment.Text = acqProtocol.Comment;
@@ -1056,6 +1057,7 @@ namespace Melletor.Controls
                     catch (Exception ex)
                     {
                         SignalLogger.WriteLog(ex, LogLevel.Error);
+                        MessageBox.Show(ex.Message, "The protocol could not be loaded fully", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }
