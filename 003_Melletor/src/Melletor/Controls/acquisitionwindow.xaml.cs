@@ -944,53 +944,54 @@ namespace Melletor.Controls
             // This check relies on FileName staying empty when the dialog is cancelled.
             if (dialog.FileName != "")
             {
-                // FileMode.Create replaces an existing file.
+                // Wells are stored by channel number in row and column order. Loading selects
+                // every well with a matching channel, so the number of wells must not change
+                // between save and load.
+                var selectedWells = wellPlateControl.WellPlate.SelectedWells
+                    .GroupBy(well => well.RowNumber)
+                    .Select(group => new { RowNum = group.Key, Wells = group.OrderBy(well => well.ColumnNumber) })
+                    .OrderBy(group => group.Wells.First().RowNumber)
+                    .SelectMany(group => group.Wells.Select(well => well.Channel))
+                    .ToArray();
+
+                var acqProtocol = new AcquisitionProtocol(
+                    int.Parse(sweepNum.Text),
+                    int.Parse(sweepLength.Text),
+                    int.Parse(samplingRate.Text),
+                    (double)(inputRange.SelectedItem as ComboBoxItem).Content,
+                    int.Parse(delayStart.Text),
+                    delayBetweenQuadrants.IsChecked.Value,
+                    selectedWells,
+                    DataAcquisitionLibrary.AcquisitionDevice.IsDemoMode,
+                    extendFirstPulse.IsChecked.Value,
+                    int.Parse(firstPulseStart.Text),
+                    int.Parse(firstPulseDuration.Text),
+                    Constants.PulseAmplitudeV,
+                    secondPulseEnabled.IsChecked.GetValueOrDefault(),
+                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0,
+                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0,
+                    Constants.PulseAmplitudeV,
+                    int.Parse(dOffset.Text),
+                    int.Parse(intensityMod.Text),
+                    int.Parse(intensityConstA.Text),
+                    int.Parse(intensityConstB.Text),
+                    indexMod.SelectedIndex,
+                    _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantAChannel),
+                    _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantBChannel),
+                    int.Parse(Properties.Settings.Default.AcqDecimationFactor),
+                    Constants.CurrentApplicationMode == ApplicationMode.Event,
+                    false,
+                    false,
+                    (int)(numberOfWells.SelectedItem as ComboBoxItem).Content,
+                    (quadrant.SelectedItem as ComboBoxItem).Content.ToString(),
+                    comment.Text,
+                    metadataLocation.Text,
+                    indexConst.SelectedIndex);
+
+                // FileMode.Create replaces an existing file. It is opened only once the protocol is
+                // built, so a field that does not parse leaves an existing file as it was.
                 using (var fs = new FileStream(dialog.FileName, FileMode.Create))
                 {
-                    // Wells are stored by channel number in row and column order. Loading selects
-                    // every well with a matching channel, so the number of wells must not change
-                    // between save and load.
-                    var selectedWells = wellPlateControl.WellPlate.SelectedWells
-                        .GroupBy(well => well.RowNumber)
-                        .Select(group => new { RowNum = group.Key, Wells = group.OrderBy(well => well.ColumnNumber) })
-                        .OrderBy(group => group.Wells.First().RowNumber)
-                        .SelectMany(group => group.Wells.Select(well => well.Channel))
-                        .ToArray();
-
-                    var acqProtocol = new AcquisitionProtocol(
-                        int.Parse(sweepNum.Text),
-                        int.Parse(sweepLength.Text),
-                        int.Parse(samplingRate.Text),
-                        (double)(inputRange.SelectedItem as ComboBoxItem).Content,
-                        int.Parse(delayStart.Text),
-                        delayBetweenQuadrants.IsChecked.Value,
-                        selectedWells,
-                        DataAcquisitionLibrary.AcquisitionDevice.IsDemoMode,
-                        extendFirstPulse.IsChecked.Value,
-                        int.Parse(firstPulseStart.Text),
-                        int.Parse(firstPulseDuration.Text),
-                        Constants.PulseAmplitudeV,
-                        secondPulseEnabled.IsChecked.GetValueOrDefault(),
-                        secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0,
-                        secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0,
-                        Constants.PulseAmplitudeV,
-                        int.Parse(dOffset.Text),
-                        int.Parse(intensityMod.Text),
-                        int.Parse(intensityConstA.Text),
-                        int.Parse(intensityConstB.Text),
-                        indexMod.SelectedIndex,
-                        _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantAChannel),
-                        _deviceExcitationChannels.IndexOf(Properties.Settings.Default.AcqConstantBChannel),
-                        int.Parse(Properties.Settings.Default.AcqDecimationFactor),
-                        Constants.CurrentApplicationMode == ApplicationMode.Event,
-                        false,
-                        false,
-                        (int)(numberOfWells.SelectedItem as ComboBoxItem).Content,
-                        (quadrant.SelectedItem as ComboBoxItem).Content.ToString(),
-                        comment.Text,
-                        metadataLocation.Text,
-                        indexConst.SelectedIndex);
-
                     var serializer = new DataContractJsonSerializer(typeof(AcquisitionProtocol));
                     serializer.WriteObject(fs, acqProtocol);
                 }
