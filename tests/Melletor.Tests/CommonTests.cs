@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Dynamic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
@@ -91,6 +95,9 @@ namespace Melletor.Tests
 			Assert.Equal(2.005, a02[1], 9);
 			Assert.Equal(2.01, a02[2], 9);
 			Assert.Same(p.GetSweepByNumber(0).GetSignalByName("Exc").GetVoltagePoints(), p.GetSweepByNumber(0).GetSignalByName("Exc").GetFilteredData().Voltage);
+			// The chart's extent points; with no plate in use the raw values are taken.
+			var raw = p.GetSweepByNumber(0).GetSignalByName("A02");
+			Assert.Equal((2.0, 2.39), (raw.GetMinTimePoint().Voltage, Math.Round(raw.GetMaxVoltagePoint().Voltage, 9)));
 
 			// Continuous view: sweep 2 is warmed up with the last samples of sweep 1.
 			var sig = p.GetSweepByNumber(1).GetSignalByName("A02");
@@ -116,23 +123,29 @@ namespace Melletor.Tests
 		public void ArtifactRemoval_WorksAtTenKilohertz()
 		{
 			// 0.1 ms sampling: the subtraction signal is built by stepping a floating-point time.
-			foreach (var n in new[] { 1000, 3000, 5000, 10000 })
+			// At 655 samples the last stimulus ends 4 samples before the end; 150-sample stimuli
+			// outlast the stabilization window. A02 has no artifact to take out.
+			foreach (var (n, width) in new[] { (1000, 50), (3000, 50), (5000, 50), (10000, 50), (655, 50), (1000, 150) })
 			{
 				var p = new Project { SamplingPeriod = 0.1, NumberOfSamplesInSweep = n };
 				var sweep = new Sweep();
 				var exc = new Signal { Name = Constants.ExcSignalName };
 				var sig = new Signal { Name = "A01" };
+				var flat = new Signal { Name = "A02" };
 				for (var k = 0; k < n; k++)
 				{
-					exc.AddSignalPoint(k % 500 >= 100 && k % 500 < 150 ? 5 : 0);
-					sig.AddSignalPoint(1.0 + (k % 500 > 100 && k % 500 <= 150 ? 0.5 : 0));
+					exc.AddSignalPoint(k % 500 >= 100 && k % 500 < 100 + width ? 5 : 0);
+					sig.AddSignalPoint(1.0 + (k % 500 > 100 && k % 500 <= 100 + width ? 0.5 : 0));
+					flat.AddSignalPoint(2.0);
 				}
 				sweep.AddSignal(exc);
 				sweep.AddSignal(sig);
+				sweep.AddSignal(flat);
 				p.AddSweep(sweep);
 				p.AddSweepStartTime(0);
 				Make.Filter(p, 1, removeArtifacts: true);
 				Assert.All(sig.GetFilteredData().Voltage, v => Assert.Equal(1.0, v, 6));
+				Assert.All(flat.GetFilteredData().Voltage, v => Assert.Equal(2.0, v, 6));
 			}
 		}
 
@@ -250,6 +263,48 @@ namespace Melletor.Tests
 			var byTime = ProjectHelper.GetSignalPoint("A02", -1, 101.0, null);
 			Assert.Equal((101.0, 3.02), (byTime.Time, Math.Round(byTime.Voltage, 9)));
 			Assert.Null(ProjectHelper.GetSignalPoint("A02", -1, 50.0, null));
+		}
+
+		[Fact]
+		public void TemperatureController_SetpointUnderACommaCultureAndAControllerThatDoesNotAnswer()
+		{
+			var root = AppContext.BaseDirectory;
+			while (!File.Exists(Path.Combine(root, "Melletor.sln")))
+				root = Path.GetDirectoryName(root);
+			var socats = new List<(Process, string)>();
+			string Pty(string command)
+			{
+				var port = Path.Combine(Path.GetTempPath(), $"melletor-tc-{Guid.NewGuid():N}");
+				socats.Add((Process.Start("socat", $"PTY,link={port},raw,echo=0 \"EXEC:{command}\""), port));
+				for (var i = 0; i < 100 && !File.Exists(port); i++)
+					Thread.Sleep(20);
+				return port;
+			}
+			var culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				using (var tc = new TemperatureController(Pty("python3 " + Path.Combine(root, "stubs", "TemperatureController", "temperature_controller.py"))))
+				{
+					tc.SetTemperatureSetpoint(30.5);
+					Assert.Equal(30.5, tc.GetTemperatureSetpoint());
+				}
+
+				// A controller that is switched off: every read times out, and the next one can
+				// open the port again.
+				using var off = new TemperatureController(Pty("sleep 30"));
+				foreach (var read in new Action[] { () => off.GetTemperature(), () => off.GetTemperatureSetpoint(), () => off.GetEnable(), () => off.GetTemperature() })
+					Assert.Throws<TimeoutException>(read);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+				foreach (var (socat, port) in socats)
+				{
+					socat.Kill(true);
+					File.Delete(port);
+				}
+			}
 		}
 
 		[Fact]

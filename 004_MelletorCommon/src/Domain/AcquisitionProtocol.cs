@@ -210,6 +210,7 @@ namespace Melletor.Common.Domain
                 if (this._sweepDurationsMsExc2 == null)
                 {
                     this._sweepDurationsMsExc2 = new double[this.NumberOfSweeps];
+                    this._sweepDurationsMsExc2[0] = this.SweepDurationMs;
                     for (int index = 1; index < this._sweepDurationsMsExc2.Count(); ++index)
                         this._sweepDurationsMsExc2[index] = this._sweepDurationsMsExc2[index - 1] + delayBetweenQuadrants;
                 }

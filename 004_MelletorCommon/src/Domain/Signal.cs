@@ -133,29 +133,28 @@ public class Signal
     {
         var wellDef = ProjectHelper.GetSignalWellInfo(this.Name);
         var minTimePoint = _signalPoints.GetMinTimePoint();
-        // Unlike GetSignalPoint, there is no null check on the well definition, so a signal
-        // without well info throws here.
-        return new SignalPoint(minTimePoint.Time, (minTimePoint.Voltage - wellDef.Offset) * wellDef.Gain);
+        // As in GetSignalPoint, a signal without well info keeps its raw value.
+        return wellDef == null ? minTimePoint : new SignalPoint(minTimePoint.Time, (minTimePoint.Voltage - wellDef.Offset) * wellDef.Gain);
     }
 
     public SignalPoint GetMaxTimePoint()
     {
         var wellDef = ProjectHelper.GetSignalWellInfo(this.Name);
         var maxTimePoint = _signalPoints.GetMaxTimePoint();
-        return new SignalPoint(maxTimePoint.Time, (maxTimePoint.Voltage - wellDef.Offset) * wellDef.Gain);
+        return wellDef == null ? maxTimePoint : new SignalPoint(maxTimePoint.Time, (maxTimePoint.Voltage - wellDef.Offset) * wellDef.Gain);
     }
 
     public SignalPoint GetMinVoltagePoint()
     {
         var wellDef = ProjectHelper.GetSignalWellInfo(this.Name);
         var minVoltagePoint = _signalPoints.GetMinVoltagePoint();
-        return new SignalPoint(minVoltagePoint.Time, (minVoltagePoint.Voltage - wellDef.Offset) * wellDef.Gain);
+        return wellDef == null ? minVoltagePoint : new SignalPoint(minVoltagePoint.Time, (minVoltagePoint.Voltage - wellDef.Offset) * wellDef.Gain);
     }
 
     public SignalPoint GetMaxVoltagePoint()
     {
         var wellDef = ProjectHelper.GetSignalWellInfo(this.Name);
         var maxVoltagePoint = _signalPoints.GetMaxVoltagePoint();
-        return new SignalPoint(maxVoltagePoint.Time, (maxVoltagePoint.Voltage - wellDef.Offset) * wellDef.Gain);
+        return wellDef == null ? maxVoltagePoint : new SignalPoint(maxVoltagePoint.Time, (maxVoltagePoint.Voltage - wellDef.Offset) * wellDef.Gain);
     }
 }

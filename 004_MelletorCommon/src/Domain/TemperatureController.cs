@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using log4net;
 
@@ -39,14 +40,19 @@ namespace Melletor.Common.Domain
             // Every call opens and closes the port itself, so the port is not held between calls;
             // a second instance calling while the port is open will fail in Open.
             _serialPort.Open();
+            try
+            {
+                _serialPort.WriteLine("*G110");
 
-            _serialPort.WriteLine("*G110");
-
-            // An unparseable reply keeps the last good value, so the caller gets a stale reading
-            // with no error; a timeout instead throws and skips Close.
-            if (double.TryParse(_serialPort.ReadLine(), out var temperature))
-                _currentTemperature = temperature;
-            _serialPort.Close();
+                // An unparseable reply keeps the last good value, so the caller gets a stale reading
+                // with no error; a timeout instead throws, after the port is closed.
+                if (double.TryParse(_serialPort.ReadLine(), NumberStyles.Float, CultureInfo.InvariantCulture, out var temperature))
+                    _currentTemperature = temperature;
+            }
+            finally
+            {
+                _serialPort.Close();
+            }
 
             return _currentTemperature;
         }
@@ -58,10 +64,16 @@ namespace Melletor.Common.Domain
         public void SetTemperatureSetpoint(double temp)
         {
             _serialPort.Open();
-            // The setpoint is sent with at most one decimal, e.g. 37.25 becomes "37.3" and 37.0
-            // becomes "37"; the text uses the current culture's decimal separator.
-            _serialPort.WriteLine(string.Format("*W400 {0:0.#}", temp));
-            _serialPort.Close();
+            try
+            {
+                // The setpoint is sent with at most one decimal, e.g. 37.25 becomes "37.3" and 37.0
+                // becomes "37"; the decimal separator is always a point, whatever the culture.
+                _serialPort.WriteLine(string.Format(CultureInfo.InvariantCulture, "*W400 {0:0.#}", temp));
+            }
+            finally
+            {
+                _serialPort.Close();
+            }
         }
 
         /// <summary>
@@ -71,10 +83,16 @@ namespace Melletor.Common.Domain
         public double GetTemperatureSetpoint()
         {
             _serialPort.Open();
-            _serialPort.WriteLine("*R400");
-            if (double.TryParse(_serialPort.ReadLine(), out var setpoint))
-                _currentSetpoint = setpoint;
-            _serialPort.Close();
+            try
+            {
+                _serialPort.WriteLine("*R400");
+                if (double.TryParse(_serialPort.ReadLine(), NumberStyles.Float, CultureInfo.InvariantCulture, out var setpoint))
+                    _currentSetpoint = setpoint;
+            }
+            finally
+            {
+                _serialPort.Close();
+            }
 
             return _currentSetpoint;
         }
@@ -86,18 +104,24 @@ namespace Melletor.Common.Domain
         public void SetEnable(bool enable)
         {
             _serialPort.Open();
-            if (enable)
+            try
             {
-                // 6 is the status code that GetEnable reads back as running; any other value
-                // counts as stopped.
-                _serialPort.WriteLine("*WF23 6");
-            }
-            else
-            {
-                _serialPort.WriteLine("*WF23 1");
+                if (enable)
+                {
+                    // 6 is the status code that GetEnable reads back as running; any other value
+                    // counts as stopped.
+                    _serialPort.WriteLine("*WF23 6");
+                }
+                else
+                {
+                    _serialPort.WriteLine("*WF23 1");
                 
+                }
             }
-            _serialPort.Close();
+            finally
+            {
+                _serialPort.Close();
+            }
         }
 
         /// <summary>
@@ -106,12 +130,18 @@ namespace Melletor.Common.Domain
         public bool GetEnable()
         {
             _serialPort.Open();
-            _serialPort.WriteLine("*RF23");
+            try
             {
-                if (int.TryParse(_serialPort.ReadLine(), out var result))
-                    _running = result == 6;
+                _serialPort.WriteLine("*RF23");
+                {
+                    if (int.TryParse(_serialPort.ReadLine(), out var result))
+                        _running = result == 6;
+                }
             }
-            _serialPort.Close();
+            finally
+            {
+                _serialPort.Close();
+            }
 
             return _running;
         }

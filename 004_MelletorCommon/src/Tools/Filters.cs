@@ -182,8 +182,8 @@ namespace Melletor.Common.Tools
 			var average = 0.0;
 			var medianLength = 5;
 			var startPeakLength = 10;
-			// Positions below 5 are moved to 5 so the five preceding samples exist; the position
-			// must be at least 10 below the end of the signal.
+			// Positions below 5 are moved to 5 so the five preceding samples exist; near the end
+			// of the signal only the samples that exist are looked at.
 			if (position < medianLength)
 			{
 				position = medianLength;
@@ -195,7 +195,7 @@ namespace Melletor.Common.Tools
 			}
 
 			average /= medianLength;
-			for (var i = 0; i < startPeakLength; ++i)
+			for (var i = 0; i < startPeakLength && position + i < newSignal.Count; ++i)
 			{
 				if (Math.Abs(newSignal[position + i] - average) < average * 0.03)
 				{
@@ -271,9 +271,9 @@ namespace Melletor.Common.Tools
 			}
 
 			startPeakAverage = (startAverage * numOfMedianValues + startPeakAverage) / (numOfMedianValues + startPeakLength);
-			// If the band is never left, amplitudeLength stays 0 and this divides by zero, giving
-			// NaN.
-			amplitudeTotalPosOrig /= amplitudeLength;
+			// If the band is never left, amplitudeLength stays 0: there is no step, and the
+			// amplitude is 0.
+			amplitudeTotalPosOrig = amplitudeLength > 0 ? amplitudeTotalPosOrig / amplitudeLength : startPeakAverage;
 
 			var valuesUntilStabilization = 0;
 			for (var i = 0; i <= 20; ++i)
