@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -109,10 +110,15 @@ namespace Melletor.Tests
             var port = Path.Combine(Path.GetTempPath(), $"melletor-tc-{Guid.NewGuid():N}");
             var script = Path.Combine(root, "stubs", "TemperatureController", "temperature_controller.py");
             using var socat = Process.Start("socat", $"PTY,link={port},raw,echo=0 \"EXEC:python3 {script}\"");
+            // A controller that is switched off: nothing answers on this port.
+            using var silent = Process.Start("socat", $"PTY,link={port}-off,raw,echo=0 \"EXEC:sleep 30\"");
+            var culture = CultureInfo.CurrentCulture;
             try
             {
-                for (var i = 0; i < 100 && !File.Exists(port); i++)
+                for (var i = 0; i < 100 && !(File.Exists(port) && File.Exists(port + "-off")); i++)
                     Thread.Sleep(20);
+                // Replies and the setpoint keep a decimal point under a decimal-comma culture.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
                 using var tc = new TemperatureController(port);
                 Assert.Equal(22, tc.GetTemperature(), 1);
@@ -124,11 +130,19 @@ namespace Melletor.Tests
                 Assert.True(tc.GetEnable());
                 tc.SetEnable(false);
                 Assert.False(tc.GetEnable());
+
+                // Every read times out, and each one leaves the port closed for the next.
+                using var off = new TemperatureController(port + "-off");
+                foreach (var read in new Action[] { () => off.GetTemperature(), () => off.GetTemperatureSetpoint(), () => off.GetEnable(), () => off.GetTemperature() })
+                    Assert.Throws<TimeoutException>(read);
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 socat.Kill(true);
+                silent.Kill(true);
                 File.Delete(port);
+                File.Delete(port + "-off");
             }
         }
     }

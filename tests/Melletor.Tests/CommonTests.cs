@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Dynamic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using Melletor.Common;
 using Melletor.Common.Domain;
 using Melletor.Common.Infrastructure;
@@ -263,48 +259,6 @@ namespace Melletor.Tests
 			var byTime = ProjectHelper.GetSignalPoint("A02", -1, 101.0, null);
 			Assert.Equal((101.0, 3.02), (byTime.Time, Math.Round(byTime.Voltage, 9)));
 			Assert.Null(ProjectHelper.GetSignalPoint("A02", -1, 50.0, null));
-		}
-
-		[Fact]
-		public void TemperatureController_SetpointUnderACommaCultureAndAControllerThatDoesNotAnswer()
-		{
-			var root = AppContext.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "Melletor.sln")))
-				root = Path.GetDirectoryName(root);
-			var socats = new List<(Process, string)>();
-			string Pty(string command)
-			{
-				var port = Path.Combine(Path.GetTempPath(), $"melletor-tc-{Guid.NewGuid():N}");
-				socats.Add((Process.Start("socat", $"PTY,link={port},raw,echo=0 \"EXEC:{command}\""), port));
-				for (var i = 0; i < 100 && !File.Exists(port); i++)
-					Thread.Sleep(20);
-				return port;
-			}
-			var culture = CultureInfo.CurrentCulture;
-			try
-			{
-				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-				using (var tc = new TemperatureController(Pty("python3 " + Path.Combine(root, "stubs", "TemperatureController", "temperature_controller.py"))))
-				{
-					tc.SetTemperatureSetpoint(30.5);
-					Assert.Equal(30.5, tc.GetTemperatureSetpoint());
-				}
-
-				// A controller that is switched off: every read times out, and the next one can
-				// open the port again.
-				using var off = new TemperatureController(Pty("sleep 30"));
-				foreach (var read in new Action[] { () => off.GetTemperature(), () => off.GetTemperatureSetpoint(), () => off.GetEnable(), () => off.GetTemperature() })
-					Assert.Throws<TimeoutException>(read);
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-				foreach (var (socat, port) in socats)
-				{
-					socat.Kill(true);
-					File.Delete(port);
-				}
-			}
 		}
 
 		[Fact]
