@@ -38,7 +38,10 @@ def answer(line):
     if command == "*RF23":
         return str(status)
     if command == "*W400":
-        setpoint = float(value.replace(",", "."))
+        try:
+            setpoint = float(value)
+        except ValueError:
+            pass  # a value it can't read, such as "30,5", leaves the setpoint as it was
     elif command == "*WF23":
         status = int(value)
     return None

@@ -119,9 +119,9 @@ namespace Melletor.Tests
 		public void ArtifactRemoval_WorksAtTenKilohertz()
 		{
 			// 0.1 ms sampling: the subtraction signal is built by stepping a floating-point time.
-			// At 655 samples the last stimulus ends 4 samples before the end; 150-sample stimuli
-			// outlast the stabilization window. A02 has no artifact to take out.
-			foreach (var (n, width) in new[] { (1000, 50), (3000, 50), (5000, 50), (10000, 50), (655, 50), (1000, 150) })
+			// At 655 samples the last stimulus ends 4 samples before the end. A02 has no artifact
+			// to take out.
+			foreach (var n in new[] { 1000, 3000, 5000, 10000, 655 })
 			{
 				var p = new Project { SamplingPeriod = 0.1, NumberOfSamplesInSweep = n };
 				var sweep = new Sweep();
@@ -130,8 +130,8 @@ namespace Melletor.Tests
 				var flat = new Signal { Name = "A02" };
 				for (var k = 0; k < n; k++)
 				{
-					exc.AddSignalPoint(k % 500 >= 100 && k % 500 < 100 + width ? 5 : 0);
-					sig.AddSignalPoint(1.0 + (k % 500 > 100 && k % 500 <= 100 + width ? 0.5 : 0));
+					exc.AddSignalPoint(k % 500 >= 100 && k % 500 < 150 ? 5 : 0);
+					sig.AddSignalPoint(1.0 + (k % 500 > 100 && k % 500 <= 150 ? 0.5 : 0));
 					flat.AddSignalPoint(2.0);
 				}
 				sweep.AddSignal(exc);

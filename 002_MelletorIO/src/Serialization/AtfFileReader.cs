@@ -146,8 +146,8 @@ namespace Melletor.IO.Serialization
                         {
                             if (row > 0)
                             {
-                                // The step between samples must be the same in every file; the
-                                // first step seen becomes the reference. Each step is rounded to
+                                // The step between samples must be the same in every file; each
+                                // step is checked against the one before it. Each is rounded to
                                 // 0.001 ms, so one step may come out one unit apart (0.062 and
                                 // 0.063 for 62.5 us).
                                 var ts1 = ConvertSecToMs(val - time[row - 1]);

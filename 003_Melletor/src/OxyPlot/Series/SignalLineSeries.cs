@@ -166,7 +166,7 @@ public class MelletorLineSeries : LineSeries
                     // Adds the last point of each sweep so the trace reaches the sweep end even
                     // when the skip step passes over it; a sweep cut by the window end is left to
                     // the point past the window below.
-                    if (s > ProjectHelper.SweepEndTimesIndex[i])
+                    if (ProjectHelper.SweepEndTimesIndex[i] <= endIndex)
                         _actualPoints.Add(ConvertSignalPoint(sp, ProjectHelper.SweepStartTimes[i]));
 
                     if(s >= endIndex)
