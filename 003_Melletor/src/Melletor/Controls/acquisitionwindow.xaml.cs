@@ -570,8 +570,8 @@ namespace Melletor.Controls
 
                 // int.Parse is used here without a fallback. This relies on the validation in
                 // InputTextChanged having succeeded, because that is the only path that enables
-                // runBtn. With the second pulse off its fields are not validated, so they are
-                // parsed only when they hold whole numbers, and are 0 otherwise.
+                // runBtn; the second-pulse fields, not validated while it is off, go through
+                // SecondPulseValue.
                 RunButtonClicked(this, new Domain.AcquisitionEventArgs(
                     int.Parse(sweepNum.Text), 
                     int.Parse(sweepLength.Text), 
@@ -586,8 +586,8 @@ namespace Melletor.Controls
                     int.Parse(firstPulseDuration.Text), 
                     Constants.PulseAmplitudeV, 
                     secondPulseEnabled.IsChecked.GetValueOrDefault(), 
-                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0, 
-                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0, 
+                    SecondPulseValue(secondPulseStart), 
+                    SecondPulseValue(secondPulseDuration), 
                     Constants.PulseAmplitudeV, 
                     int.Parse(dOffset.Text), 
                     int.Parse(intensityMod.Text), 
@@ -615,6 +615,13 @@ namespace Melletor.Controls
             Properties.Settings.Default.Save();
             Close();
         }
+
+        /// <summary>
+        /// A second-pulse field as Run and Save protocol pass it. With the second pulse off the
+        /// field is not validated, so it counts only when it holds a whole number, and is 0 otherwise.
+        /// </summary>
+        private int SecondPulseValue(TextBox field) =>
+            secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(field.Text, out _) ? int.Parse(field.Text) : 0;
 
         /// <summary>
         /// This validates all inputs in a fixed order and stops at the first failure, showing one
@@ -968,8 +975,8 @@ namespace Melletor.Controls
                     int.Parse(firstPulseDuration.Text),
                     Constants.PulseAmplitudeV,
                     secondPulseEnabled.IsChecked.GetValueOrDefault(),
-                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseStart.Text, out _) ? int.Parse(secondPulseStart.Text) : 0,
-                    secondPulseEnabled.IsChecked.GetValueOrDefault() || int.TryParse(secondPulseDuration.Text, out _) ? int.Parse(secondPulseDuration.Text) : 0,
+                    SecondPulseValue(secondPulseStart),
+                    SecondPulseValue(secondPulseDuration),
                     Constants.PulseAmplitudeV,
                     int.Parse(dOffset.Text),
                     int.Parse(intensityMod.Text),
