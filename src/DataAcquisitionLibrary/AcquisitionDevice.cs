@@ -252,8 +252,8 @@ namespace DataAcquisitionLibrary
                 }
 
                 var raw = (ushort)Math.Round(Math.Clamp(value, 0, max));
-                data[2 * i] = (byte)(raw & 0xFF);
-                data[2 * i + 1] = (byte)(raw >> 8);
+                data[SizeOfSignalPoint * i] = (byte)(raw & 0xFF);
+                data[SizeOfSignalPoint * i + 1] = (byte)(raw >> 8);
             }
             return data;
         }
