@@ -64,13 +64,11 @@ public class FrameSearcher : IFrameSearcher
         // First index after the end marker, where the search for the next frame can begin.
         int nextIndex = currentPositionEndRobustSequence + endPattern.Length;
 
-        PositionFrame positionsPackage = new PositionFrame(
+        return new PositionFrame(
             positionStartFrame: currentPositionStartRobustSequence,
             positionEndFrame: currentPositionEndRobustSequence,
             nextIndex: nextIndex,
             framLength: currentPackageLength);
-
-        return positionsPackage;
     }
 
 
