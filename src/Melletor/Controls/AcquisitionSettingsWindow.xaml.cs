@@ -35,7 +35,7 @@ namespace Melletor.Controls
         private const int GWL_STYLE = -16;
         private const int WS_SYSMENU = 0x80000;
 
-        private void AcquisitionWindow_Loaded(object sender, RoutedEventArgs e)
+        private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // The handle is non-zero only once the window has a native window, which is why this
             // runs on Loaded and not in the constructor.
@@ -128,17 +128,17 @@ namespace Melletor.Controls
                 });
 
 
-            StackPanel panelWelPlate = new StackPanel();
-            GroupBox groupbox_welplate = new GroupBox()
+            StackPanel panelWellPlate = new StackPanel();
+            GroupBox groupbox_wellplate = new GroupBox()
             {
                 Header = "Well-plate Configuration",
                 Margin = new Thickness(5, 10, 5, 5),
-                Content = panelWelPlate
+                Content = panelWellPlate
             };
-            contentPanel.Children.Add(groupbox_welplate);
+            contentPanel.Children.Add(groupbox_wellplate);
 
             // Only 0 means a 96-well plate; any other value is shown as 384.
-            panelWelPlate.Children.Add(new TextBlock()
+            panelWellPlate.Children.Add(new TextBlock()
             {
                 Text = $"Plate Size: {(_settings.AcqPlateSize == 0 ? "96" : "384")}"
             });
@@ -146,7 +146,7 @@ namespace Melletor.Controls
             // A quadrant is listed only for the 384-well plate and only when it is non-zero.
             if (_settings.AcqPlateSize == 1 && _settings.AcqSelectedPlateQuadrant != 0)
             {
-                panelWelPlate.Children.Add(new TextBlock()
+                panelWellPlate.Children.Add(new TextBlock()
                 {
                     Text = $"Selected Quadrant: {_settings.AcqSelectedPlateQuadrant}"
                 });
@@ -154,7 +154,7 @@ namespace Melletor.Controls
 
             // Split always returns at least one element, so an empty well list still counts as 1
             // signal, and a null list throws.
-            panelWelPlate.Children.Add(new TextBlock()
+            panelWellPlate.Children.Add(new TextBlock()
             {
                 Text = $"Number of signals: {_settings.AcqSelectedWells.Split(',').Length}"
             });
@@ -415,12 +415,12 @@ namespace Melletor.Controls
             // Save persists the defaults before the window closes. Closing through CloseBtn leaves
             // the saved defaults untouched.
             Settings.Default.Save();
-            this.Close();
+            Close();
         }
 
         private void CloseBtn_Click(object sender, RoutedEventArgs e)
         {
-            this.Close();
+            Close();
         }
 
 
