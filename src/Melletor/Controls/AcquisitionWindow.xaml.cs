@@ -399,20 +399,20 @@ namespace Melletor.Controls
             // Both texts are captured before either box is overwritten. When the channels swap
             // places, A takes B's old intensity and B takes A's, so each intensity stays with its
             // channel.
-            string currlabelA = intensityConstA.Text;
-            string currlabelB = intensityConstB.Text;
+            string intensityA = intensityConstA.Text;
+            string intensityB = intensityConstB.Text;
             if ((string)intensityConstALabel.Tag != _deviceExcitationChannels[_chanAInd])
             {
                 intensityConstALabel.Text = $"{_deviceExcitationChannels[_chanAInd]} Intensity";
                 intensityConstALabel.Tag = _deviceExcitationChannels[_chanAInd];
-                intensityConstA.Text = currlabelB;
+                intensityConstA.Text = intensityB;
             }
 
             if ((string)intensityConstBLabel.Tag != _deviceExcitationChannels[_chanBInd])
             {
                 intensityConstBLabel.Text = $"{_deviceExcitationChannels[_chanBInd]} Intensity";
                 intensityConstBLabel.Tag = _deviceExcitationChannels[_chanBInd];
-                intensityConstB.Text = currlabelA;
+                intensityConstB.Text = intensityA;
             }
 
             // Channel or mode changes alter what gets saved to settings, so validation runs again.
@@ -466,7 +466,7 @@ namespace Melletor.Controls
 
             if (RunButtonClicked != null)
             {
-                var channelsWellsMap = new Dictionary<int, List<WellDefinition>>();
+                var quadrantWells = new Dictionary<int, List<WellDefinition>>();
 
                 if ((int)(numberOfWells.SelectedItem as ComboBoxItem).Content == 384)
                 {
@@ -474,22 +474,22 @@ namespace Melletor.Controls
                     // quadrant's number, so the map has exactly one key.
                     if ((quadrant.SelectedValue as ComboBoxItem).Content as string != "All")
                     {
-                        var chan = (int)(quadrant.SelectedValue as ComboBoxItem).Content;
-                        if (!channelsWellsMap.ContainsKey((int)(quadrant.SelectedValue as ComboBoxItem).Content))
+                        var selectedQuadrant = (int)(quadrant.SelectedValue as ComboBoxItem).Content;
+                        if (!quadrantWells.ContainsKey(selectedQuadrant))
                         {
-                            channelsWellsMap.Add(chan, new List<WellDefinition>());
+                            quadrantWells.Add(selectedQuadrant, new List<WellDefinition>());
                         }
 
                         foreach (var well in selectedWells)
                         {
-                            channelsWellsMap[chan].Add(well);
+                            quadrantWells[selectedQuadrant].Add(well);
                         }
                     }
                     else
                     {
                         foreach (var well in selectedWells)
                         {
-                            var wellChannel = 0;
+                            var wellQuadrant = 0;
                             // Quadrant numbering for "All" matches SelectAllWells: even row and
                             // even column is 1, even row and odd column is 2, odd row and even
                             // column is 3, odd rows and columns is 4. For example, the well at row
@@ -498,31 +498,31 @@ namespace Melletor.Controls
                             {
                                 if (well.ColumnNumber % 2 == 0)
                                 {
-                                    wellChannel = 1;
+                                    wellQuadrant = 1;
                                 }
                                 else
                                 {
-                                    wellChannel = 2;
+                                    wellQuadrant = 2;
                                 }
                             }
                             else
                             {
                                 if (well.ColumnNumber % 2 == 0)
                                 {
-                                    wellChannel = 3;
+                                    wellQuadrant = 3;
                                 }
                                 else
                                 {
-                                    wellChannel = 4;
+                                    wellQuadrant = 4;
                                 }
                             }
 
-                            if (!channelsWellsMap.ContainsKey(wellChannel))
+                            if (!quadrantWells.ContainsKey(wellQuadrant))
                             {
-                                channelsWellsMap.Add(wellChannel, new List<WellDefinition>());
+                                quadrantWells.Add(wellQuadrant, new List<WellDefinition>());
                             }
 
-                            channelsWellsMap[wellChannel].Add(well);
+                            quadrantWells[wellQuadrant].Add(well);
                         }
                     }
                 }
@@ -530,7 +530,7 @@ namespace Melletor.Controls
                 {
                     // A 96-well plate has no quadrants, so all wells go under key 0. The 384-well
                     // branch only ever uses keys 1 to 4.
-                    channelsWellsMap.Add(0, selectedWells.ToList());
+                    quadrantWells.Add(0, selectedWells.ToList());
                 }
 
                 var acqSettings = new AcquisitionSettings
@@ -579,7 +579,7 @@ namespace Melletor.Controls
                     (double)(inputRange.SelectedItem as ComboBoxItem).Content, 
                     int.Parse(delayStart.Text), 
                     delayBetweenQuadrants.IsChecked.Value, 
-                    channelsWellsMap, 
+                    quadrantWells, 
                     AcquisitionDevice.IsDemoMode, 
                     extendFirstPulse.IsChecked.Value, 
                     int.Parse(firstPulseStart.Text), 
