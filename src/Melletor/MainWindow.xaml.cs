@@ -1,5 +1,4 @@
 using Melletor.Common;
-using Melletor.Common;
 using Melletor.Controls;
 using Melletor.Domain;
 using Melletor.Tools.Extensions;
@@ -13,9 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Melletor.Tools.Extensions;
 using Melletor.IO.Domain;
-using Melletor.Common;
 using DataAcquisitionLibrary;
 using System.Windows.Data;
 using System.ComponentModel;
@@ -364,18 +361,18 @@ namespace Melletor
 			var dataGrid = (sender as ToggleButton).FindParent<DataGridColumnHeadersPresenter>().GetVisualParent<Grid>();
 			// Walks first children down to the StackPanel set as the group panel. Each of its
 			// GroupItems has an Expander as its first child.
-			DependencyObject a = dataGrid.Children.OfType<ScrollContentPresenter>().SingleOrDefault();
-			while (a != null && !(a is StackPanel))
+			DependencyObject element = dataGrid.Children.OfType<ScrollContentPresenter>().SingleOrDefault();
+			while (element != null && !(element is StackPanel))
 			{
-				a = VisualTreeHelper.GetChild(a, 0);
+				element = VisualTreeHelper.GetChild(element, 0);
 			}
-			if (a != null)
+			if (element != null)
 			{
 				// The same handler serves Checked and Unchecked, so the toggle's current value
 				// sets every group's expansion.
 				var check = (sender as ToggleButton).IsChecked;
-                var muf = (a as StackPanel).Children;
-				foreach (GroupItem gr in muf)
+                var groupItems = (element as StackPanel).Children;
+				foreach (GroupItem gr in groupItems)
 				{
 					var expander = VisualTreeHelper.GetChild(gr, 0) as Expander;
 					expander.IsExpanded = check.Value;
@@ -415,8 +412,8 @@ namespace Melletor
 				(colGroup.Items[colGroup.Items.Count - 1] as EventModeResult).IsIncludedInAggregateResults = !(chc.IsChecked.HasValue && chc.IsChecked.Value);
 				_isInternalRefreshOperation = false;
 
-				var lastEev = colGroup.Items[colGroup.Items.Count - 1] as EventModeResult;
-				lastEev.IsIncludedInAggregateResults = chc.IsChecked.HasValue && chc.IsChecked.Value;
+				var lastEv = colGroup.Items[colGroup.Items.Count - 1] as EventModeResult;
+				lastEv.IsIncludedInAggregateResults = chc.IsChecked.HasValue && chc.IsChecked.Value;
 			}
 		}
 	}
