@@ -5,7 +5,6 @@ using Melletor.Common.Infrastructure;
 using static System.Math;
 using System.Linq;
 using Melletor.Common.Domain;
-using System.Diagnostics.SymbolStore;
 using OxyPlot.Wpf;
 
 namespace OxyPlot.Series;
@@ -73,7 +72,7 @@ public class MelletorLineSeries : LineSeries
 
 
         _actualPoints = new List<DataPoint>();        
-        int x2;
+        int indexPastWindow;
 
         int actualStartIndex = ProjectHelper.GetAbsoluteTimeIndex(0d, (ProjectHelper.GetSignalPointsCount(SweepNumber) - 1));
         int startIndex = ProjectHelper.GetAbsoluteTimeIndex(model.DefaultXAxis.ActualMinimum, (ProjectHelper.GetSignalPointsCount(SweepNumber) - 1));
@@ -98,44 +97,44 @@ public class MelletorLineSeries : LineSeries
         if (numOfPointsVisible < NumOfPointsToDisplay)
             _skipSampleFactor = 1;
 
-        int num = 0;
+        int gridPoint = 0;
 
         if (ViewMode == DataViewMode.Continuous)
         {
             // Plot contains multiple sweeps
-            bool isSweepBreaked = false;
+            bool isSweepStartFound = false;
             bool isEndOfDataReached = false;
 
             int startSweepIndex = -1;          
 
             //Find start sweep index
-            while (!isSweepBreaked && !isEndOfDataReached)
+            while (!isSweepStartFound && !isEndOfDataReached)
             {
-                for (int seriesIndex = actualStartIndex; seriesIndex <= endIndex; seriesIndex++)
+                for (int pointIndex = actualStartIndex; pointIndex <= endIndex; pointIndex++)
                 {
-                    if (seriesIndex >= startIndex)
+                    if (pointIndex >= startIndex)
                     {
-                        startSweepIndex = ProjectHelper.SweepStartTimesIndex.IndexOf(seriesIndex);
+                        startSweepIndex = ProjectHelper.SweepStartTimesIndex.IndexOf(pointIndex);
                         if (startSweepIndex != -1)
                         { 
-                            isSweepBreaked = true;
+                            isSweepStartFound = true;
                             break;
                         }
                     }
 
                     // Samples are taken on a grid anchored at actualStartIndex, so the chosen
                     // points stay the same as the window pans.
-                    if (_skipSampleFactor * num == seriesIndex - actualStartIndex)
+                    if (_skipSampleFactor * gridPoint == pointIndex - actualStartIndex)
                     {
-                        if (seriesIndex >= startIndex)
+                        if (pointIndex >= startIndex)
                         {
-                            AddPointInContinuousMode(-1, seriesIndex);
+                            AddPointInContinuousMode(-1, pointIndex);
                         }
-                        num++;
+                        gridPoint++;
                     }
                 }
 
-                if (isSweepBreaked == false )
+                if (isSweepStartFound == false )
                     isEndOfDataReached = true;
             }
 
@@ -201,15 +200,15 @@ public class MelletorLineSeries : LineSeries
             SeriesNumber++;
         }
 
-        x2 = endIndex + 1;
+        indexPastWindow = endIndex + 1;
         // Adds the first point past the window so the line runs to the right edge; in Sweep mode
-        // x2 counts within the series' sweep, and nothing is added when no point was drawn.
-        if (_actualPoints.Count > 0 && x2 <= ProjectHelper.GetSignalPointsCount(SweepNumber) - 1)
+        // the index counts within the series' sweep, and nothing is added when no point was drawn.
+        if (_actualPoints.Count > 0 && indexPastWindow <= ProjectHelper.GetSignalPointsCount(SweepNumber) - 1)
         {
             if (ViewMode == DataViewMode.Sweep)
-                _actualPoints.Add(ConvertSignalPoint(ProjectHelper.GetSignalPoint(SignalName, SweepNumber - 1, x2, OverlappedIndex), 0));
+                _actualPoints.Add(ConvertSignalPoint(ProjectHelper.GetSignalPoint(SignalName, SweepNumber - 1, indexPastWindow, OverlappedIndex), 0));
             else
-                AddPointInContinuousMode(-1, x2);
+                AddPointInContinuousMode(-1, indexPastWindow);
         }
 
      
