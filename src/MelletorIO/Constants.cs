@@ -12,7 +12,7 @@ namespace Melletor.IO
         /// <summary>
         /// Tolerance in milliseconds when comparing sweep start times across files.
         /// </summary>
-        public const double StartSweepTimeTreshold = 0.005;
+        public const double StartSweepTimeThreshold = 0.005;
 
         public static bool IsAdministrator()
         {

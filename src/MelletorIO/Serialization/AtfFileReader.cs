@@ -206,7 +206,7 @@ namespace Melletor.IO.Serialization
 
             for (int i = 0; i < l1.Count; i++)
             {
-                if (Math.Abs(l1[i] - l2[i]) > Constants.StartSweepTimeTreshold) return false;
+                if (Math.Abs(l1[i] - l2[i]) > Constants.StartSweepTimeThreshold) return false;
             }
             return true;
         }

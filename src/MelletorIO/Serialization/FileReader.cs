@@ -19,7 +19,7 @@ namespace Melletor.IO.Serialization
             int[] indexes;
 
             // For now hard coded number of maximum file to read at once
-            int read = 1;
+            int read = Constants.NumberOfAtfFilesReadInSinglePass;
             int indexAux = 0;
             int count = fileNames.Length;
 
