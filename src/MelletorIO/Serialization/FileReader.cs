@@ -14,9 +14,9 @@ namespace Melletor.IO.Serialization
         public ProjectDto ReadProject(string[] fileNames)
         {
             ProjectDto projectDto = new ProjectDto();
-            string[] tags;
-            double[] times;
-            int[] indexes;
+            string[] cursorTags;
+            double[] cursorTimes;
+            int[] cursorSweeps;
 
             // For now hard coded number of maximum file to read at once
             int read = Constants.NumberOfAtfFilesReadInSinglePass;
@@ -40,7 +40,7 @@ namespace Melletor.IO.Serialization
                 Array.Copy(fileNames, indexAux, files, 0, read);
 
                 ParseFile(files, out sweepStartTimesMS, out signalsExported, out signalMeasureUnits,
-                          out time, out signals, out tags, out times, out indexes);
+                          out time, out signals, out cursorTags, out cursorTimes, out cursorSweeps);
 
                 // Each batch's project replaces the previous one and is the one returned.
                 projectDto = CreateProject(sweepStartTimesMS, signalsExported, signalMeasureUnits, time, signals);
@@ -107,7 +107,7 @@ namespace Melletor.IO.Serialization
 
             for (int sweep = 0; sweep < sweepCount; sweep++)
             {
-                int index2 = 0;
+                int signalIndex = 0;
 
                 foreach (string signalName in signalsExported)
                 {
@@ -120,11 +120,11 @@ namespace Melletor.IO.Serialization
                             outTime.Add(ConvertSecToMs(time[sample]));
                         }
                         
-                        signalValues.Add(signals[sample, sweep * signalCount + index2]);
+                        signalValues.Add(signals[sample, sweep * signalCount + signalIndex]);
                     }
 
                     timeFilled = true;
-                    index2++;
+                    signalIndex++;
                 }
             }
 
@@ -157,13 +157,9 @@ namespace Melletor.IO.Serialization
         /// </summary>
         protected int FilterLine(string inputLine, ref string outString)
         {
-            int retVal;
-
             outString = inputLine.Substring((inputLine.IndexOf("=") + 1));
             outString = outString.Substring(0, outString.Length - 1);
-            retVal = outString.Count(c => c == ',') + 1;
-
-            return retVal;
+            return outString.Count(c => c == ',') + 1;
         }
 
         protected int FilterLine(string inputLine, string commonPart, ref string outString)
