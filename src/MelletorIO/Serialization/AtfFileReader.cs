@@ -35,7 +35,7 @@ namespace Melletor.IO.Serialization
 
             int numOfSweeps = 0;
             // Per file, column 0 holds the signal count and column 1 the number of data lines.
-            int[,] numOfSignals = new int[Enumerable.Count(fileNames), 2];
+            int[,] numOfSignals = new int[fileNames.Length, 2];
             int cntr = -1;
             foreach (string file in fileNames)
             {
@@ -95,21 +95,21 @@ namespace Melletor.IO.Serialization
 
             // The flattened 2D array alternates columns, so even indexes are signal counts and odd
             // indexes are line counts.
-            int totalNumOfSignals = Enumerable.Sum(numOfSignals.Cast<int>().Where((x, j) => j % 2 == 0));
-            int numOfsignals = totalNumOfSignals * numOfSweeps;
+            int totalNumOfSignals = numOfSignals.Cast<int>().Where((x, j) => j % 2 == 0).Sum();
+            int numOfSignalColumns = totalNumOfSignals * numOfSweeps;
             sweepStartTimesMS = new double[numOfSweeps];
             signalsExported = new string[totalNumOfSignals];
             signalMeasureUnits = signalScale.ToArray();
 
             // The time axis is sized by the longest file, while the loop below walks the lines of
             // every file.
-            int numOfRows = Enumerable.Max(numOfSignals.Cast<int>().Where((x, j) => j % 2 != 0));
-            int numOfRowsTotal = Enumerable.Sum(numOfSignals.Cast<int>().Where((x, j) => j % 2 != 0));
+            int numOfRows = numOfSignals.Cast<int>().Where((x, j) => j % 2 != 0).Max();
+            int numOfRowsTotal = numOfSignals.Cast<int>().Where((x, j) => j % 2 != 0).Sum();
 
             time = new double[numOfRows];
             // Columns are laid out sweep by sweep, with all files' signals side by side within
             // each sweep.
-            signals = new double[numOfRows, numOfsignals];
+            signals = new double[numOfRows, numOfSignalColumns];
 
             int i = 0;
             foreach (string t in sweepStartTimes.Split(new char[] { ',' }))
@@ -163,7 +163,7 @@ namespace Melletor.IO.Serialization
                     {
                         // Data values go sweep by sweep for one file: with 2 signals, 3 in total,
                         // and an offset of 0, value i=3 goes to column 1 + 3*1 = 4.
-                        signals[row, (i) % n + totalNumOfSignals * (i / n) + idx] = val;
+                        signals[row, i % n + totalNumOfSignals * (i / n) + idx] = val;
                         i++;
                     }
                 }
