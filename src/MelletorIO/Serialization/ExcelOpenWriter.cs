@@ -297,24 +297,24 @@ namespace Melletor.IO.Serialization
                         data11[sweepIndex - 1, 0] = sweepIndex;
                         data12[sweepIndex - 1, 0] = sweepIndex;
 
-                        foreach (SignalSweepModeMeasurement oo in measurementsTable[i][sweepIndex])
+                        foreach (SignalSweepModeMeasurement measurement in measurementsTable[i][sweepIndex])
                         {
                             // Gives -1 for a signal missing from sweep 1 of well 1, and writing
                             // at -1 throws.
-                            int columnIndex = Array.IndexOf(signalNames, oo.SignalName);
+                            int columnIndex = Array.IndexOf(signalNames, measurement.SignalName);
 
-                            data01[sweepIndex - 1, columnIndex] = oo.BaselineTime;
-                            data02[sweepIndex - 1, columnIndex] = oo.BaselineVoltage;
-                            data03[sweepIndex - 1, columnIndex] = oo.PeakVoltage;
-                            data04[sweepIndex - 1, columnIndex] = oo.PeakTime;
-                            data05[sweepIndex - 1, columnIndex] = oo.PeakRiseTime;
-                            data06[sweepIndex - 1, columnIndex] = oo.PeakFallTime50;
-                            data07[sweepIndex - 1, columnIndex] = oo.PeakFallTime90;
-                            data08[sweepIndex - 1, columnIndex] = oo.PeakWidth;
-                            data09[sweepIndex - 1, columnIndex] = oo.DF;
-                            data10[sweepIndex - 1, columnIndex] = oo.AreaUnderTheCurve;
-                            data11[sweepIndex - 1, columnIndex] = oo.RMS;
-                            data12[sweepIndex - 1, columnIndex] = oo.PP;
+                            data01[sweepIndex - 1, columnIndex] = measurement.BaselineTime;
+                            data02[sweepIndex - 1, columnIndex] = measurement.BaselineVoltage;
+                            data03[sweepIndex - 1, columnIndex] = measurement.PeakVoltage;
+                            data04[sweepIndex - 1, columnIndex] = measurement.PeakTime;
+                            data05[sweepIndex - 1, columnIndex] = measurement.PeakRiseTime;
+                            data06[sweepIndex - 1, columnIndex] = measurement.PeakFallTime50;
+                            data07[sweepIndex - 1, columnIndex] = measurement.PeakFallTime90;
+                            data08[sweepIndex - 1, columnIndex] = measurement.PeakWidth;
+                            data09[sweepIndex - 1, columnIndex] = measurement.DF;
+                            data10[sweepIndex - 1, columnIndex] = measurement.AreaUnderTheCurve;
+                            data11[sweepIndex - 1, columnIndex] = measurement.RMS;
+                            data12[sweepIndex - 1, columnIndex] = measurement.PP;
                         }
                     }
 
