@@ -60,8 +60,7 @@ namespace Melletor.IO.Serialization
             var text = File.ReadAllText(filePath);
             var jsonReader = new JsonReader();
             // Every value must be a JSON string, or the cast throws.
-            var ret = ((IDictionary<string, object>)jsonReader.Read(text)).ToDictionary(s => s.Key, s => (string)s.Value);
-            return ret;
+            return ((IDictionary<string, object>)jsonReader.Read(text)).ToDictionary(s => s.Key, s => (string)s.Value);
         }
     }
 }

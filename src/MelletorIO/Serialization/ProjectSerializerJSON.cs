@@ -25,7 +25,7 @@ namespace Melletor.IO.Serialization
                 {
                     projectDto = serializerObj.ReadObject(stream) as ProjectDto;                   
                 }
-                catch (System.Threading.ThreadAbortException e)
+                catch (System.Threading.ThreadAbortException)
                 {
                     projectDto = null;
                 }

@@ -29,18 +29,18 @@ namespace Melletor.IO.Serialization
 
 		public ProjectDto ReadProjectProtobuf(string fileName)
 		{
-			using (FileStream sw = new FileStream(fileName, FileMode.Open))
+			using (FileStream stream = new FileStream(fileName, FileMode.Open))
 			{
 				// A text (JSON) project starts with '{', never a valid first byte of this format;
 				// null hands it on to the JSON reader.
-				if (sw.ReadByte() == '{')
+				if (stream.ReadByte() == '{')
 					return null;
-				sw.Position = 0;
+				stream.Position = 0;
 
 				ProjectDto newProject;
 				try
 				{
-					newProject = Serializer.Deserialize<ProjectDto>(sw);
+					newProject = Serializer.Deserialize<ProjectDto>(stream);
 					// protobuf-net leaves absent repeated fields null, so this sets empty cursor
 					// lists before the project is used.
 					newProject.InitOnDeserialized();
