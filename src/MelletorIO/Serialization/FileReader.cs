@@ -18,7 +18,7 @@ namespace Melletor.IO.Serialization
             double[] cursorTimes;
             int[] cursorSweeps;
 
-            // For now hard coded number of maximum file to read at once
+            // Maximum number of files to read at once
             int read = Constants.NumberOfAtfFilesReadInSinglePass;
             int indexAux = 0;
             int count = fileNames.Length;
