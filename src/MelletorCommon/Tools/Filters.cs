@@ -66,7 +66,7 @@ namespace Melletor.Common.Tools
 			var excSignal = sweep.GetAllSignals().Where(s => s.Name == Constants.ExcSignalName).FirstOrDefault();
 			if (excSignal != null)
 			{
-				var filteredSignalPoints = excSignal.GetVoltagePoints();
+				var excVoltagePoints = excSignal.GetVoltagePoints();
 				int min = int.MaxValue, max = int.MinValue;
 				var i = 0;
 				while (i < excSignal.NumOfSignalPoints)
@@ -74,13 +74,13 @@ namespace Melletor.Common.Tools
 					// Each pass skips the samples below 0.05, then the samples above it; the index
 					// after each scan is one past the sample that ended it, so a pulse over
 					// samples 10..14 records (11, 16).
-					while (i < filteredSignalPoints.Count && filteredSignalPoints[i++] < 0.05)
+					while (i < excVoltagePoints.Count && excVoltagePoints[i++] < 0.05)
 					{
 						/* move i*/
 					}
 
 					min = i;
-					while (i < filteredSignalPoints.Count && filteredSignalPoints[i++] > 0.05)
+					while (i < excVoltagePoints.Count && excVoltagePoints[i++] > 0.05)
 					{
 						/* move i*/
 					}
@@ -88,7 +88,7 @@ namespace Melletor.Common.Tools
 					max = i;
 
 					// A pulse still high when the data runs out is not recorded.
-					if (i != filteredSignalPoints.Count)
+					if (i != excVoltagePoints.Count)
 					{
 						excMinMax.Add(new Tuple<int, int>(min, max));
 					}
@@ -103,7 +103,7 @@ namespace Melletor.Common.Tools
 			List<double> result = new List<double>();
 			// The subtraction signal is zero outside each stimulus and holds a constant amplitude
 			// from the stimulus onset plus its stabilization offset to the stimulus end.
-			var subtractionSignal = GenerateAftifactSubtractionSignal(inputData, samplingPeriod, minMax);
+			var subtractionSignal = GenerateArtifactSubtractionSignal(inputData, samplingPeriod, minMax);
 			var newSignal = new List<double>();
 			for (var i = 0; i < inputData.Count; i++)
 			{
@@ -124,10 +124,10 @@ namespace Melletor.Common.Tools
 			return result;
 		}
 
-		private static IList<double> GenerateAftifactSubtractionSignal(
+		private static IList<double> GenerateArtifactSubtractionSignal(
 			IList<double> inputVoltage, double samplingPeriod, IList<Tuple<int, int>> minMax)
 		{
-			var outputSingal = new List<double>();
+			var outputSignal = new List<double>();
 			// Samples are emitted by stepping a floating-point time, so the count can differ from
 			// inputVoltage.Count by one through rounding drift.
 			double signalDuration = inputVoltage.Count * samplingPeriod;
@@ -144,11 +144,11 @@ namespace Melletor.Common.Tools
 				{
 					if (currentTime < start + stimOffset)
 					{
-						outputSingal.Add(0);
+						outputSignal.Add(0);
 					}
 					else
 					{
-						outputSingal.Add(info.Item1);
+						outputSignal.Add(info.Item1);
 					}
 
 					currentTime += samplingPeriod;
@@ -157,10 +157,10 @@ namespace Melletor.Common.Tools
 
 			for (; currentTime < signalDuration; currentTime += samplingPeriod)
 			{
-				outputSingal.Add(0);
+				outputSignal.Add(0);
 			}
 
-			return outputSingal;
+			return outputSignal;
 		}
 
 		private static void RemovePeaks(IList<double> newSignal, IList<Tuple<int, int>> minMax)
