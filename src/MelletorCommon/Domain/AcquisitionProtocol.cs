@@ -61,7 +61,7 @@ namespace Melletor.Common.Domain
             }
         }
 
-        #region MAIN PROTOCOL PARMETERS
+        #region MAIN PROTOCOL PARAMETERS
 
         //protocol parameters from experiment parameters
         [DataMember]
@@ -281,7 +281,7 @@ namespace Melletor.Common.Domain
         /// Built from the truncated sample count, not the raw durations. For example, 6000 samples
         /// at 0.05 ms gives 300 ms.
         /// </summary>
-        public double ExperimentDurationMs => (double)this.NumberOfSamplesInAllSweeps * this.SamplingPeriodMs;
+        public double ExperimentDurationMs => this.NumberOfSamplesInAllSweeps * this.SamplingPeriodMs;
 
         /// <summary>
         /// Each sweep is truncated to whole samples before summing. For example, 100 ms at 0.05 ms
@@ -294,10 +294,10 @@ namespace Melletor.Common.Domain
             {
                 int durationsSamplesExc1 = 0;
                 for (int index = 0; index < this.SweepDurationsMsExc1.Count(); ++index)
-                    durationsSamplesExc1 += (int)((double)this.SweepDurationsMsExc1[index] / this.SamplingPeriodMs);
+                    durationsSamplesExc1 += (int)(this.SweepDurationsMsExc1[index] / this.SamplingPeriodMs);
                 int durationsSamplesExc2 = 0;
                 for (int index = 0; index < this.SweepDurationsMsExc2.Count(); ++index)
-                    durationsSamplesExc2 += (int)((double)this.SweepDurationsMsExc2[index] / this.SamplingPeriodMs);
+                    durationsSamplesExc2 += (int)(this.SweepDurationsMsExc2[index] / this.SamplingPeriodMs);
                 
                 return Math.Max(durationsSamplesExc1, durationsSamplesExc2);
             }

@@ -56,9 +56,9 @@ namespace Melletor.Common.Domain
         /// </summary>
         public void UpdateSignalsDictToReflectTheNewName(string oldName, string newName)
         {
-            Signal tmp = _signalsDict[oldName];
+            Signal signal = _signalsDict[oldName];
             _signalsDict.Remove(oldName);
-            _signalsDict.Add(newName, tmp);
+            _signalsDict.Add(newName, signal);
         }
 
         public void RemoveSignal(Signal signal)
@@ -101,7 +101,7 @@ namespace Melletor.Common.Domain
         /// </summary>
         public void SortSignalsByName()
         {
-            Signal excSignal = this.GetSignalByName(Melletor.Common.Constants.ExcSignalName);
+            Signal excSignal = this.GetSignalByName(Constants.ExcSignalName);
             List<Signal> signals = this._signals.Where(s => s != excSignal).OrderBy(s => s.Name).ToList();
 
             if (excSignal != null)
