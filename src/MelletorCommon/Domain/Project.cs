@@ -274,20 +274,14 @@ public class Project
         if (_cursors == null)
             _cursors = new List<Cursor>();
 
-        var t = _pWTreshold.GetValueOrDefault();
-
         if (!_pWTreshold.HasValue)
         {
-            t = 80d;
-            _pWTreshold = t;
+            _pWTreshold = 80d;
         }
-
-        var fwl = _filterWindowLength.GetValueOrDefault();
 
         if (!_filterWindowLength.HasValue)
         {
-            fwl = 1;
-            _filterWindowLength = fwl;
+            _filterWindowLength = 1;
         }
     }
 
@@ -298,50 +292,50 @@ public class Project
     /// </summary>
     public void SetSnapshotCode()
     {
-        var tmp = 0;
+        var code = 0;
 
         foreach (var cur in _cursors)
         {
-            tmp ^= cur.Time.GetHashCode();
-            tmp ^= cur.Tag.GetHashCode();
-            tmp ^= cur.SweepNumber.GetHashCode();
+            code ^= cur.Time.GetHashCode();
+            code ^= cur.Tag.GetHashCode();
+            code ^= cur.SweepNumber.GetHashCode();
         }
 
         if (_sweeps.Count > 0)
         {
             foreach (var signalName in GetAllSignalNames())
             {
-                tmp ^= signalName.GetHashCode();
+                code ^= signalName.GetHashCode();
             }
         }
 
         foreach (var visibility in _signalVisibilityInfo.Values)
         {
-            tmp ^= visibility.GetHashCode();
+            code ^= visibility.GetHashCode();
         }
 
         foreach (var lpf in _signalLPFInfo.Values)
         {
-            tmp ^= lpf.GetHashCode();
+            code ^= lpf.GetHashCode();
         }
 
-        tmp ^= _pWTreshold.GetHashCode();
-        tmp ^= _filterWindowLength.GetHashCode();
-        tmp ^= AreArtifactsRemoved.GetHashCode();
+        code ^= _pWTreshold.GetHashCode();
+        code ^= _filterWindowLength.GetHashCode();
+        code ^= AreArtifactsRemoved.GetHashCode();
 
         if (AcqSettings != null)
         {
-            tmp ^= AcqSettings.GetHashCode();
+            code ^= AcqSettings.GetHashCode();
         }
 
         if (Metadata != null)
         {
             // This hashes the list reference, so only replacing the list changes the code, not
             // editing its items.
-            tmp ^= Metadata.GetHashCode();
+            code ^= Metadata.GetHashCode();
         }
 
-        _snapshotCode = tmp;
+        _snapshotCode = code;
     }
 
     /// <summary>
@@ -373,7 +367,7 @@ public class Project
     }
 
     /// <summary>
-    /// Gets the the number of point cursors in a project.
+    /// Gets the number of point cursors in a project.
     /// </summary>
     /// <returns>Number of cursors.</returns>
     public int GetCursorCount()
@@ -600,9 +594,9 @@ public class Project
         }
     }
 
-    public void SetPWTreshold(double treshold)
+    public void SetPWTreshold(double threshold)
     {
-        _pWTreshold = treshold;
+        _pWTreshold = threshold;
     }
 
     public double? GetPWTreshold()
