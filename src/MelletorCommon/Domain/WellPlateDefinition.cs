@@ -46,14 +46,14 @@ namespace Melletor.Common.Domain
             AvailableWells = new ObservableCollection<WellDefinition>();
 
             //load defaults
-            for (var column = 0; column < rows*columns; column++)
+            for (var wellIndex = 0; wellIndex < rows*columns; wellIndex++)
             {
                 // The loop index is the flat well index, so this only matches the table when
                 // columns is 12, and rows * columns above 96 goes past the end of the table.
-                var channel = _channelConfig[column];
+                var channel = _channelConfig[wellIndex];
                 // The well gets row = index / columns and column = index % columns, e.g. index 13
                 // with 12 columns is row 1, column 1.
-                Wells.Add(new WellDefinition(channel, column/columns, column%columns));
+                Wells.Add(new WellDefinition(channel, wellIndex/columns, wellIndex%columns));
             }
         }
 

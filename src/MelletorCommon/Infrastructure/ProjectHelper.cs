@@ -109,11 +109,11 @@ namespace Melletor.Common.Infrastructure
 		/// Key -1 is a project that is not overlapped. Add throws if the same key is already
 		/// present, so BaselineOffset must be reset first, as AlignToBaseline does.
 		/// </summary>
-		private static void AlignProjectToBaseline(Project proj, int i, double dcOffset, double exclusionIntervalMs)
+		private static void AlignProjectToBaseline(Project proj, int overlappedIndex, double dcOffset, double exclusionIntervalMs)
 		{
 			if (IsAlignedToBaseline)
 			{
-				BaselineOffset.Add(i, new Dictionary<string, double>());
+				BaselineOffset.Add(overlappedIndex, new Dictionary<string, double>());
 
 				foreach (var sweep in proj.GetAllSweeps())
 				{
@@ -130,19 +130,19 @@ namespace Melletor.Common.Infrastructure
 								data = data.Skip(exInd).Take(data.Count - 2 * exInd).ToList();
 						}
 
-						if (!BaselineOffset[i].ContainsKey(sig.Name))
-							BaselineOffset[i].Add(sig.Name, Double.MaxValue);
+						if (!BaselineOffset[overlappedIndex].ContainsKey(sig.Name))
+							BaselineOffset[overlappedIndex].Add(sig.Name, Double.MaxValue);
 
 						// The offset is the lowest scaled minimum across all sweeps of the signal,
 						// minus dcOffset.
-						BaselineOffset[i][sig.Name] = Math.Min(BaselineOffset[i][sig.Name],
+						BaselineOffset[overlappedIndex][sig.Name] = Math.Min(BaselineOffset[overlappedIndex][sig.Name],
 							(data.Min() * proj.ScalingFactor) - dcOffset);
 					}
 				}
 			}
 			else
 			{
-				BaselineOffset.Add(i, proj.GetAllSignalNames().ToDictionary(sn => sn, sn => 0.0));
+				BaselineOffset.Add(overlappedIndex, proj.GetAllSignalNames().ToDictionary(sn => sn, sn => 0.0));
 			}
 		}
 
@@ -212,7 +212,7 @@ namespace Melletor.Common.Infrastructure
 			// The size is chosen by the well count, not by the numberOfWells argument.
 			if (numberOfWells == WellPlateConfig.Wells.Count)
 			{
-				return new WellPlateDefinition(12, 8, wellList, false);
+				return new WellPlateDefinition(NumberOfColumnsOnPlate, NumberOfRowsOnPlate, wellList, false);
 			}
 
 			return new WellPlateDefinition(24, 16, wellList, false);
