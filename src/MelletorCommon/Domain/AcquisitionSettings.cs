@@ -104,10 +104,10 @@ namespace Melletor.Common.Domain
             msObj.Position = 0;
             var sr = new StreamReader(msObj);
 
-            string line = sr.ReadToEnd();
+            string json = sr.ReadToEnd();
             sr.Close();
             msObj.Close();
-            return line;
+            return json;
         }
     }
 }
