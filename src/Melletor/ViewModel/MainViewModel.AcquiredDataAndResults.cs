@@ -258,7 +258,7 @@ namespace Melletor.ViewModel
             ProjectHelper.Initialize(project);
             if (project.IsOverlappedProject)
             {
-                // Time points receive the decimation factor only for channel chaining, and 0
+                // Time points receive the decimation factor only for time multiplexing, and 0
                 // otherwise.
                 ProjectHelper.CreateTimePoints(acqp.Multiplex == (int)MultiplexMode.Time ? acqp.DecimationFactor : 0);
             }

@@ -331,7 +331,7 @@ namespace Melletor.ViewModel
                 }
             }
 
-            // Only done in Advanced mode.
+            // Only done in sweep mode.
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
                 AdjustSeriesfterShownSweepChanged(ShownSweep);

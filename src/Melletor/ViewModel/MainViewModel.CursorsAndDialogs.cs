@@ -157,7 +157,7 @@ namespace Melletor.ViewModel
                     false,
                     newCursorPosition - cursorTime - Common.Infrastructure.ProjectHelper.SweepStartTimes[sweep - 1]);
             }
-            // if the AOffset has value show A and S cursors
+            // if the AOffset has value show Baseline and ROI cursors
             if (AOffset != "0")
             {
                 // Any AOffset text other than exactly "0" reaches this loop. double.Parse then
@@ -408,7 +408,7 @@ namespace Melletor.ViewModel
         {
             MovableLineAnnotation currentAnnotation = sender as MovableLineAnnotation;
 
-            // The line is raised before the check below, so non-lead A and S copies still come to
+            // The line is raised before the check below, so non-lead Baseline and ROI copies still come to
             // the top but never change the selection.
             MoveAnnotationTotop(currentAnnotation);
 
@@ -526,7 +526,7 @@ namespace Melletor.ViewModel
                 
                 foreach (var annotation in allAnnotationsToRemove)
                 {
-                    // For A and S cursors every line with that tag on the chart is removed, copies
+                    // For Baseline and ROI cursors every line with that tag on the chart is removed, copies
                     // for all sweeps included, together with their SweepModeAnnotations entries.
                     // ToList() takes a snapshot so the removals do not break the enumeration.
                     if (cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())

@@ -625,7 +625,7 @@ namespace Melletor.ViewModel
             AOffset = AOffsetUIValue;
             DTOffset = DTOffsetUIValue;
 
-            // Takes the earliest A cursor and the earliest V cursor of sweep 1; there are at most
+            // Takes the earliest Baseline cursor and the earliest ROI cursor of sweep 1; there are at most
             // two.
             var AVCursors = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()).OrderBy(c => c.Time).Take(1).Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()).OrderBy(c => c.Time).Take(1)).ToList();
             

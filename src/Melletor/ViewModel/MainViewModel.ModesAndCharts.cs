@@ -37,7 +37,7 @@ namespace Melletor.ViewModel
 
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
-                // Results are only built when sweep 1 has at most two Startx and at most two Endx
+                // Results are only built when sweep 1 has at most two Baseline and at most two ROI
                 // cursors. Returning here leaves the previous table contents in place.
                 if (CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()) > 2 || CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()) > 2)
                     return;
@@ -397,7 +397,7 @@ namespace Melletor.ViewModel
 
                 foreach (var cursor in CurrentProject.GetAllCursors())
                 {
-                    // Static Startx/Endx cursors are kept only for sweep 1, and only the earliest
+                    // Static Baseline/ROI cursors are kept only for sweep 1, and only the earliest
                     // per tag. That cursor is then copied into every sweep. All other static
                     // cursors are dropped.
                     if(cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())

@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableRecipient
                 AutoSaveWaveform(autoSavePath, filename);
             if (autoSaveProject)
                 AutoSaveProject(autoSavePath, filename);
-            // Spreadsheet results are produced only in BES mode and only for non-overlapped
+            // Spreadsheet results are produced only in event mode and only for non-overlapped
             // workspaces.
             if (autoSaveExcel
                 && Constants.CurrentApplicationMode == ApplicationMode.Event
@@ -245,7 +245,7 @@ public partial class MainViewModel : ObservableRecipient
         // Workspace timing is taken from the first protocol only.
         var acqProtocol = arguments.AcqProtocols[0];
         // Dividing by a double avoids integer division. For example, 10000 Hz gives 0.1 ms, and
-        // with DoubleBandwidth demultiplexing and DecimationFactor 4 it becomes 0.2 ms.
+        // with demultiplexed time multiplexing and DecimationFactor 4 it becomes 0.2 ms.
         var samplingPeriodMs = 1000 / (double)acqProtocol.SamplingRate;
         if (arguments.AcquisitionSettings.AcqMultiplexMode == (int)MultiplexMode.Time &&
             arguments.AcquisitionSettings.AcqDemultiplexResponse)
@@ -672,7 +672,7 @@ public partial class MainViewModel : ObservableRecipient
 
                     break;
                 case MultiplexMode.Time:
-                    // DoubleBandwidth keeps only the last sample of each half decimation block.
+                    // Time multiplexing keeps only the last sample of each half decimation block.
                     // For example, with DecimationFactor 4, samples 2, 4, 6 and so on are kept.
                     // The index sends sample 2 to overlapped project 0 and sample 4 to project 1.
                     // Each kept value is added twice to fill both slots of the pair.
@@ -697,7 +697,7 @@ public partial class MainViewModel : ObservableRecipient
 
                     break;
                 case MultiplexMode.Sweep:
-                    // In MinimizeReadWrite, consecutive device sweeps alternate between the two
+                    // In sweep multiplexing, consecutive device sweeps alternate between the two
                     // overlapped projects and share one workspace sweep. sweepNumber 0 and 1 map
                     // to sweep 0, and 2 maps to sweep 1. Even numbers go to project index 1 and
                     // odd numbers to index 0.

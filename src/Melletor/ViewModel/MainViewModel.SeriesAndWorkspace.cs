@@ -599,7 +599,7 @@ namespace Melletor.ViewModel
                 ShowAcqSettingsCommandCanExecute = CurrentProject.AcqSettings != null;
                 AdjustOverlapOffsetCommandCanExecute = CurrentProject.IsOverlappedProject;
                 DeleteCursorCommandCanExecute = TabControlSelectedItemTag != "Results" && TabControlSelectedItemTag != "Signals" && SelectedCursors.Count != 0;
-                // Event-mode cursor detection is offered only in RTAPlay mode, and never for
+                // Event-mode cursor detection is offered only in event mode, and never for
                 // overlapped projects.
                 DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event && !CurrentProject.IsOverlappedProject;
                 SelectedCursors = new List<Cursor>();

@@ -145,7 +145,7 @@ namespace Melletor.ViewModel
         dt.Columns.Add("Tag", typeof(string));
         dt.Columns.Add("Sweep", typeof(Int32));
 
-        // IC mode gets one voltage column per signal. The add and update methods write to these by
+        // Sweep mode gets one voltage column per signal. The add and update methods write to these by
         // chart name.
         if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
         {
