@@ -81,7 +81,7 @@ namespace Melletor.ViewModel
                     case MultiplexMode.None:
                         // A sweep is created lazily when the first point of a new sweep number
                         // arrives.
-                        Sweep sweep = project.GetSweepByNumber(sweepNumber) ?? CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                        Sweep sweep = project.GetSweepByNumber(sweepNumber) ?? CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                         Signal sig = sweep.GetSignalByName(nm);
                         sig.AddSignalPoint(value);
                         sig.AddFilteredSignalPoint(lpf[project][nm].AddValue(value));
@@ -94,7 +94,7 @@ namespace Melletor.ViewModel
                         if ((sample - 1) % (acqProtocol.DecimationFactor / 2) == acqProtocol.DecimationFactor / 2 - 1) // -1: offset so that we can use mod
                         {
                             if (project.GetSweepByNumber(sweepNumber) == null)
-                                CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                                CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                             // With D = 4, samples 2, 4, 6, 8 map to overlapped project 0, 1, 0, 1.
                             // The expression is evaluated as ((sample - 1) % D) / (D / 2).
                             int ovlProjIdx = (sample - 1) % acqProtocol.DecimationFactor / (acqProtocol.DecimationFactor / 2);
@@ -103,7 +103,7 @@ namespace Melletor.ViewModel
                             if (ovlProj != null)
                             {
                                 // The sweep is expected here because
-                                // CreateSweeepDuringRealTimeAcquisition also adds it to every
+                                // CreateSweepDuringRealTimeAcquisition also adds it to every
                                 // overlapped project.
                                 Signal sig2 = ovlProj.GetSweepByNumber(sweepNumber).GetSignalByName(nm);
                                 double timeLag = samplingPeriodMs * acqProtocol.DecimationFactor / 2d;
@@ -185,7 +185,7 @@ namespace Melletor.ViewModel
                         // used without a null check, so it must exist.
                         int sweepIdx = sweepNumber / 2;
                         if (project.GetSweepByNumber(sweepIdx) == null)
-                            CreateSweeepDuringRealTimeAcquisition(project, sweepIdx, acqProtocol);
+                            CreateSweepDuringRealTimeAcquisition(project, sweepIdx, acqProtocol);
                         int ovlProjIdxx = 1 - sweepNumber % 2;
                         Project ovlProjj = project.GetOverlappedProject(ovlProjIdxx);
                         Sweep sweepp = ovlProjj.GetSweepByNumber(sweepIdx);
@@ -224,7 +224,7 @@ namespace Melletor.ViewModel
             }
         }
 
-        private Sweep CreateSweeepDuringRealTimeAcquisition(Project project, int sweepNumber, AcquisitionProtocol acqp)
+        private Sweep CreateSweepDuringRealTimeAcquisition(Project project, int sweepNumber, AcquisitionProtocol acqp)
         {
             double acqSweepDurationMs = acqp.SweepDurationMs;
             // sweepNumber is 0-based here. Sweep 3 of a 100 ms protocol starts at 300 ms.

@@ -334,7 +334,7 @@ namespace Melletor.ViewModel
             // Only done in sweep mode.
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
-                AdjustSeriesfterShownSweepChanged(ShownSweep);
+                AdjustSeriesAfterShownSweepChanged(ShownSweep);
             }
 
             // LPFWindowWidth must be integer text; int.Parse throws otherwise.

@@ -265,7 +265,7 @@ namespace Melletor.ViewModel
             }
 
             // For a lead cursor every annotation lists all of its counterparts on the other
-            // charts. ChangeAnnotationSelectedState, DeleteCursor and MoveAnnotationTotop reach
+            // charts. ChangeAnnotationSelectedState, DeleteCursor and MoveAnnotationToTop reach
             // the other charts only through this list. Non-lead cursors get no counterparts here.
             if (lead)
             {
@@ -410,7 +410,7 @@ namespace Melletor.ViewModel
 
             // The line is raised before the check below, so non-lead Baseline and ROI copies still come to
             // the top but never change the selection.
-            MoveAnnotationTotop(currentAnnotation);
+            MoveAnnotationToTop(currentAnnotation);
 
             // if cursor is one of the static cursors and is not lead return;
             if (!currentAnnotation.Lead && (currentAnnotation.Cursor.Tag == StaticCursorTag.Baseline.ToString() || 
@@ -613,7 +613,7 @@ namespace Melletor.ViewModel
         /// OxyPlot renders last, so it lies on top. The same is done for each counterpart.
         /// PlotModel here is the model the line is attached to, not CurrentPlotModel.
         /// </summary>
-        private void MoveAnnotationTotop(MovableLineAnnotation annotation)
+        private void MoveAnnotationToTop(MovableLineAnnotation annotation)
         {
             var plotModel = annotation.PlotModel;
 

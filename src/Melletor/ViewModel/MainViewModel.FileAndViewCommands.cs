@@ -418,7 +418,7 @@ namespace Melletor.ViewModel
                 AdjustCursorsAfterShownSweepChanged(ShownSweep);
                 if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
                 {
-                    AdjustSeriesfterShownSweepChanged(ShownSweep);
+                    AdjustSeriesAfterShownSweepChanged(ShownSweep);
                     DeleteCursorCommandCanExecute = (SelectedCursors.Count != 0) && (shownSweep == "All" || shownSweep == "Continuous" || shownSweep == "1");
                 }
             }

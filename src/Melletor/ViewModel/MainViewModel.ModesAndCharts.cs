@@ -229,7 +229,7 @@ namespace Melletor.ViewModel
             return version.ToString();
         }
 
-        private void AdjustSeriesfterShownSweepChanged(string shownSweep)
+        private void AdjustSeriesAfterShownSweepChanged(string shownSweep)
         {
             SetBusyState(true);
 

@@ -662,7 +662,7 @@ public partial class MainViewModel : ObservableRecipient
             {
                 case MultiplexMode.None:
                     var sweep = project.GetSweepByNumber(sweepNumber);
-                    sweep ??= CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                    sweep ??= CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                     var signalExc = sweep.GetSignalByName(Constants.ExcSignalName);
                     // Once a sweep holds its full point count, further values for it are dropped.
                     if (signalExc.NumOfSignalPoints != numberOfSignalPointsInSweep)
@@ -681,7 +681,7 @@ public partial class MainViewModel : ObservableRecipient
                         // The overlapped project's sweep is fetched right after this, so creating
                         // the sweep here must also provide it in the overlapped projects.
                         if (project.GetSweepByNumber(sweepNumber) == null)
-                            CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                            CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                         var index = ((sample - 1) % acqProtocol.DecimationFactor) /
                                     (acqProtocol.DecimationFactor / 2);
                         var currentProject = project.GetOverlappedProject(index);
@@ -703,7 +703,7 @@ public partial class MainViewModel : ObservableRecipient
                     // odd numbers to index 0.
                     var currentSweepNumber = sweepNumber / 2;
                     if (project.GetSweepByNumber(currentSweepNumber) == null)
-                        CreateSweeepDuringRealTimeAcquisition(project, currentSweepNumber, acqProtocol);
+                        CreateSweepDuringRealTimeAcquisition(project, currentSweepNumber, acqProtocol);
                     var overlappedProjectIndex = 1 - (sweepNumber % 2);
                     var currentOverlappedProject = project.GetOverlappedProject(overlappedProjectIndex);
                     var currentCorrespondingSweep = currentOverlappedProject.GetSweepByNumber(currentSweepNumber);
