@@ -430,7 +430,7 @@ namespace Melletor.ViewModel
             ZoomInCommand = new RelayCommand(() => ExecuteZoomInCommand(), () => CloseProjectCommandCanExecute);
             RemoveArtifactsCommand = new RelayCommand(() => CreateChartSeries(), () => CloseProjectCommandCanExecute);
             ShowAcquisitionSettingsCommand = new RelayCommand(() => ExecuteShowAcquisitionSettingsCommand(), () => ShowAcqSettingsCommandCanExecute);
-            EjectTrayCommand = new RelayCommand(() => ExecuteEjectTrayCommand(), () => !RealTimeAcqisitionIsInProgress);
+            EjectTrayCommand = new RelayCommand(() => ExecuteEjectTrayCommand(), () => !RealTimeAcquisitionIsInProgress);
             ExportMetadataCommand = new RelayCommand(() => ExecuteExportMetadataCommand(), () => ExportMetadataCommandCanExecute);
             AddMetadataCommand = new RelayCommand(() => ExecuteAddMetadataCommand(), () => CloseProjectCommandCanExecute);
             OpenFileCommand = new RelayCommand(() => ExecuteOpenFileCommand());
@@ -469,7 +469,7 @@ namespace Melletor.ViewModel
             ViewDeviceLogfileCommand = new RelayCommand(() => ExecuteViewDeviceLogfileCommand());
             // Acquisition and tray ejection are both disabled while a real-time acquisition is
             // running.
-            AcquireDataCommand = new RelayCommand(() => ExecuteAcquireDataCommand(), () => !RealTimeAcqisitionIsInProgress);
+            AcquireDataCommand = new RelayCommand(() => ExecuteAcquireDataCommand(), () => !RealTimeAcquisitionIsInProgress);
             ToggleInfoBoxVisibilityCommand = new RelayCommand(() => ExecuteToggleInfoBoxVisibilityCommand());
             ToggleRegistrationHashMarkCommand = new RelayCommand(() => ExecuteToggleRegistrationHashMarkCommand(), () => CloseProjectCommandCanExecute);
             SetAllSignalsVisibleCommand = new RelayCommand(() => ExecuteSetAllSignalsVisibleCommand());

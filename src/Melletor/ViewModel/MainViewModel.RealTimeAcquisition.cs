@@ -101,7 +101,7 @@ public partial class MainViewModel : ObservableRecipient
         if (CurrentProject == project)
             UpdateWorkspaceAfterRealTimeAcquisition();
         else
-            RealTimeAcqisitionIsInProgress = false;
+            RealTimeAcquisitionIsInProgress = false;
     }
 
 

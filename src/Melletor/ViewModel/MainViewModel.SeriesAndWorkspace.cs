@@ -427,7 +427,7 @@ namespace Melletor.ViewModel
                 PWTresholdUIValue = PWTreshold = "80";
                 CloseProjectCommandCanExecute = false;
                 DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event;
-                RealTimeAcqisitionIsInProgress = true;
+                RealTimeAcquisitionIsInProgress = true;
             }
             catch (ThreadAbortException tEx)
             {
@@ -447,7 +447,7 @@ namespace Melletor.ViewModel
 
             CreateResultsTable();
 
-            RealTimeAcqisitionIsInProgress = false;
+            RealTimeAcquisitionIsInProgress = false;
 
             ExecuteCursorTagChangedCommand();
             CalculateZoomDelta();

@@ -33,7 +33,7 @@ namespace Melletor.ViewModel
 {
     public partial class MainViewModel : ObservableRecipient, INotifyPropertyChanged
     {
-        private bool _realTimeAcqisitionIsInProgress = false;
+        private bool _realTimeAcquisitionIsInProgress = false;
 
         private bool _applyLPFWindowChangeCommandCanExecute;
         private bool _applyPWTresholdChangeCommandCanExecute;
@@ -60,19 +60,19 @@ namespace Melletor.ViewModel
         #region Global Props
 
         // Analysis Session
-        public bool RealTimeAcqisitionIsInProgress
+        public bool RealTimeAcquisitionIsInProgress
         {
-            get { return _realTimeAcqisitionIsInProgress; }
+            get { return _realTimeAcquisitionIsInProgress; }
             set
             {
-                if (_realTimeAcqisitionIsInProgress != value)
+                if (_realTimeAcquisitionIsInProgress != value)
                 {
-                    _realTimeAcqisitionIsInProgress = value;
+                    _realTimeAcquisitionIsInProgress = value;
                     // The acquire and eject commands depend on this flag, so their CanExecute has
                     // to be re-queried on every change or the buttons keep their old state.
                     AcquireDataCommand.NotifyCanExecuteChanged();
                     EjectTrayCommand.NotifyCanExecuteChanged();
-                    OnPropertyChanged(nameof(RealTimeAcqisitionIsInProgress));
+                    OnPropertyChanged(nameof(RealTimeAcquisitionIsInProgress));
                 }
             }
         }
