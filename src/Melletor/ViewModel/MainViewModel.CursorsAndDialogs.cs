@@ -239,7 +239,7 @@ namespace Melletor.ViewModel
             foreach (var plotmodel in ChartModels.Union(HiddenChartModels).Select(cm => cm.PlotModel))
             {
                 // The tag must be in CursorTags: IndexOf returns -1 otherwise and the colour
-                // lookup throws. _annotationcolors needs an entry for every tag index.
+                // lookup throws. _annotationColors needs an entry for every tag index.
                 var newAnnotation =
                     new MovableLineAnnotation
                     {
@@ -253,7 +253,7 @@ namespace Melletor.ViewModel
                         TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
                         CurrentPlotModel = plotmodel,
                         Cursor = cursor,
-                        Color = _annotationcolors[CursorTags.IndexOf(cursor.Tag)],
+                        Color = _annotationColors[CursorTags.IndexOf(cursor.Tag)],
                         Lead = lead,
                         DistanceFromLead = distanceFromLead,
                         ShowInfoBox = IsCursorInfoBoxVisible,
@@ -389,7 +389,7 @@ namespace Melletor.ViewModel
             if (currentAnnotation != null)
             {
                 // Deselected lines go back to their tag colour.
-                OxyColor originalColor = _annotationcolors[CursorTags.IndexOf(cursor.Tag)];
+                OxyColor originalColor = _annotationColors[CursorTags.IndexOf(cursor.Tag)];
                 currentAnnotation.Color = isSelectedState ? OxyColors.Red : originalColor;
 
                 foreach (MovableLineAnnotation ann in currentAnnotation.Annotations)

@@ -103,18 +103,18 @@ namespace Melletor.ViewModel
         /// </summary>
         private void ExecuteApplyTemperatureSetpointCommand()
         {
-            double x;
+            double setpoint;
 
             // Parses with the current culture, unlike the baseline fields, which use the invariant
             // culture. Text that does not parse changes nothing and logs nothing.
-            if (double.TryParse(SetpointTemperatureTxt, out x))
+            if (double.TryParse(SetpointTemperatureTxt, out setpoint))
             {
                 if (_tc != null)
                 {
                     try
                     {
-                        _tc.SetTemperatureSetpoint(x);
-                        SignalLogger.WriteLog("Setpoint established: " + x.ToString(), LogLevel.Info);
+                        _tc.SetTemperatureSetpoint(setpoint);
+                        SignalLogger.WriteLog("Setpoint established: " + setpoint.ToString(), LogLevel.Info);
                     }
                     catch (Exception e)
                     {
@@ -126,8 +126,8 @@ namespace Melletor.ViewModel
                 {
                     try
                     {
-                        _tcAux.SetTemperatureSetpoint(x);
-                        SignalLogger.WriteLog("Aux setpoint established: " + x.ToString(), LogLevel.Info);
+                        _tcAux.SetTemperatureSetpoint(setpoint);
+                        SignalLogger.WriteLog("Aux setpoint established: " + setpoint.ToString(), LogLevel.Info);
                     }
                     catch (Exception e)
                     {
@@ -136,7 +136,7 @@ namespace Melletor.ViewModel
                 }
 
                 // Store the new value in a variable in the GUI section of the ViewModel
-                SetpointTemperature = x;
+                SetpointTemperature = setpoint;
             }
         }
 
@@ -149,7 +149,7 @@ namespace Melletor.ViewModel
         private string _shownSweep = "Continuous";
         private readonly string _trackerFormatString = $"{{2:0.####}} s{Environment.NewLine}{{4:0.#####}} V";
         private int _continuousInitialPlotNumber = 0, _continuousLastPlotNumber = 0, _numberOfChartsToPlot = 0;
-        private readonly Dictionary<int, OxyColor> _annotationcolors = new Dictionary<int, OxyColor>
+        private readonly Dictionary<int, OxyColor> _annotationColors = new Dictionary<int, OxyColor>
         {
             { -1, OxyColors.Gray },
             { 0, OxyColors.Blue },

@@ -45,7 +45,7 @@ namespace Melletor.ViewModel
         private bool _deleteCursorCommandCanExecute;
         private bool _adjustOverlapOffsetCommandCanExecute;
         private bool _publishExcelReportCommandCanExecute;
-        public bool _publishCSVReportCommandCanExecute;
+        private bool _publishCSVReportCommandCanExecute;
         private bool _updateOffsetsCommandCanExecute;
         private bool _updateCursorCommandCanExecute;
         private bool _setEventModeCommandCanExecute;
@@ -220,7 +220,7 @@ namespace Melletor.ViewModel
             // NaN setpoints show as "?". Other values use ToString, which formats with the current
             // culture.
             SetpointTemperatureTxt = string.Format("{0}",
-                (double.IsNaN(SetpointTemperature)) ? "?" : (SetpointTemperature).ToString());
+                double.IsNaN(SetpointTemperature) ? "?" : SetpointTemperature.ToString());
 
             IsHeaterEnabled = ReadIsEnabled();
 
@@ -382,7 +382,7 @@ namespace Melletor.ViewModel
         }
         #endregion
 
-        #region Sweep Mode proeprties
+        #region Sweep Mode properties
         private List<String> _shownSweeps;
         public List<string> ShownSweeps
         {
