@@ -60,18 +60,18 @@ namespace Melletor.ViewModel
             {
                 // Each point is an unsigned 16-bit raw count in machine byte order, scaled to
                 // volts by quantV.
-                ushort ch = BitConverter.ToUInt16(dataFromDevice, i);
+                ushort rawValue = BitConverter.ToUInt16(dataFromDevice, i);
                 
-                double value = (ch) * quantV;
+                double value = rawValue * quantV;
 
                 #region REAL TIME SWEEP CREATION + DATA TRANSFER
 
                 // currentChannel is 1-based and walks acqProtocol.Channels in order. The device
                 // stream interleaves one point per channel per frame.
-                int chn = acqProtocol.Channels[currentChannel - 1];
+                int channel = acqProtocol.Channels[currentChannel - 1];
                 // First() throws InvalidOperationException when no selected well uses this
                 // channel.
-                string nm = selectedWells.Where(w => w.Channel == chn).First().ToString();
+                string signalName = selectedWells.Where(w => w.Channel == channel).First().ToString();
                 // A project that is not overlapped always takes mode 0, whatever the protocol's
                 // Multiplex value.
                 MultiplexMode overlappedType = (MultiplexMode)(project.IsOverlappedProject ? acqProtocol.Multiplex : 0);
@@ -82,9 +82,9 @@ namespace Melletor.ViewModel
                         // A sweep is created lazily when the first point of a new sweep number
                         // arrives.
                         Sweep sweep = project.GetSweepByNumber(sweepNumber) ?? CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
-                        Signal sig = sweep.GetSignalByName(nm);
+                        Signal sig = sweep.GetSignalByName(signalName);
                         sig.AddSignalPoint(value);
-                        sig.AddFilteredSignalPoint(lpf[project][nm].AddValue(value));
+                        sig.AddFilteredSignalPoint(lpf[project][signalName].AddValue(value));
                         break;
                     case MultiplexMode.Time:
                         // Only every (DecimationFactor / 2)-th frame is kept. With
@@ -105,9 +105,7 @@ namespace Melletor.ViewModel
                                 // The sweep is expected here because
                                 // CreateSweepDuringRealTimeAcquisition also adds it to every
                                 // overlapped project.
-                                Signal sig2 = ovlProj.GetSweepByNumber(sweepNumber).GetSignalByName(nm);
-                                double timeLag = samplingPeriodMs * acqProtocol.DecimationFactor / 2d;
-                                double realTime = time - timeLag;
+                                Signal sig2 = ovlProj.GetSweepByNumber(sweepNumber).GetSignalByName(signalName);
 
                                 // After the first decimation window, each kept value is preceded
                                 // by a midpoint with the signal's last stored point. This gives
@@ -120,9 +118,9 @@ namespace Melletor.ViewModel
                                         // This is the midpoint of the new value and the previous
                                         // stored point. For example, 1.0 then 3.0 inserts 2.0
                                         // before the 3.0.
-                                        double interpolatedValue = ((value) + sig2.GetSignalPoint(sig2.NumOfSignalPoints - 1).Voltage) / 2d;
+                                        double interpolatedValue = (value + sig2.GetSignalPoint(sig2.NumOfSignalPoints - 1).Voltage) / 2d;
                                         sig2.AddSignalPoint(interpolatedValue);
-                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(interpolatedValue));
+                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(interpolatedValue));
                                     }
                                     else
                                     {
@@ -136,27 +134,26 @@ namespace Melletor.ViewModel
                                         // filtered and raw data stay aligned in order.
                                         if (sig2.NumOfSignalPoints == 3)
                                         {
-                                            double extValue2 = sig2.GetSignalPoint(1).Voltage - sig2.GetSignalPoint(2).Voltage;
-                                            double extValue3 = sig2.GetSignalPoint(1).Voltage + extValue2;
-                                            sig2.SetSignalPointVoltage(0, extValue3);
-                                            sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(sig2.GetSignalPoint(0).Voltage));
-                                            sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(sig2.GetSignalPoint(1).Voltage));
+                                            double step = sig2.GetSignalPoint(1).Voltage - sig2.GetSignalPoint(2).Voltage;
+                                            double extrapolatedValue = sig2.GetSignalPoint(1).Voltage + step;
+                                            sig2.SetSignalPointVoltage(0, extrapolatedValue);
+                                            sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(sig2.GetSignalPoint(0).Voltage));
+                                            sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(sig2.GetSignalPoint(1).Voltage));
                                         }
-                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(extValue));
+                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(extValue));
                                     }
 
                                     // add the value
                                     sig2.AddSignalPoint(value);
-                                    sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(value));
+                                    sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(value));
 
                                     // extra point interpolation
                                     if (ovlProjIdx == 0 && sig2.NumOfSignalPoints == (numberOfSamplesPerSweep*2/acqProtocol.DecimationFactor - 1))
                                     {
                                         double extraPoint = sig2.GetSignalPoint(sig2.NumOfSignalPoints - 2).Voltage - value;
-                                        double extraPointTime = time + timeLag;
                                         double extraPointValue = value - extraPoint;
                                         sig2.AddSignalPoint(extraPointValue);
-                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(extraPointValue));
+                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(extraPointValue));
                                     }
                                 }
                                 else
@@ -164,7 +161,7 @@ namespace Melletor.ViewModel
                                     if (ovlProjIdx == 0)
                                     {
                                         sig2.AddSignalPoint(value);
-                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][nm].AddValue(value));
+                                        sig2.AddFilteredSignalPoint(lpf[ovlProj][signalName].AddValue(value));
                                     }
                                     else
                                     {
@@ -186,11 +183,11 @@ namespace Melletor.ViewModel
                         int sweepIdx = sweepNumber / 2;
                         if (project.GetSweepByNumber(sweepIdx) == null)
                             CreateSweepDuringRealTimeAcquisition(project, sweepIdx, acqProtocol);
-                        int ovlProjIdxx = 1 - sweepNumber % 2;
-                        Project ovlProjj = project.GetOverlappedProject(ovlProjIdxx);
-                        Sweep sweepp = ovlProjj.GetSweepByNumber(sweepIdx);
-                        Signal sigg = sweepp.GetSignalByName(nm);
-                        sigg.AddSignalPoint(value); sigg.AddFilteredSignalPoint(lpf[ovlProjj][nm].AddValue(value));
+                        int overlappedProjectIndex = 1 - sweepNumber % 2;
+                        Project overlappedProject = project.GetOverlappedProject(overlappedProjectIndex);
+                        Sweep overlappedSweep = overlappedProject.GetSweepByNumber(sweepIdx);
+                        Signal overlappedSignal = overlappedSweep.GetSignalByName(signalName);
+                        overlappedSignal.AddSignalPoint(value); overlappedSignal.AddFilteredSignalPoint(lpf[overlappedProject][signalName].AddValue(value));
                         break;
                 }
 
@@ -306,7 +303,7 @@ namespace Melletor.ViewModel
                         if (autoscaleYAxis)
                         {
                             var extremes = GetChartModelYExtent(firstChannelModel);
-                            double dataMinimum = extremes.Item1, dataMaximum = extremes.Item2, dataMean = extremes.Item3;
+                            double dataMinimum = extremes.Item1, dataMaximum = extremes.Item2;
                             double origYExtent = dataMaximum - dataMinimum;
 
                             // A flat excitation trace would give a zero-height range. A height of
@@ -317,19 +314,19 @@ namespace Melletor.ViewModel
                             double dataMin = IsAlignedToBaseline ? _baselineDCOffset : dataMinimum;
                             ZoomChartModel(firstChannelModel, dataMin, dataMin + origYExtent);
 
-                            Dictionary<ChartModel, double> means = new Dictionary<ChartModel, double>();
+                            Dictionary<ChartModel, double> minimums = new Dictionary<ChartModel, double>();
                             if (!IsAlignedToBaseline)
                                 foreach (var model in ChartModels.Where(cm => cm.Name != Constants.ExcSignalName))
                                 {
                                     var modelExtremes = GetChartModelYExtent(model);
                                     // Item1 is the minimum, the same value used as dataMinimum
                                     // above.
-                                    means.Add(model, modelExtremes.Item1);
+                                    minimums.Add(model, modelExtremes.Item1);
                                 }
 
                             foreach (var model in ChartModels.Where(cm => cm.Name != Constants.ExcSignalName))
                             {
-                                double dataZero = IsAlignedToBaseline ? _baselineDCOffset : means[model];
+                                double dataZero = IsAlignedToBaseline ? _baselineDCOffset : minimums[model];
                                 // A model whose zero is double.MaxValue is left unzoomed.
                                 if (dataZero == double.MaxValue)
                                     continue;
@@ -461,7 +458,7 @@ namespace Melletor.ViewModel
 
             if (Constants.CurrentApplicationMode == ApplicationMode.Event)
             {
-                SignalAnalyzer a = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset);
+                SignalAnalyzer analyzer = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset);
                 IList<SignalEventModeMeasurement> measurements;
                 try
                 {
@@ -471,7 +468,7 @@ namespace Melletor.ViewModel
                         string lastSignalName = String.Empty;
                         int pulse = 0;
 
-                        var sws = CurrentProject.GetAllSweeps();
+                        var sweeps = CurrentProject.GetAllSweeps();
                         // Cursor rows come in pairs: a SignalStart row followed by its SignalEnd
                         // row. Reading Rows[si + 1] requires an even row count.
                         for (int si = 0; si < CursorDetailsDataGridItemSource.Rows.Count; si += 2)
@@ -507,8 +504,8 @@ namespace Melletor.ViewModel
                             };
                             // The Sweep column is 1-based, and the measurement uses the filtered
                             // trace.
-                            IList<double> data = sws[measurement.Sweep-1].GetSignalByName((string)row["Signal"]).GetFilteredData().Voltage;
-                            Analysis.Domain.EventModeMeasurement meas = a.CollectEventModeMeasurements(data, measurement.StartTime, measurement.EndTime);
+                            IList<double> data = sweeps[measurement.Sweep-1].GetSignalByName((string)row["Signal"]).GetFilteredData().Voltage;
+                            Analysis.Domain.EventModeMeasurement meas = analyzer.CollectEventModeMeasurements(data, measurement.StartTime, measurement.EndTime);
                             // Pairs the analyzer cannot measure are dropped and leave a gap in the
                             // pulse numbers.
                             if (meas != null)
