@@ -435,7 +435,7 @@ namespace Melletor.ViewModel
        /// </summary>
        private void CalculateZoomDelta()
        {
-            double temp = 0d;
+            double largestHeight = 0d;
             // The excitation chart is left out. With no other charts the delta stays 0.
             foreach (var cm in ChartModels.Where(cm => cm.Name != Constants.ExcSignalName))
             {
@@ -443,9 +443,9 @@ namespace Melletor.ViewModel
 
                 // The largest height over all charts wins. For example, ranges of 0.80 and 1.234
                 // give a ZoomDelta of 1.23 after rounding to two decimals.
-                temp = Math.Max(temp, IsAlignedToBaseline ? baselineDCOffset : (maxY - minY));
+                largestHeight = Math.Max(largestHeight, IsAlignedToBaseline ? baselineDCOffset : (maxY - minY));
             }
-            ZoomDelta = Math.Round(temp, 2);
+            ZoomDelta = Math.Round(largestHeight, 2);
        }
 
        /// <summary>
@@ -627,16 +627,16 @@ namespace Melletor.ViewModel
 
             // Takes the earliest Baseline cursor and the earliest ROI cursor of sweep 1; there are at most
             // two.
-            var AVCursors = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()).OrderBy(c => c.Time).Take(1).Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()).OrderBy(c => c.Time).Take(1)).ToList();
+            var staticCursors = CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()).OrderBy(c => c.Time).Take(1).Union(CurrentProject.GetCursorBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()).OrderBy(c => c.Time).Take(1)).ToList();
             
-            for (int i = 0; i < AVCursors.Count; i++)
+            for (int i = 0; i < staticCursors.Count; i++)
             {
                 // Time and tag are read before deletion and then used to add the cursor again with
                 // the new offsets.
-                double t = AVCursors[i].Time;
-                string s = AVCursors[i].Tag;
-                DeleteCursor(AVCursors[i]);
-                ExecuteAddCursorCommand(t, s);
+                double time = staticCursors[i].Time;
+                string tag = staticCursors[i].Tag;
+                DeleteCursor(staticCursors[i]);
+                ExecuteAddCursorCommand(time, tag);
             }
        }
 
@@ -651,16 +651,16 @@ namespace Melletor.ViewModel
             SignalLogger.WriteLog("Merge Sweeps command executed", LogLevel.Info);
             if (CurrentProject != null)
             {
-                var sweepNumber = CurrentProject.GetSweepCount();
+                var sweepCount = CurrentProject.GetSweepCount();
                 // A single sweep is left as it is.
-                if (sweepNumber > 1)
+                if (sweepCount > 1)
                 {
                     SetBusyState(true);
                     
                     var mergedSweep = new Sweep { Name = "Sweep #1", StartTime = 0 };
 
                     List<string> signalsInProject = CurrentProject.GetAllSignalNames().ToList();
-                    for (int si = 0; si < sweepNumber; si++)
+                    for (int si = 0; si < sweepCount; si++)
                     {
                         var currentSweep = CurrentProject.GetSweepByNumber(si);
                         for (int j = 0; j < CurrentProject.GetCountOfSignals(); j++)
@@ -685,7 +685,7 @@ namespace Melletor.ViewModel
                             }
                         }
                     }
-                    for (int i = sweepNumber - 1; i >= 0; i--)
+                    for (int i = sweepCount - 1; i >= 0; i--)
                     {
                         CurrentProject.RemoveSweep(CurrentProject.GetSweepByNumber(i));
                     }
@@ -693,7 +693,7 @@ namespace Melletor.ViewModel
                     CurrentProject.AddSweepStartTime(0);
                     // Must come after the copy loop, which reads the per-sweep sample count; 3
                     // sweeps of 1000 samples give 3000.
-                    CurrentProject.NumberOfSamplesInSweep *= sweepNumber;
+                    CurrentProject.NumberOfSamplesInSweep *= sweepCount;
 
                     foreach (var cursor in CurrentProject.GetAllCursors())
                     {

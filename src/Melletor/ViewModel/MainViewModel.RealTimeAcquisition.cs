@@ -188,8 +188,6 @@ public partial class MainViewModel : ObservableRecipient
         var sweep = CurrentProject.GetAllSweeps().FirstOrDefault();
         if (sweep != null)
         {
-            var signalCount = sweep.GetAllSignals().Count;
-            var sigCounter = 0;
             // Parsed with the current culture, so these settings must be in that number format or
             // a FormatException is thrown.
             var startTresholdDivider = double.Parse(Properties.Settings.Default.StartTresholdDivider);
@@ -225,7 +223,6 @@ public partial class MainViewModel : ObservableRecipient
 
                 // Signal names must be unique within the sweep, or Add throws.
                 segments.Add(signal.Name, cursors);
-                sigCounter++;
             }
         }
 
