@@ -60,31 +60,31 @@ namespace Melletor.ViewModel
                     OverlappedIndex = indexOfOverlappedProject
                 };
 
-                var lineSerie = sweep.GetSignalByName(chartModel.Name);
-                if (lineSerie.Name != Constants.ExcSignalName)
+                var signal = sweep.GetSignalByName(chartModel.Name);
+                if (signal.Name != Constants.ExcSignalName)
                 {
-                    lineSerie.InitFilteredData();
+                    signal.InitFilteredData();
                     // Int32.Parse throws if LPFWindowWidth is not an integer string. The
                     // excitation signal itself is never filtered.
-                    Filters.ApplyLowPassFilter(lineSerie, Int32.Parse(LPFWindowWidth), AreArtifactsRemoved, Filters.GetExcitationSignalMinMax(sweep), p.SamplingPeriod);
+                    Filters.ApplyLowPassFilter(signal, Int32.Parse(LPFWindowWidth), AreArtifactsRemoved, Filters.GetExcitationSignalMinMax(sweep), p.SamplingPeriod);
                 }
                 else
                 {
-                    lineSerie.InitFilteredData(false);
+                    signal.InitFilteredData(false);
                 }
 
                 // Each sweep adds only four points: its first and last time and its lowest and
                 // highest voltage. Together they span the sweep's time range and voltage range.
-                var minTimePoint = lineSerie.GetMinTimePoint();
+                var minTimePoint = signal.GetMinTimePoint();
                 plSeries.Points.Add(new DataPoint(minTimePoint.Time, minTimePoint.Voltage));
 
-                var maxTimePoint = lineSerie.GetMaxTimePoint();
+                var maxTimePoint = signal.GetMaxTimePoint();
                 plSeries.Points.Add(new DataPoint(maxTimePoint.Time, maxTimePoint.Voltage));
 
-                var minVoltPoint = lineSerie.GetMinVoltagePoint();
+                var minVoltPoint = signal.GetMinVoltagePoint();
                 plSeries.Points.Add(new DataPoint(minVoltPoint.Time, minVoltPoint.Voltage));
 
-                var maxVoltPoint = lineSerie.GetMaxVoltagePoint();
+                var maxVoltPoint = signal.GetMaxVoltagePoint();
                 plSeries.Points.Add(new DataPoint(maxVoltPoint.Time, maxVoltPoint.Voltage));
 
                 chartModel.PlotModel.Series.Add(plSeries);
@@ -102,9 +102,9 @@ namespace Melletor.ViewModel
                 chartModel.PlotModel.Series.Clear();
             }
 
-            int numOfHwfSamplesInFilteringWindow = Int32.Parse(LPFWindowWidth);
+            int filterWindowWidth = Int32.Parse(LPFWindowWidth);
 
-            MelletorLineSeries otherSeriesData = new MelletorLineSeries()
+            MelletorLineSeries continuousSeries = new MelletorLineSeries()
             {
                 TrackerFormatString = _trackerFormatString,
                 Tag = chartModel.Name,
@@ -119,46 +119,46 @@ namespace Melletor.ViewModel
                 Sweep currSweep = p.GetSweepByNumber(i);
                 List<Tuple<int, int>> excitationSignalMinMaxList = Filters.GetExcitationSignalMinMax(currSweep);
 
-                var lineSerie = currSweep.GetSignalByName(chartModel.Name);
-                if (lineSerie.Name != Constants.ExcSignalName)
+                var signal = currSweep.GetSignalByName(chartModel.Name);
+                if (signal.Name != Constants.ExcSignalName)
                 {
-                    lineSerie.InitFilteredData();
+                    signal.InitFilteredData();
                     // The first sweep is filtered with a null window. Each later sweep gets the
                     // last samples of the previous sweep, so the low-pass filter carries on across
                     // the sweep boundary instead of starting again at every sweep.
                     List<double> previousFilteringWindow = null;
                     if (i != 0)
                     {
-                        var previousSweepLineSerie = p.GetSweepByNumber(i - 1).GetSignalByName(chartModel.Name);
+                        var previousSweepSignal = p.GetSweepByNumber(i - 1).GetSignalByName(chartModel.Name);
                         // This takes the tail of the previous sweep. With a window of 50 and 10000
                         // points it skips 9950 and takes 50. If the window is larger than the
                         // sweep, Skip gets a negative count, skips nothing and takes the whole
                         // sweep.
-                        previousFilteringWindow = previousSweepLineSerie.GetVoltagePoints().Skip(previousSweepLineSerie.NumOfSignalPoints - numOfHwfSamplesInFilteringWindow).Take(numOfHwfSamplesInFilteringWindow).ToList();
+                        previousFilteringWindow = previousSweepSignal.GetVoltagePoints().Skip(previousSweepSignal.NumOfSignalPoints - filterWindowWidth).Take(filterWindowWidth).ToList();
                     }
-                    Filters.ApplyLowPassFilter(lineSerie, numOfHwfSamplesInFilteringWindow, AreArtifactsRemoved, excitationSignalMinMaxList, p.SamplingPeriod, previousFilteringWindow);
+                    Filters.ApplyLowPassFilter(signal, filterWindowWidth, AreArtifactsRemoved, excitationSignalMinMaxList, p.SamplingPeriod, previousFilteringWindow);
                 }
                 else
                 {
-                    lineSerie.InitFilteredData(false);
+                    signal.InitFilteredData(false);
                 }
 
-                var minTimePoint = lineSerie.GetMinTimePoint();
+                var minTimePoint = signal.GetMinTimePoint();
                 // Each point is shifted by its sweep's StartTime, so all sweeps line up one after
                 // another on a single time axis in one series.
-                otherSeriesData.Points.Add(new DataPoint(minTimePoint.Time + currSweep.StartTime, minTimePoint.Voltage));
+                continuousSeries.Points.Add(new DataPoint(minTimePoint.Time + currSweep.StartTime, minTimePoint.Voltage));
 
-                var maxTimePoint = lineSerie.GetMaxTimePoint();
-                otherSeriesData.Points.Add(new DataPoint(maxTimePoint.Time + currSweep.StartTime, maxTimePoint.Voltage));
+                var maxTimePoint = signal.GetMaxTimePoint();
+                continuousSeries.Points.Add(new DataPoint(maxTimePoint.Time + currSweep.StartTime, maxTimePoint.Voltage));
 
-                var minVoltPoint = lineSerie.GetMinVoltagePoint();
-                otherSeriesData.Points.Add(new DataPoint(minVoltPoint.Time + currSweep.StartTime, minVoltPoint.Voltage));
+                var minVoltPoint = signal.GetMinVoltagePoint();
+                continuousSeries.Points.Add(new DataPoint(minVoltPoint.Time + currSweep.StartTime, minVoltPoint.Voltage));
 
-                var maxVoltPoint = lineSerie.GetMaxVoltagePoint();
-                otherSeriesData.Points.Add(new DataPoint(maxVoltPoint.Time + currSweep.StartTime, maxVoltPoint.Voltage));
+                var maxVoltPoint = signal.GetMaxVoltagePoint();
+                continuousSeries.Points.Add(new DataPoint(maxVoltPoint.Time + currSweep.StartTime, maxVoltPoint.Voltage));
             }
 
-            chartModel.PlotModel.Series.Add(otherSeriesData);
+            chartModel.PlotModel.Series.Add(continuousSeries);
         }
         private void CreateThumbSeries(ChartModel chartModel, Project p, bool clearSeries = true)
         {
@@ -390,22 +390,22 @@ namespace Melletor.ViewModel
                 var signalsToShow = LineSeriesHelper.SignalsToShow;
                 foreach (var chartModel in ChartModels)
                 {
-                    foreach (MovableLineAnnotation para in chartModel.PlotModel.Annotations.OfType<MovableLineAnnotation>())
+                    foreach (MovableLineAnnotation annotation in chartModel.PlotModel.Annotations.OfType<MovableLineAnnotation>())
                     {
-                        para.X = para.Cursor.Time;
+                        annotation.X = annotation.Cursor.Time;
                         // The label value is read from the chart's first series at the cursor
                         // time.
-                        var signalPoint = LineSeriesHelper.GetSignalPoint(para.X, chartModel.PlotModel.Series[0] as MelletorLineSeries);
+                        var signalPoint = LineSeriesHelper.GetSignalPoint(annotation.X, chartModel.PlotModel.Series[0] as MelletorLineSeries);
                         // With all sweeps overlaid, the label shows only the time. Otherwise it
                         // also shows the voltage, for example "T1", "12.35 ms", "0.042 V" on three
                         // lines.
                         if (LineSeriesHelper.DataViewMode == DataViewMode.Sweep && LineSeriesHelper.ShowAllSweepsInSweepMode)
                         {
-                            para.Text = String.Format("{0}{1}{2:0.00} ms", para.Cursor.Tag, Environment.NewLine, signalPoint.Time);
+                            annotation.Text = String.Format("{0}{1}{2:0.00} ms", annotation.Cursor.Tag, Environment.NewLine, signalPoint.Time);
                         }
                         else
                         {
-                            para.Text = String.Format("{0}{1}{2:0.00} ms{3}{4:0.000} V", para.Cursor.Tag, Environment.NewLine, signalPoint.Time, Environment.NewLine, signalPoint.Voltage);
+                            annotation.Text = String.Format("{0}{1}{2:0.00} ms{3}{4:0.000} V", annotation.Cursor.Tag, Environment.NewLine, signalPoint.Time, Environment.NewLine, signalPoint.Voltage);
                         }
                     }
                     if (signalsToShow.Contains(chartModel.Name))
