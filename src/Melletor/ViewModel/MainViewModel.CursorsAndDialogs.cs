@@ -83,11 +83,11 @@ namespace Melletor.ViewModel
                 if (HiddenChartModels == null)
                     HiddenChartModels = new List<ChartModel>();
 
-                ChartModel ChartModelToBeTransferedToHiddenChartModelList =
-                    ChartModels.Where(ChartModel => ChartModel.Name == signalInfo.Name).Single();
+                ChartModel chartModelToBeTransferedToHiddenChartModelList =
+                    ChartModels.Where(chartModel => chartModel.Name == signalInfo.Name).Single();
 
-                HiddenChartModels.Add(ChartModelToBeTransferedToHiddenChartModelList);
-                ChartModels.Remove(ChartModelToBeTransferedToHiddenChartModelList);
+                HiddenChartModels.Add(chartModelToBeTransferedToHiddenChartModelList);
+                ChartModels.Remove(chartModelToBeTransferedToHiddenChartModelList);
 
                 // FindResource throws if the key is missing, and the cast needs the resource to be
                 // a SolidColorBrush.
@@ -349,17 +349,17 @@ namespace Melletor.ViewModel
                         // sets properties
                     };
 
-                SignalPoint SignalPoint =
+                SignalPoint signalPoint =
                     LineSeriesHelper.GetSignalPoint(newAnnotation.X, signalPlotModel.Series[0] as MelletorLineSeries);
 
                 if (LineSeriesHelper.DataViewMode == DataViewMode.Sweep && LineSeriesHelper.ShowAllSweepsInSweepMode)
                 {
-                    newAnnotation.Text = $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{SignalPoint.Time:0.00} ms";
+                    newAnnotation.Text = $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{signalPoint.Time:0.00} ms";
                 }
                 else
                 {
                     newAnnotation.Text =
-                        $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{SignalPoint.Time:0.00} ms{Environment.NewLine}{SignalPoint.Voltage:0.000} V";
+                        $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{signalPoint.Time:0.00} ms{Environment.NewLine}{signalPoint.Voltage:0.000} V";
                 }
 
                 signalPlotModel.Annotations.Add(newAnnotation);
@@ -678,33 +678,33 @@ namespace Melletor.ViewModel
             // Quadrants 0 to 4 each send one command; any other value opens and closes the port
             // without writing. Open throws if the port is absent or in use, and Write throws once
             // 500 ms pass without completing.
-            using var sP = new SerialPort
+            using var serialPort = new SerialPort
             {
                 PortName = Common.Constants.PlateStageCOMPort,
                 BaudRate = 9600,
                 WriteTimeout = 500
             };
-            sP.Open();
+            serialPort.Open();
             switch (selectedQuadrant)
             {
                 case 0:
-                    sP.Write("/Ae6R\r\n");
+                    serialPort.Write("/Ae6R\r\n");
                     break;
                 case 1:
-                    sP.Write("/Ae5R\r\n");
+                    serialPort.Write("/Ae5R\r\n");
                     break;
                 case 2:
-                    sP.Write("/Ae4R\r\n");
+                    serialPort.Write("/Ae4R\r\n");
                     break;
                 case 3:
-                    sP.Write("/Ae2R\r\n");
+                    serialPort.Write("/Ae2R\r\n");
                     break;
                 case 4:
-                    sP.Write("/Ae3R\r\n");
+                    serialPort.Write("/Ae3R\r\n");
                     break;
             }
 
-            sP.Close();
+            serialPort.Close();
             
             // Blocks the calling thread for 500 ms after the port is closed.
             Thread.Sleep(500);

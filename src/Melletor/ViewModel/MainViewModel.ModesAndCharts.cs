@@ -359,8 +359,8 @@ namespace Melletor.ViewModel
                     if (signal.Name != Constants.ExcSignalName)
                     {
                         PlotModel thumbPlotModel = CreateThumbsModel(signal.Name);
-                        ChartModel thumnail = new ChartModel(signal.Name, thumbPlotModel, ThumbsController);
-                        ThumbModels.Add(thumnail);
+                        ChartModel thumbnail = new ChartModel(signal.Name, thumbPlotModel, ThumbsController);
+                        ThumbModels.Add(thumbnail);
                         // The handler starts as null so the lambda can refer to itself and
                         // unsubscribe. It runs on the first Updated only, copying the main plot's
                         // first actual axis range onto the thumbnail once.
