@@ -262,7 +262,7 @@ public partial class MainViewModel : ObservableRecipient
         };
         project.SetFilterWindowLength(int.Parse(LPFWindowWidth));
         // create excitation signal
-        project.AddOrUpdateSignalChannelNumber(Constants.ExcSignalName, 1000);
+        project.AddOrUpdateSignalChannelNumber(Constants.ExcSignalName, Constants.ExcChannelNumber);
         project.AddOrUpdateSignalVisibility(Constants.ExcSignalName, true);
         // create response signals for selected wells
         foreach (var well in arguments.SelectedWells.SelectMany(s => s))
@@ -409,7 +409,7 @@ public partial class MainViewModel : ObservableRecipient
             acqProtocol,
             Constants.AataAcqReadTimeMs);
         var ret = device.Open();
-        if (ret != 0)
+        if (ret != Constants.ACQ_OK)
         {
             device.Close();
             return ret;
@@ -417,7 +417,7 @@ public partial class MainViewModel : ObservableRecipient
 
         // Volts per raw count. The excitation output uses a fixed 5 V full scale.
         var quantV = acqProtocol.InputRange / device.GetInputMaxValue();
-        var excQuantV = 5d / device.GetOutputMaxValue();
+        var excQuantV = Constants.OutRangeV / device.GetOutputMaxValue();
         // Cleared per protocol before reading starts.
         _cancelAcquisition = false;
         var currentChannel = 1;

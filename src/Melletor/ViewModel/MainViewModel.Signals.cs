@@ -89,7 +89,7 @@ namespace Melletor.ViewModel
                         // Names other than Exc must be one letter followed by digits, or int.Parse
                         // throws. For example, A01 becomes A1, so metadata written with or without
                         // the leading zero still matches.
-                        string wellNameNoLeadingZero = wellName != "Exc" ? $"{wellName.Substring(0,1)}{int.Parse(wellName.Substring(1)).ToString()}" : "Exc";
+                        string wellNameNoLeadingZero = wellName != Constants.ExcSignalName ? $"{wellName.Substring(0,1)}{int.Parse(wellName.Substring(1)).ToString()}" : Constants.ExcSignalName;
 
                         // Dynamic member lookup is case-sensitive, so the lookup must use the same
                         // spelling the metadata uses for its well key.
