@@ -314,13 +314,13 @@ namespace Melletor.ViewModel
             // The handler is detached from the old plate before it is replaced. Otherwise
             // selection changes on the old plate would still change signal visibility.
             if (SelectionWellPlate != null)
-                SelectionWellPlate.SelectedWells.CollectionChanged -= SelectedSignalWells_CollectionChangedMV;
+                SelectionWellPlate.SelectedWells.CollectionChanged -= SelectedSignalWells_CollectionChanged;
             // The selection plate is built from sourceWellPlate rather than assigned, and its
             // SelectedWells drive visibility through the handler attached below.
             SelectionWellPlate = new WellPlateDefinition(sourceWellPlate);
-            SelectionWellPlate.SelectedWells.CollectionChanged += SelectedSignalWells_CollectionChangedMV;
+            SelectionWellPlate.SelectedWells.CollectionChanged += SelectedSignalWells_CollectionChanged;
         }
-        private void SelectedSignalWells_CollectionChangedMV(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        private void SelectedSignalWells_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
