@@ -29,7 +29,7 @@ namespace Melletor.ViewModel
         #region Private Methods
 
         /// <summary>
-        /// Updates the IsShown property of the appropriate element in the ChartModels or HiddenTraces collection and applies the updated value
+        /// Updates the IsShown property of the appropriate element in the ChartModels or HiddenChartModels collection and applies the updated value
         /// </summary>
         /// <param name="signalInfo">The updated signal info</param>
         private void UpdateIsShownProperty(SignalInfo signalInfo)
@@ -130,7 +130,7 @@ namespace Melletor.ViewModel
                 .Take(NumberOfChartsToPlot)
                 .ToList();
 
-            //update IsMainChartsOn property
+            //update IsVisibleMainSwitch property
             UpdateMainVisibilitySwitchValue();
         }
 

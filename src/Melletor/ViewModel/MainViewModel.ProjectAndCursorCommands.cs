@@ -298,7 +298,7 @@ namespace Melletor.ViewModel
                 if (_openedProjectsCacheData.ContainsKey(CurrentProject))
                 {
                     SelectedApplicationMode = _openedProjectsCacheData[CurrentProject].SelectedApplicationMode;  //we set this first, since this calls InitWorkspaceAfterProjectLoad, and some of the following
-                                                                                                                 // properties update LineSerieHelper (DataViewMode, ShowPeaks...) and need different plotting strategy in
+                                                                                                                 // properties update LineSeriesHelper (DataViewMode, ShowPeaks...) and need different plotting strategy in
                                                                                                                  // event or sweep mode. So, line series (and events) are created after that.
                     LineSeriesHelper.DataViewMode = _openedProjectsCacheData[CurrentProject].DataViewMode; 
                     IsAlignedToBaseline = _openedProjectsCacheData[CurrentProject].IsAlignedToBaseline;

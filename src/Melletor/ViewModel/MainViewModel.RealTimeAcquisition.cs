@@ -614,7 +614,7 @@ public partial class MainViewModel : ObservableRecipient
 
     /// <summary>
     /// Transforms Excitation Signal data into double and adds signal
-    /// points to the PhysicalSignhal object. Doubling of EXC signals is needed due to multiplexing.
+    /// points to the Signal object. Doubling of EXC signals is needed due to multiplexing.
     /// </summary>
     private void ProcessExcDataInRealTime(Project project,
         AcquisitionProtocol acqProtocol,
