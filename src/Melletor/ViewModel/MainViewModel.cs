@@ -33,7 +33,7 @@ namespace Melletor.ViewModel
 {
     public partial class MainViewModel : ObservableRecipient, INotifyPropertyChanged
     {
-        private bool _realTimeAcqisitionIsInProgress = false;
+        private bool _realTimeAcquisitionIsInProgress = false;
 
         private bool _applyLPFWindowChangeCommandCanExecute;
         private bool _applyPWTresholdChangeCommandCanExecute;
@@ -45,7 +45,7 @@ namespace Melletor.ViewModel
         private bool _deleteCursorCommandCanExecute;
         private bool _adjustOverlapOffsetCommandCanExecute;
         private bool _publishExcelReportCommandCanExecute;
-        public bool _publishCSVReportCommandCanExecute;
+        private bool _publishCSVReportCommandCanExecute;
         private bool _updateOffsetsCommandCanExecute;
         private bool _updateCursorCommandCanExecute;
         private bool _setEventModeCommandCanExecute;
@@ -60,19 +60,19 @@ namespace Melletor.ViewModel
         #region Global Props
 
         // Analysis Session
-        public bool RealTimeAcqisitionIsInProgress
+        public bool RealTimeAcquisitionIsInProgress
         {
-            get { return _realTimeAcqisitionIsInProgress; }
+            get { return _realTimeAcquisitionIsInProgress; }
             set
             {
-                if (_realTimeAcqisitionIsInProgress != value)
+                if (_realTimeAcquisitionIsInProgress != value)
                 {
-                    _realTimeAcqisitionIsInProgress = value;
+                    _realTimeAcquisitionIsInProgress = value;
                     // The acquire and eject commands depend on this flag, so their CanExecute has
                     // to be re-queried on every change or the buttons keep their old state.
                     AcquireDataCommand.NotifyCanExecuteChanged();
                     EjectTrayCommand.NotifyCanExecuteChanged();
-                    OnPropertyChanged(nameof(RealTimeAcqisitionIsInProgress));
+                    OnPropertyChanged(nameof(RealTimeAcquisitionIsInProgress));
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace Melletor.ViewModel
             // NaN setpoints show as "?". Other values use ToString, which formats with the current
             // culture.
             SetpointTemperatureTxt = string.Format("{0}",
-                (double.IsNaN(SetpointTemperature)) ? "?" : (SetpointTemperature).ToString());
+                double.IsNaN(SetpointTemperature) ? "?" : SetpointTemperature.ToString());
 
             IsHeaterEnabled = ReadIsEnabled();
 
@@ -382,7 +382,7 @@ namespace Melletor.ViewModel
         }
         #endregion
 
-        #region Sweep Mode proeprties
+        #region Sweep Mode properties
         private List<String> _shownSweeps;
         public List<string> ShownSweeps
         {

@@ -37,7 +37,7 @@ namespace Melletor.ViewModel
 
             if (Constants.CurrentApplicationMode == ApplicationMode.Sweep)
             {
-                // Results are only built when sweep 1 has at most two Startx and at most two Endx
+                // Results are only built when sweep 1 has at most two Baseline and at most two ROI
                 // cursors. Returning here leaves the previous table contents in place.
                 if (CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.Baseline.ToString()) > 2 || CurrentProject.GetCursorCountBySweepNumberAndTag(1, StaticCursorTag.ROI.ToString()) > 2)
                     return;
@@ -229,7 +229,7 @@ namespace Melletor.ViewModel
             return version.ToString();
         }
 
-        private void AdjustSeriesfterShownSweepChanged(string shownSweep)
+        private void AdjustSeriesAfterShownSweepChanged(string shownSweep)
         {
             SetBusyState(true);
 
@@ -359,8 +359,8 @@ namespace Melletor.ViewModel
                     if (signal.Name != Constants.ExcSignalName)
                     {
                         PlotModel thumbPlotModel = CreateThumbsModel(signal.Name);
-                        ChartModel thumnail = new ChartModel(signal.Name, thumbPlotModel, ThumbsController);
-                        ThumbModels.Add(thumnail);
+                        ChartModel thumbnail = new ChartModel(signal.Name, thumbPlotModel, ThumbsController);
+                        ThumbModels.Add(thumbnail);
                         // The handler starts as null so the lambda can refer to itself and
                         // unsubscribe. It runs on the first Updated only, copying the main plot's
                         // first actual axis range onto the thumbnail once.
@@ -397,7 +397,7 @@ namespace Melletor.ViewModel
 
                 foreach (var cursor in CurrentProject.GetAllCursors())
                 {
-                    // Static Startx/Endx cursors are kept only for sweep 1, and only the earliest
+                    // Static Baseline/ROI cursors are kept only for sweep 1, and only the earliest
                     // per tag. That cursor is then copied into every sweep. All other static
                     // cursors are dropped.
                     if(cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())

@@ -83,7 +83,7 @@ public partial class MainViewModel : ObservableRecipient
                 AutoSaveWaveform(autoSavePath, filename);
             if (autoSaveProject)
                 AutoSaveProject(autoSavePath, filename);
-            // Spreadsheet results are produced only in BES mode and only for non-overlapped
+            // Spreadsheet results are produced only in event mode and only for non-overlapped
             // workspaces.
             if (autoSaveExcel
                 && Constants.CurrentApplicationMode == ApplicationMode.Event
@@ -101,7 +101,7 @@ public partial class MainViewModel : ObservableRecipient
         if (CurrentProject == project)
             UpdateWorkspaceAfterRealTimeAcquisition();
         else
-            RealTimeAcqisitionIsInProgress = false;
+            RealTimeAcquisitionIsInProgress = false;
     }
 
 
@@ -188,8 +188,6 @@ public partial class MainViewModel : ObservableRecipient
         var sweep = CurrentProject.GetAllSweeps().FirstOrDefault();
         if (sweep != null)
         {
-            var signalCount = sweep.GetAllSignals().Count;
-            var sigCounter = 0;
             // Parsed with the current culture, so these settings must be in that number format or
             // a FormatException is thrown.
             var startTresholdDivider = double.Parse(Properties.Settings.Default.StartTresholdDivider);
@@ -225,7 +223,6 @@ public partial class MainViewModel : ObservableRecipient
 
                 // Signal names must be unique within the sweep, or Add throws.
                 segments.Add(signal.Name, cursors);
-                sigCounter++;
             }
         }
 
@@ -245,7 +242,7 @@ public partial class MainViewModel : ObservableRecipient
         // Workspace timing is taken from the first protocol only.
         var acqProtocol = arguments.AcqProtocols[0];
         // Dividing by a double avoids integer division. For example, 10000 Hz gives 0.1 ms, and
-        // with DoubleBandwidth demultiplexing and DecimationFactor 4 it becomes 0.2 ms.
+        // with demultiplexed time multiplexing and DecimationFactor 4 it becomes 0.2 ms.
         var samplingPeriodMs = 1000 / (double)acqProtocol.SamplingRate;
         if (arguments.AcquisitionSettings.AcqMultiplexMode == (int)MultiplexMode.Time &&
             arguments.AcquisitionSettings.AcqDemultiplexResponse)
@@ -265,7 +262,7 @@ public partial class MainViewModel : ObservableRecipient
         };
         project.SetFilterWindowLength(int.Parse(LPFWindowWidth));
         // create excitation signal
-        project.AddOrUpdateSignalChannelNumber(Constants.ExcSignalName, 1000);
+        project.AddOrUpdateSignalChannelNumber(Constants.ExcSignalName, Constants.ExcChannelNumber);
         project.AddOrUpdateSignalVisibility(Constants.ExcSignalName, true);
         // create response signals for selected wells
         foreach (var well in arguments.SelectedWells.SelectMany(s => s))
@@ -412,7 +409,7 @@ public partial class MainViewModel : ObservableRecipient
             acqProtocol,
             Constants.AataAcqReadTimeMs);
         var ret = device.Open();
-        if (ret != 0)
+        if (ret != Constants.ACQ_OK)
         {
             device.Close();
             return ret;
@@ -420,7 +417,7 @@ public partial class MainViewModel : ObservableRecipient
 
         // Volts per raw count. The excitation output uses a fixed 5 V full scale.
         var quantV = acqProtocol.InputRange / device.GetInputMaxValue();
-        var excQuantV = 5d / device.GetOutputMaxValue();
+        var excQuantV = Constants.OutRangeV / device.GetOutputMaxValue();
         // Cleared per protocol before reading starts.
         _cancelAcquisition = false;
         var currentChannel = 1;
@@ -617,7 +614,7 @@ public partial class MainViewModel : ObservableRecipient
 
     /// <summary>
     /// Transforms Excitation Signal data into double and adds signal
-    /// points to the PhysicalSignhal object. Doubling of EXC signals is needed due to multiplexing.
+    /// points to the Signal object. Doubling of EXC signals is needed due to multiplexing.
     /// </summary>
     private void ProcessExcDataInRealTime(Project project,
         AcquisitionProtocol acqProtocol,
@@ -662,7 +659,7 @@ public partial class MainViewModel : ObservableRecipient
             {
                 case MultiplexMode.None:
                     var sweep = project.GetSweepByNumber(sweepNumber);
-                    sweep ??= CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                    sweep ??= CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                     var signalExc = sweep.GetSignalByName(Constants.ExcSignalName);
                     // Once a sweep holds its full point count, further values for it are dropped.
                     if (signalExc.NumOfSignalPoints != numberOfSignalPointsInSweep)
@@ -672,7 +669,7 @@ public partial class MainViewModel : ObservableRecipient
 
                     break;
                 case MultiplexMode.Time:
-                    // DoubleBandwidth keeps only the last sample of each half decimation block.
+                    // Time multiplexing keeps only the last sample of each half decimation block.
                     // For example, with DecimationFactor 4, samples 2, 4, 6 and so on are kept.
                     // The index sends sample 2 to overlapped project 0 and sample 4 to project 1.
                     // Each kept value is added twice to fill both slots of the pair.
@@ -681,7 +678,7 @@ public partial class MainViewModel : ObservableRecipient
                         // The overlapped project's sweep is fetched right after this, so creating
                         // the sweep here must also provide it in the overlapped projects.
                         if (project.GetSweepByNumber(sweepNumber) == null)
-                            CreateSweeepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
+                            CreateSweepDuringRealTimeAcquisition(project, sweepNumber, acqProtocol);
                         var index = ((sample - 1) % acqProtocol.DecimationFactor) /
                                     (acqProtocol.DecimationFactor / 2);
                         var currentProject = project.GetOverlappedProject(index);
@@ -697,13 +694,13 @@ public partial class MainViewModel : ObservableRecipient
 
                     break;
                 case MultiplexMode.Sweep:
-                    // In MinimizeReadWrite, consecutive device sweeps alternate between the two
+                    // In sweep multiplexing, consecutive device sweeps alternate between the two
                     // overlapped projects and share one workspace sweep. sweepNumber 0 and 1 map
                     // to sweep 0, and 2 maps to sweep 1. Even numbers go to project index 1 and
                     // odd numbers to index 0.
                     var currentSweepNumber = sweepNumber / 2;
                     if (project.GetSweepByNumber(currentSweepNumber) == null)
-                        CreateSweeepDuringRealTimeAcquisition(project, currentSweepNumber, acqProtocol);
+                        CreateSweepDuringRealTimeAcquisition(project, currentSweepNumber, acqProtocol);
                     var overlappedProjectIndex = 1 - (sweepNumber % 2);
                     var currentOverlappedProject = project.GetOverlappedProject(overlappedProjectIndex);
                     var currentCorrespondingSweep = currentOverlappedProject.GetSweepByNumber(currentSweepNumber);

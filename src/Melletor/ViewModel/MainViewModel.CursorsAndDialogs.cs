@@ -29,7 +29,7 @@ namespace Melletor.ViewModel
         #region Private Methods
 
         /// <summary>
-        /// Updates the IsShown property of the appropriate element in the ChartModels or HiddenTraces collection and applies the updated value
+        /// Updates the IsShown property of the appropriate element in the ChartModels or HiddenChartModels collection and applies the updated value
         /// </summary>
         /// <param name="signalInfo">The updated signal info</param>
         private void UpdateIsShownProperty(SignalInfo signalInfo)
@@ -83,11 +83,11 @@ namespace Melletor.ViewModel
                 if (HiddenChartModels == null)
                     HiddenChartModels = new List<ChartModel>();
 
-                ChartModel ChartModelToBeTransferedToHiddenChartModelList =
-                    ChartModels.Where(ChartModel => ChartModel.Name == signalInfo.Name).Single();
+                ChartModel chartModelToBeTransferedToHiddenChartModelList =
+                    ChartModels.Where(chartModel => chartModel.Name == signalInfo.Name).Single();
 
-                HiddenChartModels.Add(ChartModelToBeTransferedToHiddenChartModelList);
-                ChartModels.Remove(ChartModelToBeTransferedToHiddenChartModelList);
+                HiddenChartModels.Add(chartModelToBeTransferedToHiddenChartModelList);
+                ChartModels.Remove(chartModelToBeTransferedToHiddenChartModelList);
 
                 // FindResource throws if the key is missing, and the cast needs the resource to be
                 // a SolidColorBrush.
@@ -130,7 +130,7 @@ namespace Melletor.ViewModel
                 .Take(NumberOfChartsToPlot)
                 .ToList();
 
-            //update IsMainChartsOn property
+            //update IsVisibleMainSwitch property
             UpdateMainVisibilitySwitchValue();
         }
 
@@ -157,7 +157,7 @@ namespace Melletor.ViewModel
                     false,
                     newCursorPosition - cursorTime - Common.Infrastructure.ProjectHelper.SweepStartTimes[sweep - 1]);
             }
-            // if the AOffset has value show A and S cursors
+            // if the AOffset has value show Baseline and ROI cursors
             if (AOffset != "0")
             {
                 // Any AOffset text other than exactly "0" reaches this loop. double.Parse then
@@ -239,7 +239,7 @@ namespace Melletor.ViewModel
             foreach (var plotmodel in ChartModels.Union(HiddenChartModels).Select(cm => cm.PlotModel))
             {
                 // The tag must be in CursorTags: IndexOf returns -1 otherwise and the colour
-                // lookup throws. _annotationcolors needs an entry for every tag index.
+                // lookup throws. _annotationColors needs an entry for every tag index.
                 var newAnnotation =
                     new MovableLineAnnotation
                     {
@@ -253,7 +253,7 @@ namespace Melletor.ViewModel
                         TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
                         CurrentPlotModel = plotmodel,
                         Cursor = cursor,
-                        Color = _annotationcolors[CursorTags.IndexOf(cursor.Tag)],
+                        Color = _annotationColors[CursorTags.IndexOf(cursor.Tag)],
                         Lead = lead,
                         DistanceFromLead = distanceFromLead,
                         ShowInfoBox = IsCursorInfoBoxVisible,
@@ -265,7 +265,7 @@ namespace Melletor.ViewModel
             }
 
             // For a lead cursor every annotation lists all of its counterparts on the other
-            // charts. ChangeAnnotationSelectedState, DeleteCursor and MoveAnnotationTotop reach
+            // charts. ChangeAnnotationSelectedState, DeleteCursor and MoveAnnotationToTop reach
             // the other charts only through this list. Non-lead cursors get no counterparts here.
             if (lead)
             {
@@ -349,17 +349,17 @@ namespace Melletor.ViewModel
                         // sets properties
                     };
 
-                SignalPoint SignalPoint =
+                SignalPoint signalPoint =
                     LineSeriesHelper.GetSignalPoint(newAnnotation.X, signalPlotModel.Series[0] as MelletorLineSeries);
 
                 if (LineSeriesHelper.DataViewMode == DataViewMode.Sweep && LineSeriesHelper.ShowAllSweepsInSweepMode)
                 {
-                    newAnnotation.Text = $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{SignalPoint.Time:0.00} ms";
+                    newAnnotation.Text = $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{signalPoint.Time:0.00} ms";
                 }
                 else
                 {
                     newAnnotation.Text =
-                        $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{SignalPoint.Time:0.00} ms{Environment.NewLine}{SignalPoint.Voltage:0.000} V";
+                        $"{newAnnotation.Cursor.Tag}{Environment.NewLine}{signalPoint.Time:0.00} ms{Environment.NewLine}{signalPoint.Voltage:0.000} V";
                 }
 
                 signalPlotModel.Annotations.Add(newAnnotation);
@@ -389,7 +389,7 @@ namespace Melletor.ViewModel
             if (currentAnnotation != null)
             {
                 // Deselected lines go back to their tag colour.
-                OxyColor originalColor = _annotationcolors[CursorTags.IndexOf(cursor.Tag)];
+                OxyColor originalColor = _annotationColors[CursorTags.IndexOf(cursor.Tag)];
                 currentAnnotation.Color = isSelectedState ? OxyColors.Red : originalColor;
 
                 foreach (MovableLineAnnotation ann in currentAnnotation.Annotations)
@@ -408,9 +408,9 @@ namespace Melletor.ViewModel
         {
             MovableLineAnnotation currentAnnotation = sender as MovableLineAnnotation;
 
-            // The line is raised before the check below, so non-lead A and S copies still come to
+            // The line is raised before the check below, so non-lead Baseline and ROI copies still come to
             // the top but never change the selection.
-            MoveAnnotationTotop(currentAnnotation);
+            MoveAnnotationToTop(currentAnnotation);
 
             // if cursor is one of the static cursors and is not lead return;
             if (!currentAnnotation.Lead && (currentAnnotation.Cursor.Tag == StaticCursorTag.Baseline.ToString() || 
@@ -526,7 +526,7 @@ namespace Melletor.ViewModel
                 
                 foreach (var annotation in allAnnotationsToRemove)
                 {
-                    // For A and S cursors every line with that tag on the chart is removed, copies
+                    // For Baseline and ROI cursors every line with that tag on the chart is removed, copies
                     // for all sweeps included, together with their SweepModeAnnotations entries.
                     // ToList() takes a snapshot so the removals do not break the enumeration.
                     if (cursor.Tag == StaticCursorTag.Baseline.ToString() || cursor.Tag == StaticCursorTag.ROI.ToString())
@@ -613,7 +613,7 @@ namespace Melletor.ViewModel
         /// OxyPlot renders last, so it lies on top. The same is done for each counterpart.
         /// PlotModel here is the model the line is attached to, not CurrentPlotModel.
         /// </summary>
-        private void MoveAnnotationTotop(MovableLineAnnotation annotation)
+        private void MoveAnnotationToTop(MovableLineAnnotation annotation)
         {
             var plotModel = annotation.PlotModel;
 
@@ -678,33 +678,33 @@ namespace Melletor.ViewModel
             // Quadrants 0 to 4 each send one command; any other value opens and closes the port
             // without writing. Open throws if the port is absent or in use, and Write throws once
             // 500 ms pass without completing.
-            using var sP = new SerialPort
+            using var serialPort = new SerialPort
             {
                 PortName = Common.Constants.PlateStageCOMPort,
                 BaudRate = 9600,
                 WriteTimeout = 500
             };
-            sP.Open();
+            serialPort.Open();
             switch (selectedQuadrant)
             {
                 case 0:
-                    sP.Write("/Ae6R\r\n");
+                    serialPort.Write("/Ae6R\r\n");
                     break;
                 case 1:
-                    sP.Write("/Ae5R\r\n");
+                    serialPort.Write("/Ae5R\r\n");
                     break;
                 case 2:
-                    sP.Write("/Ae4R\r\n");
+                    serialPort.Write("/Ae4R\r\n");
                     break;
                 case 3:
-                    sP.Write("/Ae2R\r\n");
+                    serialPort.Write("/Ae2R\r\n");
                     break;
                 case 4:
-                    sP.Write("/Ae3R\r\n");
+                    serialPort.Write("/Ae3R\r\n");
                     break;
             }
 
-            sP.Close();
+            serialPort.Close();
             
             // Blocks the calling thread for 500 ms after the port is closed.
             Thread.Sleep(500);
