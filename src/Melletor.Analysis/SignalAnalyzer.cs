@@ -22,16 +22,16 @@ namespace Melletor.Analysis
         }
 
         /// <summary>
-        /// The project's PW threshold in percent (Project.GetPWTreshold()); null, as for a project
+        /// The project's PW threshold in percent (Project.GetPWThreshold()); null, as for a project
         /// that never set one, gives 80, the value a new project gets.
         /// </summary>
-        public double? PWTreshold { get; set; }
+        public double? PWThreshold { get; set; }
 
         /// <summary>
         /// Event start and end times in ms, alternating (start, end, start, end, ...).
         /// </summary>
-        public IList<double> DetectSignalCursors(IList<double> data, int initialTrimming, double startTresholdDivider,
-            double startCursorOffsetInMs, double endTresholdDivider, bool useMinimumMethod)
+        public IList<double> DetectSignalCursors(IList<double> data, int initialTrimming, double startThresholdDivider,
+            double startCursorOffsetInMs, double endThresholdDivider, bool useMinimumMethod)
         {
             var cursors = new List<double>();
             // The first initialTrimming ms are left out of the search and of the levels.
@@ -39,10 +39,10 @@ namespace Melletor.Analysis
             if (data.Count - first < 2)
                 return cursors;
             double min = data[ArgMin(data, first, data.Count - 1)], max = data[ArgMax(data, first, data.Count - 1)];
-            // An event starts where the signal rises through min + (max - min) / startTresholdDivider,
-            // and ends where it falls back through min + (max - min) / endTresholdDivider.
-            double startLevel = min + (max - min) / startTresholdDivider;
-            double endLevel = min + (max - min) / endTresholdDivider;
+            // An event starts where the signal rises through min + (max - min) / startThresholdDivider,
+            // and ends where it falls back through min + (max - min) / endThresholdDivider.
+            double startLevel = min + (max - min) / startThresholdDivider;
+            double endLevel = min + (max - min) / endThresholdDivider;
             double start = double.NaN;
             int fall = -1;
             for (int i = first + 1; i <= data.Count; i++)
@@ -127,8 +127,8 @@ namespace Melletor.Analysis
             int b = Index(startMs + shift), r = Index(endMs + shift);
             if (b < 1 || r >= data.Count || r <= b)
                 return null;
-            // Baseline: the samples before the Baseline cursor; baselineVoltage is their mean, rMS
-            // their standard deviation, pP their max - min.
+            // Baseline: the samples before the Baseline cursor; BaselineVoltage is their mean, RMS
+            // their standard deviation, PP their max - min.
             double baseline = 0, variance = 0;
             for (int i = 0; i < b; i++)
                 baseline += data[i];
@@ -138,9 +138,9 @@ namespace Melletor.Analysis
             // The peak: the highest sample from the Baseline to the ROI cursor.
             int p = ArgMax(data, b, r);
             double rise = data[p] - baseline;
-            // Peak width: from the upstroke's crossing of peak - PWTreshold % (peak - baseline) to
+            // Peak width: from the upstroke's crossing of peak - PWThreshold % (peak - baseline) to
             // the first sample after the peak at or below it; 0 when it never falls back that far.
-            double level = data[p] - (PWTreshold ?? 80) / 100 * rise;
+            double level = data[p] - (PWThreshold ?? 80) / 100 * rise;
             double up = Time(FirstAtOrAbove(data, b, p, level));
             // Area: the trapezoidal integral of (voltage - baseline) between the cursors, in V·ms.
             double area = 0;
@@ -148,20 +148,20 @@ namespace Melletor.Analysis
                 area += ((data[i] + data[i + 1]) / 2 - baseline) * _samplingPeriod;
             return new SweepModeMeasurement
             {
-                sweepBaselineTime = Time(b), baselineVoltage = baseline,
-                rMS = Math.Sqrt(variance), pP = data[ArgMax(data, 0, b - 1)] - data[ArgMin(data, 0, b - 1)],
-                sweepROITime = Time(r), rOIVoltage = data[r],
-                peakTime = Time(p), peakVoltage = data[p],
+                SweepBaselineTime = Time(b), BaselineVoltage = baseline,
+                RMS = Math.Sqrt(variance), PP = data[ArgMax(data, 0, b - 1)] - data[ArgMin(data, 0, b - 1)],
+                SweepROITime = Time(r), ROIVoltage = data[r],
+                PeakTime = Time(p), PeakVoltage = data[p],
                 // Rise time: from the Baseline cursor to the peak.
-                peakRiseTime = Time(p) - Time(b),
+                PeakRiseTime = Time(p) - Time(b),
                 // Fall times: from the peak to the first sample that has come back 50 % / 90 % of the
                 // way to the baseline; 0 when it does not within the window.
-                peakFallTime50 = FallTime(data, p, r, data[p] - 0.5 * rise, Time(p)),
-                peakFallTime90 = FallTime(data, p, r, data[p] - 0.9 * rise, Time(p)),
-                peakWidth = FallTime(data, p, r, level, up),
-                // dF: the peak's rise normalized to the baseline, (peak - baseline) / baseline.
-                dF = rise / baseline,
-                areaUnderTheCurve = area
+                PeakFallTime50 = FallTime(data, p, r, data[p] - 0.5 * rise, Time(p)),
+                PeakFallTime90 = FallTime(data, p, r, data[p] - 0.9 * rise, Time(p)),
+                PeakWidth = FallTime(data, p, r, level, up),
+                // DF: the peak's rise normalized to the baseline, (peak - baseline) / baseline.
+                DF = rise / baseline,
+                AreaUnderTheCurve = area
             };
         }
 

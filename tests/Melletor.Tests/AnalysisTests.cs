@@ -84,16 +84,16 @@ namespace Melletor.Tests
                 // Peak 11 at 10 ms, 5 ms after the baseline cursor; back to 6 (50 %) at 15 ms and to 2
                 // (90 %) at 19 ms; above 3 (the default 80 %) from 6 to 18 ms.
                 var expected = new[] { 5 + shift, 1, 0.25, 0.5, 25 + shift, 1, 10 + shift, 11, 5, 5, 9, 12, 10, 75 };
-                var actual = new[] { m.sweepBaselineTime, m.baselineVoltage, m.rMS, m.pP, m.sweepROITime, m.rOIVoltage,
-                    m.peakTime, m.peakVoltage, m.peakRiseTime, m.peakFallTime50, m.peakFallTime90, m.peakWidth, m.dF,
-                    m.areaUnderTheCurve };
+                var actual = new[] { m.SweepBaselineTime, m.BaselineVoltage, m.RMS, m.PP, m.SweepROITime, m.ROIVoltage,
+                    m.PeakTime, m.PeakVoltage, m.PeakRiseTime, m.PeakFallTime50, m.PeakFallTime90, m.PeakWidth, m.DF,
+                    m.AreaUnderTheCurve };
                 for (int i = 0; i < expected.Length; i++)
                     Assert.Equal(expected[i], actual[i], 9);
             }
 
             // At 50 % the width runs from 7.5 to 15 ms.
-            analyzer.PWTreshold = 50;
-            Assert.Equal(7.5, analyzer.CollectSweepModeMeasurements(Transient(10, 60), 1, 1, 5, 25).peakWidth, 9);
+            analyzer.PWThreshold = 50;
+            Assert.Equal(7.5, analyzer.CollectSweepModeMeasurements(Transient(10, 60), 1, 1, 5, 25).PeakWidth, 9);
         }
 
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Melletor.Tests
 {
-	/// <summary>Builds projects the way real-time acquisition does (MainViewModel.6/.7).</summary>
+	/// <summary>Builds projects the way real-time acquisition does (MainViewModel.RealTimeAcquisition and .AcquiredDataAndResults).</summary>
 	internal static class Make
 	{
 		public const int N = 40;

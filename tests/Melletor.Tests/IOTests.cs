@@ -25,7 +25,7 @@ namespace Melletor.Tests
 
 		private static string Describe(Project p) => string.Join("|",
 			p.Name, p.ProjectColor, p.OverlapOffset, p.ScalingFactor, p.IsHidden, p.SamplingPeriod, p.NumberOfSamplesInSweep,
-			p.NumberOfWells, p.GetPWTreshold(), p.GetFilterWindowLength(), p.AreArtifactsRemoved, p.InputSignalOffset, p.SweepOffset,
+			p.NumberOfWells, p.GetPWThreshold(), p.GetFilterWindowLength(), p.AreArtifactsRemoved, p.InputSignalOffset, p.SweepOffset,
 			ExpandoSerializerJSON.Serialize(p.Metadata), string.Join(",", p.GetSweepStartTimes()),
 			string.Join(",", p.GetAllSignalNames().Select(n => n + ":" + p.GetSignalChannelNumber(n) + ":" + p.GetSignalVisibility(n))),
 			string.Join(",", p.GetAllCursors().Select(c => c.Tag + c.Time + "@" + c.SweepNumber)),
@@ -54,7 +54,7 @@ namespace Melletor.Tests
 		{
 			ISerializer Ser(string kind) => kind == "phsw" ? new ProjectSerializerProtoBuf() : new ProjectSerializerJSON();
 			var p = Make.Project();
-			p.SetPWTreshold(60);
+			p.SetPWThreshold(60);
 			p.SetFilterWindowLength(5);
 			p.AreArtifactsRemoved = true;
 			p.InputSignalOffset = 12.5;

@@ -6,19 +6,19 @@ namespace Melletor.Analysis.Domain
     /// </summary>
     public class SweepModeMeasurement
     {
-        public double sweepBaselineTime;
-        public double baselineVoltage;
-        public double rMS;
-        public double pP;
-        public double sweepROITime;
-        public double rOIVoltage;
-        public double peakTime;
-        public double peakVoltage;
-        public double peakRiseTime;
-        public double peakFallTime50;
-        public double peakFallTime90;
-        public double peakWidth;
-        public double dF;
-        public double areaUnderTheCurve;
+        public double SweepBaselineTime;
+        public double BaselineVoltage;
+        public double RMS;
+        public double PP;
+        public double SweepROITime;
+        public double ROIVoltage;
+        public double PeakTime;
+        public double PeakVoltage;
+        public double PeakRiseTime;
+        public double PeakFallTime50;
+        public double PeakFallTime90;
+        public double PeakWidth;
+        public double DF;
+        public double AreaUnderTheCurve;
     }
 }

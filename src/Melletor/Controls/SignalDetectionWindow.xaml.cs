@@ -34,27 +34,27 @@ namespace Melletor.Controls
                 signalList.SelectedItems.Add(name);
             }
 
-            startTresholdDividerTxt.Text = Settings.Default.StartTresholdDivider;
+            startThresholdDividerTxt.Text = Settings.Default.StartTresholdDivider;
             startCursorOffsetTxt.Text = Settings.Default.StartCursorOffsetInMs;
-            endTresholdDividerTxt.Text = Settings.Default.EndTresholdDivider;
+            endThresholdDividerTxt.Text = Settings.Default.EndTresholdDivider;
             initialTrimmingTxt.Text = Settings.Default.InitialTrimming.ToString();
             useMinimumMethodChk.IsChecked = Settings.Default.UseMinimumMethodCheckbox;
         }
 
         private void DetectBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (!double.TryParse(startTresholdDividerTxt.Text, out double startTresholdDivider) ||
+            if (!double.TryParse(startThresholdDividerTxt.Text, out double startThresholdDivider) ||
                 !double.TryParse(startCursorOffsetTxt.Text, out double startCursorOffsetInMs) ||
-                !double.TryParse(endTresholdDividerTxt.Text, out double endTresholdDivider) ||
+                !double.TryParse(endThresholdDividerTxt.Text, out double endThresholdDivider) ||
                 !int.TryParse(initialTrimmingTxt.Text, out int initialTrimming))
             {
                 infoBlock.Text = "The dividers and the offset have to be numbers, the initial trimming a whole number.";
                 return;
             }
 
-            Settings.Default.StartTresholdDivider = startTresholdDividerTxt.Text;
+            Settings.Default.StartTresholdDivider = startThresholdDividerTxt.Text;
             Settings.Default.StartCursorOffsetInMs = startCursorOffsetTxt.Text;
-            Settings.Default.EndTresholdDivider = endTresholdDividerTxt.Text;
+            Settings.Default.EndTresholdDivider = endThresholdDividerTxt.Text;
             Settings.Default.InitialTrimming = initialTrimming;
             Settings.Default.UseMinimumMethodCheckbox = useMinimumMethodChk.IsChecked == true;
             Settings.Default.Save();
@@ -68,7 +68,7 @@ namespace Melletor.Controls
                     var cursors = new List<Cursor>();
                     var startSegment = true;
                     foreach (var time in analyzer.DetectSignalCursors(signal.GetFilteredData().Voltage, initialTrimming,
-                        startTresholdDivider, startCursorOffsetInMs, endTresholdDivider, Settings.Default.UseMinimumMethodCheckbox))
+                        startThresholdDivider, startCursorOffsetInMs, endThresholdDivider, Settings.Default.UseMinimumMethodCheckbox))
                     {
                         cursors.Add(new Cursor(startSegment ? "SignalStart" : "SignalEnd", time, 1));
                         startSegment = !startSegment;

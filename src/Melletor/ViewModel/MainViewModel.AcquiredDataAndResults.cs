@@ -591,7 +591,7 @@ namespace Melletor.ViewModel
         {
             try
             {
-                SignalAnalyzer analyzer = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset) { PWTreshold = CurrentProject.GetPWTreshold() };
+                SignalAnalyzer analyzer = new SignalAnalyzer(CurrentProject.SamplingPeriod, CurrentProject.InputSignalOffset, CurrentProject.SweepOffset) { PWThreshold = CurrentProject.GetPWThreshold() };
 
                 Dictionary<int, Dictionary<int, List<SignalSweepModeMeasurement>>> capturedSignalBuffers =
                     new Dictionary<int, Dictionary<int, List<SignalSweepModeMeasurement>>>();
@@ -628,9 +628,9 @@ namespace Melletor.ViewModel
                                     var analyzerResults = analyzer.CollectSweepModeMeasurements(data, sweepPairIndex, sweepIndex, startCursor.Time, endCursor.Time);
                                     if (analyzerResults != null)
                                     {
-                                        m.BaselineTime = analyzerResults.sweepBaselineTime; m.BaselineVoltage = analyzerResults.baselineVoltage; 
-                                        m.RMS = analyzerResults.rMS; m.PP = analyzerResults.pP; m.ROITime = analyzerResults.sweepROITime; m.ROIVoltage = analyzerResults.rOIVoltage; m.PeakTime = analyzerResults.peakTime; m.PeakVoltage = analyzerResults.peakVoltage;
-                                        m.PeakRiseTime = analyzerResults.peakRiseTime; m.PeakFallTime50 = analyzerResults.peakFallTime50; m.PeakFallTime90 = analyzerResults.peakFallTime90; m.PeakWidth = analyzerResults.peakWidth; m.DF = analyzerResults.dF; m.AreaUnderTheCurve = analyzerResults.areaUnderTheCurve;
+                                        m.BaselineTime = analyzerResults.SweepBaselineTime; m.BaselineVoltage = analyzerResults.BaselineVoltage; 
+                                        m.RMS = analyzerResults.RMS; m.PP = analyzerResults.PP; m.ROITime = analyzerResults.SweepROITime; m.ROIVoltage = analyzerResults.ROIVoltage; m.PeakTime = analyzerResults.PeakTime; m.PeakVoltage = analyzerResults.PeakVoltage;
+                                        m.PeakRiseTime = analyzerResults.PeakRiseTime; m.PeakFallTime50 = analyzerResults.PeakFallTime50; m.PeakFallTime90 = analyzerResults.PeakFallTime90; m.PeakWidth = analyzerResults.PeakWidth; m.DF = analyzerResults.DF; m.AreaUnderTheCurve = analyzerResults.AreaUnderTheCurve;
                                         capturedSignalBuffers[sweepPairIndex][sweepIndex].Add(m);
                                     }
                                 }

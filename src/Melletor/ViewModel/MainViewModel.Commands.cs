@@ -449,7 +449,7 @@ namespace Melletor.ViewModel
         public RelayCommand ExitApplicationCommand { get; private set; }
         public RelayCommand CloseProjectCommand { get; private set; }
 
-        public RelayCommand CloseAllProjectCommand { get; private set; }
+        public RelayCommand CloseAllProjectsCommand { get; private set; }
 
         public RelayCommand<RoutedEventArgs> CloseProjectFromToolbarCommand { get; private set; }
      
@@ -464,7 +464,7 @@ namespace Melletor.ViewModel
 
         public RelayCommand ApplyBaselineDCOffsetCommand { get; private set; }
 
-        public RelayCommand ApplyPWTresholdChangeCommand { get; private set; }
+        public RelayCommand ApplyPWThresholdChangeCommand { get; private set; }
 
         public RelayCommand ApplyOffsetsCommand { get; private set; }
 
@@ -513,9 +513,9 @@ namespace Melletor.ViewModel
             }
         }
 
-        public bool ApplyPWTresholdChangeCommandCanExecute
+        public bool ApplyPWThresholdChangeCommandCanExecute
         {
-            get => _applyPWTresholdChangeCommandCanExecute;
+            get => _applyPWThresholdChangeCommandCanExecute;
             set
             {
                 // Forced to false while no project is open or the project is overlapped, whatever
@@ -523,11 +523,11 @@ namespace Melletor.ViewModel
                 var state = CurrentProject != null &&
                             !CurrentProject.IsOverlappedProject && value;
 
-                if (state == _applyPWTresholdChangeCommandCanExecute)
+                if (state == _applyPWThresholdChangeCommandCanExecute)
                     return;
 
-                _applyPWTresholdChangeCommandCanExecute = state;
-                ApplyPWTresholdChangeCommand.NotifyCanExecuteChanged();
+                _applyPWThresholdChangeCommandCanExecute = state;
+                ApplyPWThresholdChangeCommand.NotifyCanExecuteChanged();
             }
         }
 
@@ -658,11 +658,11 @@ namespace Melletor.ViewModel
                 ExportToJSONCommand.NotifyCanExecuteChanged();
                 ToggleRegistrationHashMarkCommand.NotifyCanExecuteChanged();
                 DetermineZoomDeltaCommand.NotifyCanExecuteChanged();
-                ApplyPWTresholdChangeCommand.NotifyCanExecuteChanged();
+                ApplyPWThresholdChangeCommand.NotifyCanExecuteChanged();
                 SaveFileCommand.NotifyCanExecuteChanged();
                 SaveFileAsCommand.NotifyCanExecuteChanged();
                 AlignSignalsToBaselineCommand.NotifyCanExecuteChanged();
-                CloseAllProjectCommand.NotifyCanExecuteChanged();
+                CloseAllProjectsCommand.NotifyCanExecuteChanged();
 
                 OnPropertyChanged(nameof(CloseProjectCommandCanExecute));
             }

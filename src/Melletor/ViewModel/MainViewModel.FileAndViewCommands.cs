@@ -331,7 +331,7 @@ namespace Melletor.ViewModel
                                                 && (TabControlSelectedItemTag != "Signals")
                                                 && (SelectedCursors.Count != 0);
 
-                ApplyPWTresholdChangeCommandCanExecute = TabControlSelectedItemTag != "Results";
+                ApplyPWThresholdChangeCommandCanExecute = TabControlSelectedItemTag != "Results";
 
                 switch (TabControlSelectedItemTag)
                 {

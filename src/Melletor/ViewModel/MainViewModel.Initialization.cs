@@ -315,7 +315,7 @@ namespace Melletor.ViewModel
             IsCursorInfoBoxVisible = true;
             IsDTOffsetValueSynced = true;
             IsAOffsetValueSynced = true;
-            IsPWTresholdValueSynced = true;
+            IsPWThresholdValueSynced = true;
             IsLPFWindowWidthValueSynced = true;
 
             var appSettingsFromProgramData = AppSettingsManager.ReadFromProgramData();
@@ -438,7 +438,7 @@ namespace Melletor.ViewModel
             SaveFileCommand = new RelayCommand(() => ExecuteSaveFileCommand(FilePath), () => CloseProjectCommandCanExecute);
             SaveFileAsCommand = new RelayCommand(() => ExecuteSaveFileAsCommand(), () => CloseProjectCommandCanExecute);
             ApplyLPFWindowChangeCommand = new RelayCommand(() => ExecuteApplyLPFWindowChangeCommand(), () => ApplyLPFWindowChangeCommandCanExecute);
-            ApplyPWTresholdChangeCommand = new RelayCommand(() => UpdateSweepModeResultsDataGridItemsSource(), () => ApplyPWTresholdChangeCommandCanExecute);
+            ApplyPWThresholdChangeCommand = new RelayCommand(() => UpdateSweepModeResultsDataGridItemsSource(), () => ApplyPWThresholdChangeCommandCanExecute);
             AddCursorCommand = new RelayCommand(() => ExecuteAddCursorCommand(double.Parse(CursorTime), NewCursorTag), () => AddCursorCommandCanExecute);
             DeleteCursorCommand = new RelayCommand(() => ExecuteDeleteCursorCommand(), () => DeleteCursorCommandCanExecute);
             UpdateCursorCommand = new RelayCommand(() => ExecuteUpdateCursorCommand(), () => UpdateCursorCommandCanExecute);
@@ -451,7 +451,7 @@ namespace Melletor.ViewModel
             ShowAllCommand = new RelayCommand(() => ExecuteShowAllCommand());
             ExitApplicationCommand = new RelayCommand(() => ExecuteExitApplicationCommand());
             CloseProjectCommand = new RelayCommand(() => ExecuteCloseProjectCommand(), () => CloseProjectCommandCanExecute);
-            CloseAllProjectCommand = new RelayCommand(() => ExecuteCloseAllProjectsCommand(), () => CloseProjectCommandCanExecute);
+            CloseAllProjectsCommand = new RelayCommand(() => ExecuteCloseAllProjectsCommand(), () => CloseProjectCommandCanExecute);
             CloseProjectFromToolbarCommand = new RelayCommand<RoutedEventArgs>((e) => ExecuteCloseProjectFromToolbarCommand(e));
             DetermineZoomDeltaCommand = new RelayCommand(() => ExecuteDetermineZoomDeltaCommand());
             PublishExcelReportCommand = new RelayCommand(() => ExecutePublishExcelReportCommand(), () => PublishExcelReportCommandCanExecute);

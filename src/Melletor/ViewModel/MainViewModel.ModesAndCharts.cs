@@ -28,7 +28,7 @@ namespace Melletor.ViewModel
             SetBusyState(true);
             // The threshold from the UI is applied before the table null check, so it changes even
             // when there is no table to refresh.
-            PWTreshold = PWTresholdUIValue;
+            PWThreshold = PWThresholdUIValue;
 
             if (ResultsDataGridItemSource == null)
                 return;

@@ -190,8 +190,8 @@ public partial class MainViewModel : ObservableRecipient
         {
             // Parsed with the current culture, so these settings must be in that number format or
             // a FormatException is thrown.
-            var startTresholdDivider = double.Parse(Properties.Settings.Default.StartTresholdDivider);
-            var endTresholdDivider = double.Parse(Properties.Settings.Default.EndTresholdDivider);
+            var startThresholdDivider = double.Parse(Properties.Settings.Default.StartTresholdDivider);
+            var endThresholdDivider = double.Parse(Properties.Settings.Default.EndTresholdDivider);
             var useMinimumMethodCheckbox = Properties.Settings.Default.UseMinimumMethodCheckbox;
             var startCursorOffsetInMs = double.Parse(Properties.Settings.Default.StartCursorOffsetInMs);
             var initialTrimming = Properties.Settings.Default.InitialTrimming;
@@ -207,9 +207,9 @@ public partial class MainViewModel : ObservableRecipient
                 var signalSegments = analyzer.DetectSignalCursors(
                     signal.GetFilteredData().Voltage,
                     initialTrimming,
-                    startTresholdDivider,
+                    startThresholdDivider,
                     startCursorOffsetInMs,
-                    endTresholdDivider,
+                    endThresholdDivider,
                     useMinimumMethodCheckbox);
                 var cursors = new List<Cursor>();
                 // Detected positions alternate start and end. For example, [a, b, c, d] gives

@@ -424,7 +424,7 @@ namespace Melletor.ViewModel
                 ShownSweep = ShownSweeps[0];
                 AOffsetUIValue = AOffset = "0";
                 DTOffsetUIValue = DTOffset = "0";
-                PWTresholdUIValue = PWTreshold = "80";
+                PWThresholdUIValue = PWThreshold = "80";
                 CloseProjectCommandCanExecute = false;
                 DetectEventModeCursorsCommandCanExecute = Constants.CurrentApplicationMode == ApplicationMode.Event;
                 RealTimeAcquisitionIsInProgress = true;
@@ -530,7 +530,7 @@ namespace Melletor.ViewModel
                 InitializeSelectionWellPlate(CreateSelectionWellPlateFromLoadedProject());
                 AOffsetUIValue = AOffset = CurrentProject.InputSignalOffset.ToString();
                 DTOffsetUIValue = DTOffset = CurrentProject.SweepOffset.ToString();
-                PWTresholdUIValue = PWTreshold = CurrentProject.GetPWTreshold().ToString();
+                PWThresholdUIValue = PWThreshold = CurrentProject.GetPWThreshold().ToString();
 
                 if (CursorDetailsDataGridItemSource == null)
                 {

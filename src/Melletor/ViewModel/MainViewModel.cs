@@ -36,7 +36,7 @@ namespace Melletor.ViewModel
         private bool _realTimeAcquisitionIsInProgress = false;
 
         private bool _applyLPFWindowChangeCommandCanExecute;
-        private bool _applyPWTresholdChangeCommandCanExecute;
+        private bool _applyPWThresholdChangeCommandCanExecute;
         private bool _addCursorCommandCanExecute;
         private bool _closeProjectCommandCanExecute;
         private bool _showAcqSettingsCommandCanExecute;
@@ -743,62 +743,62 @@ namespace Melletor.ViewModel
         }
         #endregion
 
-        #region PW Treshold
+        #region PW Threshold
 
-        private string _pWTreshold;
-        public string PWTreshold
+        private string _pWThreshold;
+        public string PWThreshold
         {
-            get => _pWTreshold;
+            get => _pWThreshold;
             set
             {
                 // The value is ignored while no project is open or when it is empty. Otherwise it
                 // is parsed and pushed into the project at once.
-                if (_pWTreshold != value && value != String.Empty && CurrentProject != null)
+                if (_pWThreshold != value && value != String.Empty && CurrentProject != null)
                 {
-                    _pWTreshold = value;
+                    _pWThreshold = value;
 
-                    CurrentProject.SetPWTreshold(double.Parse(_pWTreshold));
+                    CurrentProject.SetPWThreshold(double.Parse(_pWThreshold));
 
-                    IsPWTresholdValueSynced = PWTresholdUIValue == PWTreshold;
+                    IsPWThresholdValueSynced = PWThresholdUIValue == PWThreshold;
 
-                    OnPropertyChanged(nameof(PWTreshold));
+                    OnPropertyChanged(nameof(PWThreshold));
                 }
 
                 // Evaluated even when the guard above rejected the value, so Apply tracks
                 // emptiness of every input.
-                ApplyPWTresholdChangeCommandCanExecute = value != String.Empty;
+                ApplyPWThresholdChangeCommandCanExecute = value != String.Empty;
             }
         }
 
-        private bool _isPWTresholdValueSynced;
-        public bool IsPWTresholdValueSynced
+        private bool _isPWThresholdValueSynced;
+        public bool IsPWThresholdValueSynced
         {
-            get { return _isPWTresholdValueSynced; }
+            get { return _isPWThresholdValueSynced; }
             set
             {
-                if (_isPWTresholdValueSynced != value)
+                if (_isPWThresholdValueSynced != value)
                 {
-                    _isPWTresholdValueSynced = value;
-                    OnPropertyChanged(nameof(IsPWTresholdValueSynced));
+                    _isPWThresholdValueSynced = value;
+                    OnPropertyChanged(nameof(IsPWThresholdValueSynced));
                 }
             }
         }
 
-        private string _pWTresholdUIValue;
-        public string PWTresholdUIValue
+        private string _pWThresholdUIValue;
+        public string PWThresholdUIValue
         {
-            get => _pWTresholdUIValue;
+            get => _pWThresholdUIValue;
             set
             {
                 // Edits are rejected while no project is open.
-                if (_pWTresholdUIValue != value && value != String.Empty && CurrentProject != null)
+                if (_pWThresholdUIValue != value && value != String.Empty && CurrentProject != null)
                 {
-                    _pWTresholdUIValue = value;
+                    _pWThresholdUIValue = value;
 
-                    ApplyPWTresholdChangeCommandCanExecute = value != String.Empty;
-                    IsPWTresholdValueSynced = PWTresholdUIValue == PWTreshold;
+                    ApplyPWThresholdChangeCommandCanExecute = value != String.Empty;
+                    IsPWThresholdValueSynced = PWThresholdUIValue == PWThreshold;
 
-                    OnPropertyChanged(nameof(PWTresholdUIValue));
+                    OnPropertyChanged(nameof(PWThresholdUIValue));
                 }
             }
         }

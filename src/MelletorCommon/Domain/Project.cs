@@ -36,7 +36,7 @@ public class Project
     private Dictionary<string, int> _signalChannelInfo;
 
     [DataMember]
-    private double? _pWTreshold;
+    private double? _pWThreshold;
 
     [DataMember]
     private int? _filterWindowLength;
@@ -233,7 +233,7 @@ public class Project
             idx++;
         }
 
-        _pWTreshold = projectDto.PWTreshold;
+        _pWThreshold = projectDto.PWTreshold;
         _filterWindowLength = projectDto.FilterWindowLength;
         InputSignalOffset = projectDto.InputSignalOffset;
         SweepOffset = projectDto.SweepOffset;
@@ -274,9 +274,9 @@ public class Project
         if (_cursors == null)
             _cursors = new List<Cursor>();
 
-        if (!_pWTreshold.HasValue)
+        if (!_pWThreshold.HasValue)
         {
-            _pWTreshold = 80d;
+            _pWThreshold = 80d;
         }
 
         if (!_filterWindowLength.HasValue)
@@ -319,7 +319,7 @@ public class Project
             code ^= lpf.GetHashCode();
         }
 
-        code ^= _pWTreshold.GetHashCode();
+        code ^= _pWThreshold.GetHashCode();
         code ^= _filterWindowLength.GetHashCode();
         code ^= AreArtifactsRemoved.GetHashCode();
 
@@ -594,14 +594,14 @@ public class Project
         }
     }
 
-    public void SetPWTreshold(double threshold)
+    public void SetPWThreshold(double threshold)
     {
-        _pWTreshold = threshold;
+        _pWThreshold = threshold;
     }
 
-    public double? GetPWTreshold()
+    public double? GetPWThreshold()
     {
-        return _pWTreshold;
+        return _pWThreshold;
     }
 
     public void SetFilterWindowLength(int filterWindowLength)
@@ -751,7 +751,7 @@ public class Project
             SweepStartTimes = GetSweepStartTimes(),
             NumberOfWells = NumberOfWells,
             AreArtifactsRemoved = AreArtifactsRemoved,
-            PWTreshold = GetPWTreshold(),
+            PWTreshold = GetPWThreshold(),
             FilterWindowLength = GetFilterWindowLength(),
             InputSignalOffset = InputSignalOffset,
             SweepOffset = SweepOffset,
@@ -837,7 +837,7 @@ public class Project
             SweepStartTimes = GetSweepStartTimes(),
             NumberOfWells = NumberOfWells,
             AreArtifactsRemoved = AreArtifactsRemoved,
-            PWTreshold = GetPWTreshold(),
+            PWTreshold = GetPWThreshold(),
             FilterWindowLength = GetFilterWindowLength(),
             InputSignalOffset = InputSignalOffset,
             SweepOffset = SweepOffset,
